@@ -1,0 +1,458 @@
+using System;
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+namespace DvergrQuartermaster
+{
+    sealed class DvergrHolding : MonoBehaviour
+    {
+        readonly struct Arm
+        {
+            readonly Transform upper, lower, hand, middle, thumb;
+            internal bool Valid => upper && lower && hand;
+            internal Transform Hand => hand;
+            internal Transform Upper => upper;
+            internal Arm(Transform model, string side)
+            {
+                upper = DvergrPresentation.FindPart(model, side + ".upperarm");
+                lower = DvergrPresentation.FindPart(model, side + ".lowerarm");
+                hand = DvergrPresentation.FindPart(model, side + ".hand");
+                middle = DvergrPresentation.FindPart(model, side + ".middle1");
+                thumb = DvergrPresentation.FindPart(model, side + ".thumb1");
+            }
+            internal void Reach(Vector3 wrist, Vector3 elbowHint)
+            {
+                Vector3 shoulder = upper.position;
+                float upperLength = Vector3.Distance(shoulder, lower.position), foreLength = Vector3.Distance(lower.position, hand.position);
+                Vector3 aim = wrist - shoulder;
+                if (upperLength < 0.01f || foreLength < 0.01f || aim.sqrMagnitude < 0.00001f) return;
+                // Clamping keeps the arm triangle solvable. A wrist out of range leaves the arm
+                // almost straight, and one too close leaves it almost folded, instead of giving
+                // NaN in the square root below.
+                float reach = Mathf.Clamp(aim.magnitude, Mathf.Abs(upperLength - foreLength) + 0.002f, upperLength + foreLength - 0.002f);
+                Vector3 axis = aim.normalized, bend = Vector3.ProjectOnPlane(elbowHint - shoulder, axis).normalized;
+                if (bend.sqrMagnitude < 0.001f) return;
+                // Law of cosines: the elbow lies "along" the shoulder-to-wrist axis and "across"
+                // it toward the hint. For example, upper 0.30, fore 0.25 and reach 0.40 give along
+                // = (0.09 - 0.0625 + 0.16) / 0.8 ≈ 0.234 and across = sqrt(0.09 - 0.0549) ≈ 0.187.
+                float along = (upperLength * upperLength - foreLength * foreLength + reach * reach) / (2f * reach), across = Mathf.Sqrt(Mathf.Max(0f, upperLength * upperLength - along * along));
+                Vector3 elbow = shoulder + axis * along + bend * across;
+                // The upper arm must turn first. That moves lower.position, and the forearm
+                // rotation on the next line is measured from the moved elbow.
+                upper.rotation = Quaternion.FromToRotation(lower.position - shoulder, elbow - shoulder) * upper.rotation;
+                lower.rotation = Quaternion.FromToRotation(hand.position - lower.position, shoulder + axis * reach - lower.position) * lower.rotation;
+            }
+            internal void PalmUp(Vector3 forward, Vector3 up, bool right)
+            {
+                if (!middle || !thumb) return;
+                // The cross product gives the palm normal. It is flipped for the right hand
+                // because that hand is mirrored.
+                Vector3 fingers = middle.position - hand.position, palm = Vector3.Cross(fingers, thumb.position - hand.position) * (right ? -1f : 1f);
+                if (fingers.sqrMagnitude < 0.000001f || palm.sqrMagnitude < 0.00000001f) return;
+                // This maps the hand's current (fingers, palm) frame onto (forward, up).
+                hand.rotation = Quaternion.LookRotation(forward, up) * Quaternion.Inverse(Quaternion.LookRotation(fingers, palm)) * hand.rotation;
+            }
+        }
+        enum Grip { HandTool, LongTool, Crossbow, Cashbox, Trophy, Timber, Staff }
+        Arm right, left;
+        [SerializeField] Grip grip;
+        [SerializeField] Transform display, torso;
+        [SerializeField] Vector3 shaftDirection, supportGrip, meshCenter, meshExtents;
+        Animator animator;
+
+        internal float IdleBlend => grip == Grip.Crossbow ? 0f : 2f;
+
+        internal void PutDownTool()
+        {
+            if (display) DestroyImmediate(display.gameObject);
+            DestroyImmediate(this);
+        }
+
+        internal static void Fit(GameObject visual, VisEquipment rig, DvergrPresentation.Role role)
+        {
+            (string prefab, Grip grip, float size) = role switch
+            {
+                DvergrPresentation.Role.Banker => ("piece_chest_wood", Grip.Cashbox, 0.46f),
+                DvergrPresentation.Role.Grower => ("Cultivator", Grip.LongTool, 0.92f),
+                DvergrPresentation.Role.Huntsman or DvergrPresentation.Role.Guard => ("DvergerArbalest", Grip.Crossbow, 0f),
+                DvergrPresentation.Role.FrostMage => ("DvergerStaffIce", Grip.Staff, 0f),
+                DvergrPresentation.Role.EmberMage => ("DvergerStaffFire", Grip.Staff, 0f),
+                DvergrPresentation.Role.TrophyTrader => ("TrophyDeer", Grip.Trophy, 0.62f),
+                DvergrPresentation.Role.GoodsTrader => ("Wood", Grip.Timber, 0.67f),
+                DvergrPresentation.Role.Crafter => ("Hammer", Grip.HandTool, 0.48f),
+                DvergrPresentation.Role.Smith => ("MaceBronze", Grip.HandTool, 0.52f),
+                _ => ("SledgeDemolisher", Grip.LongTool, 0.81f),
+            };
+            // If the named staff prefab is missing, the other staff prefab for the same element is
+            // tried.
+            GameObject tool = DvergrContent.Find(prefab) ?? (grip == Grip.Staff ? DvergrContent.Find(role == DvergrPresentation.Role.FrostMage ? "StaffIceShards" : "StaffFireball") : null);
+            if (!tool || !rig.m_rightHand) return;
+
+            Transform model = visual.transform;
+            Arm rightArm = new(model, "r"), leftArm = new(model, "l");
+            if (!rightArm.Valid || !leftArm.Valid) return;
+            // The crossbow and staff use their right-hand attach point, falling back to "attach"
+            // and then to the prefab root.
+            Transform source = (grip is Grip.Crossbow or Grip.Staff ? tool.transform.Find("attach_r.hand") : null) ?? tool.transform.Find("attach");
+            Transform display = new GameObject("Held " + prefab).transform;
+            bool makeWieldable = grip is Grip.HandTool or Grip.LongTool or Grip.Crossbow or Grip.Staff;
+            // Wielded items ride on the hand bone and follow its animation. The others hang from
+            // the model root and are placed by Pose every frame.
+            display.SetParent(makeWieldable ? rightArm.Hand : model, false);
+            Vector3 sourceScale = display.parent.lossyScale;
+            // This cancels the parent's world scale so the copy starts at its own world size. A
+            // parent scale of 0.5 gives a local scale of 2.
+            display.localScale = new(1f / sourceScale.x, 1f / sourceScale.y, 1f / sourceScale.z);
+            if (!CopyMeshes(source ? source : tool.transform, display, out Bounds shape)) { DestroyImmediate(display.gameObject); return; }
+            // A size of 0 (crossbow and staffs) keeps the held item at its natural size.
+            if (size > 0f)
+            {
+                float longest = Mathf.Max(shape.size.x, shape.size.y, shape.size.z);
+                // The longest side becomes "size" units long. For example, a 0.8 long hammer with
+                // size 0.48 is scaled by 0.6.
+                if (longest > 0.001f) display.localScale *= size / longest;
+            }
+
+            DvergrHolding holding = visual.AddComponent<DvergrHolding>();
+            holding.grip = grip;
+            holding.display = display;
+            holding.torso = DvergrPresentation.FindPart(model, "spine3");
+            holding.meshCenter = shape.center;
+            holding.meshExtents = shape.extents;
+            Vector3 size3 = shape.size;
+            // The longest bounds axis is taken as the shaft. On a tie between x and y, y wins, and
+            // z wins only when strictly longer. The sign points from the pivot toward the side
+            // where most of the mesh lies.
+            int axis = size3.x > size3.y ? 0 : 1;
+            if (size3.z > size3[axis]) axis = 2;
+            Vector3 shaft = Vector3.zero;
+            shaft[axis] = shape.center[axis] < 0f ? -1f : 1f;
+            holding.shaftDirection = shaft;
+            // The support hand grips 26% of the shaft length out from the pivot. A 1.0 long tool
+            // puts it 0.26 along the shaft.
+            holding.supportGrip = shaft * size3[axis] * 0.26f;
+        }
+
+        //Lower LOD tiers are skipped so only the most detailed meshes are copied.
+        internal static bool CopyMeshes(Transform source, Transform target, out Bounds bounds, Predicate<MeshRenderer> include = null)
+        {
+            bounds = default;
+            // Returns false when nothing was copied, and the caller then discards the display.
+            bool first = false;
+            HashSet<Renderer> lowerLod = new();
+            foreach (LODGroup group in source.GetComponentsInChildren<LODGroup>(true))
+            {
+                LOD[] lods = group.GetLODs();
+                // Renderers used by any LOD above 0 are excluded, except those also listed in LOD
+                // 0.
+                for (int i = 1; i < lods.Length; i++) lowerLod.UnionWith(lods[i].renderers);
+                if (lods.Length > 0) lowerLod.ExceptWith(lods[0].renderers);
+            }
+            foreach (MeshFilter filter in source.GetComponentsInChildren<MeshFilter>(true))
+            {
+                if (!filter.sharedMesh || !filter.TryGetComponent(out MeshRenderer renderer) || !renderer.enabled || lowerLod.Contains(renderer) || !Utils.IsEnabledInheirarcy(renderer.gameObject, source.gameObject)) continue;
+                if (include != null && !include(renderer)) continue;
+                Transform child = new GameObject(filter.name).transform;
+                child.SetParent(target, false);
+                // Each mesh's transform relative to the source root is reproduced under the
+                // target, so the copy keeps the source layout without its hierarchy.
+                Matrix4x4 relative = source.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+                child.localPosition = relative.GetColumn(3);
+                child.localRotation = relative.rotation;
+                child.localScale = relative.lossyScale;
+                child.gameObject.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
+                child.gameObject.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
+                Bounds local = filter.sharedMesh.bounds;
+                Vector3 extents = local.extents;
+                local.center = relative.MultiplyPoint3x4(local.center);
+                // An axis-aligned box under rotation and scale is enclosed by summing the absolute
+                // matrix terms times each extent, so the copied bounds stay conservative.
+                local.extents = new(Mathf.Abs(relative.m00) * extents.x + Mathf.Abs(relative.m01) * extents.y + Mathf.Abs(relative.m02) * extents.z,
+                    Mathf.Abs(relative.m10) * extents.x + Mathf.Abs(relative.m11) * extents.y + Mathf.Abs(relative.m12) * extents.z,
+                    Mathf.Abs(relative.m20) * extents.x + Mathf.Abs(relative.m21) * extents.y + Mathf.Abs(relative.m22) * extents.z);
+                if (first) bounds.Encapsulate(local); else { bounds = local; first = true; }
+            }
+            return first;
+        }
+
+        void Start()
+        {
+            animator = GetComponent<Animator>();
+            // Keeps animating while offscreen so bone positions stay current. This is skipped on a
+            // Null graphics device, where nothing renders.
+            if (animator && grip != Grip.Crossbow && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null) animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
+        }
+        /// <summary>
+        /// LateUpdate runs after the Animator writes the pose, so these bone overrides hold for the
+        /// frame.
+        /// </summary>
+        void LateUpdate() { if (animator && animator.isInitialized && Player.m_localPlayer) Pose(); }
+
+        internal void Pose()
+        {
+            switch (grip)
+            {
+                case Grip.Crossbow:
+                case Grip.Staff:
+                    return;
+                default:
+                    if (!torso || !display) return;
+                    break;
+            }
+            // A default Arm has null bones and is not Valid, so bones are looked up lazily until
+            // found.
+            if (!right.Valid) right = new(transform, "r");
+            if (!left.Valid) left = new(transform, "l");
+            if (!right.Valid || !left.Valid) return;
+            Transform body = transform;
+            // The sign makes "side" point toward the right shoulder even if the rig's right
+            // shoulder lies on the body's left.
+            float shoulderSide = Mathf.Sign(Vector3.Dot(right.Upper.position - left.Upper.position, body.right));
+            Vector3 side = body.right * shoulderSide, up = body.up, front = body.forward, chest = torso.position;
+            // These points serve only as elbow hints, out to the side and below the chest, so the
+            // elbows bend outward and down.
+            Vector3 rightShoulder = chest + side * 0.52f - up * 0.30f, leftShoulder = chest - side * 0.52f - up * 0.30f;
+
+            if (grip is Grip.HandTool or Grip.LongTool)
+            {
+                Vector3 rightHand = chest + side * 0.24f + front * 0.30f - up * (grip == Grip.HandTool ? 0.30f : 0.22f);
+                right.Reach(rightHand, rightShoulder);
+                Vector3 weaponDirection = grip == Grip.LongTool ? -side * 0.88f + up * 0.42f + front * 0.19f : up * 0.87f + side * 0.30f + front * 0.23f;
+                Vector3 weaponLocal = display.TransformDirection(shaftDirection);
+                // This turns the hand so the item's shaft points along weaponDirection. The
+                // display is the hand's child, so it turns with it.
+                right.Hand.rotation = Quaternion.FromToRotation(weaponLocal, weaponDirection) * right.Hand.rotation;
+                if (grip == Grip.LongTool)
+                {
+                    // The support grip is read after the right hand has been rotated, because the
+                    // display moved with it.
+                    Vector3 leftHand = display.TransformPoint(supportGrip) - up * 0.035f - front * 0.05f;
+                    left.Reach(leftHand, leftShoulder);
+                    left.PalmUp(front, up, false);
+                }
+                return;
+            }
+
+            Vector3 front2 = chest + front * 0.42f - up * (grip == Grip.Cashbox ? 0.33f : 0.28f);
+            float offset = grip == Grip.Cashbox || grip == Grip.Trophy ? 0.115f : 0.17f;
+            Vector3 rightHand2 = front2 + side * offset;
+            Vector3 leftHand2 = front2 - side * offset;
+            right.Reach(rightHand2, rightShoulder);
+            right.PalmUp(front, up, true);
+            left.Reach(leftHand2, leftShoulder);
+            left.PalmUp(front, up, false);
+
+            display.rotation = grip == Grip.Trophy ? body.rotation * Quaternion.Euler(0f, 180f, 0f) : body.rotation;
+            if (grip == Grip.Timber) display.rotation = Quaternion.FromToRotation(display.TransformDirection(shaftDirection), side) * display.rotation;
+            // This is the rotated box's half-height along up: the sum of each scaled extent axis
+            // projected onto up.
+            float halfHeight = Mathf.Abs(Vector3.Dot(up, display.TransformVector(Vector3.right * meshExtents.x))) + Mathf.Abs(Vector3.Dot(up, display.TransformVector(Vector3.up * meshExtents.y))) + Mathf.Abs(Vector3.Dot(up, display.TransformVector(Vector3.forward * meshExtents.z)));
+            Vector3 hands = (left.Hand.position + right.Hand.position) * 0.5f + front * 0.065f;
+            // Subtracting meshCenter places the bounds centre rather than the pivot. The box
+            // bottom ends up 0.018 above the point between the hands.
+            display.position = hands + up * (halfHeight + 0.018f) - display.TransformVector(meshCenter);
+        }
+    }
+    sealed class DvergrMerchant : MonoBehaviour
+    {
+        internal enum Shop { Trophies, Crops, Goods, Hunting }
+
+        [HarmonyPatch(typeof(Trader), nameof(Trader.Interact))]
+        static class OpenMerchant
+        {
+            static bool Prefix(Trader __instance, Humanoid character, bool hold, bool alt, ref bool __result)
+            {
+                if (!__instance.TryGetComponent(out DvergrMerchant dvergr)) return true;
+                // Dvergr merchants never run vanilla Interact. A guide shown by Roggi replaces the
+                // store, and __result is true only when this player opened something.
+                if (!hold && character is Player player && player == Player.m_localPlayer && StoreGui.instance && !player.IsDead() && !player.IsTeleporting() && !player.InCutscene()) { if (!DvergrBuildInvestment.AllowInteraction(__instance.gameObject, player)) return false; if (!__instance.TryGetComponent(out Roggi roggi) || !roggi.TryShowGuide(player, alt)) StoreGui.instance.Show(__instance); dvergr.PlayVoice(); __result = true; }
+                return false;
+            }
+        }
+        [HarmonyPatch(typeof(Trader), nameof(Trader.GetHoverText))]
+        static class RoggiPrompt { static void Postfix(Trader __instance, ref string __result) { if (__instance.TryGetComponent(out Roggi roggi)) __result = roggi.HoverText(Player.m_localPlayer); } }
+
+        [SerializeField] DvergrMerchant.Shop shop;
+        Animator animator;
+        float nextVoice;
+
+        internal static void Attach(GameObject prefab, Shop shop)
+        {
+            prefab.AddComponent<DvergrMerchant>().shop = shop;
+            Trader trader = prefab.AddComponent<Trader>();
+            trader.m_name = prefab.GetComponent<Piece>().m_name;
+            if (shop == Shop.Goods) trader.m_items = GoodsCatalog.Offers();
+            trader.m_hoverOffset = 1f;
+            trader.enabled = false;
+        }
+        void Start()
+        {
+            animator = GetComponentInChildren<Animator>(true);
+            DvergrPresentation.Stand(animator);
+        }
+        void LateUpdate()
+        {
+            DvergrPresentation.MaintainIdlePose(animator);
+        }
+        void PlayVoice()
+        {
+            if (Time.unscaledTime < nextVoice) return;
+            // There is an 8 second cooldown on unscaled time, so trades in quick succession do not
+            // stack voice lines.
+            nextVoice = Time.unscaledTime + 8f;
+            DvergrPresentation.PlayNativeVoice(transform);
+        }
+        static DvergrMerchant For(Trader trader) => trader ? trader.GetComponent<DvergrMerchant>() : null;
+        static bool IsCurrentShop(StoreGui gui, Trader trader, Player player)
+        {
+            return gui && gui.m_rootPanel.activeInHierarchy && trader && player && !player.IsDead() && !player.IsTeleporting()
+                && Vector3.Distance(player.transform.position, trader.transform.position) <= gui.m_hideDistance;
+        }
+        ItemDrop.ItemData FirstSale(Player player, ItemDrop coin, out int amount, out int payout)
+        {
+            amount = 0; payout = 0;
+            if (!player) return null;
+            Inventory inventory = player.GetInventory();
+            // The largest coin total the transfer rows can hold is one full coin stack per slot.
+            // For example, 999 × 8 × 4 = 31968. It is long so the product cannot overflow. With no
+            // coin prefab there is no limit beyond int.MaxValue.
+            long capacity = coin ? (long)coin.m_itemData.m_shared.m_maxStackSize * inventory.GetWidth() * QuartermasterPlugin.TransferRows(inventory) : int.MaxValue;
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                // Items from below the current world level are never bought.
+                if (item.m_worldLevel < Game.m_worldLevel) continue;
+                int total = MerchantCatalog.Payout(item, shop, item.m_stack);
+                if (total == 0) continue;
+                // If the whole stack pays more than fits, a single item is tried instead. If even
+                // that is over capacity, the search moves on to the next item.
+                amount = total > capacity ? 1 : item.m_stack;
+                payout = amount == item.m_stack ? total : MerchantCatalog.Payout(item, shop, amount);
+                if (payout <= capacity) return item;
+            }
+            return null;
+        }
+        bool SellOneStack(StoreGui gui, Player player)
+        {
+            ItemDrop.ItemData item = FirstSale(player, gui.m_coinPrefab, out int amount, out int payout);
+            if (item == null || !gui.m_coinPrefab) return false;
+            if (!PaySale(gui, player, item, amount, payout, item.m_worldLevel, item.m_cheated, out string sold, shop == Shop.Goods)) return false;
+            PlayVoice();
+            return true;
+        }
+        static bool PaySale(StoreGui gui, Player player, ItemDrop.ItemData item, int amount, int payout, int worldLevel, bool cheated, out string sold, bool allowFreedSlot = false)
+        {
+            sold = amount == 1 ? item.m_shared.m_name : amount + "x" + item.m_shared.m_name;
+            Inventory inventory = player.GetInventory();
+            // A whole-stack sale in the goods shop may pay coins into the slot that the sold stack
+            // is about to free.
+            ItemDrop.ItemData doomed = allowFreedSlot && amount == item.m_stack ? item : null;
+            // Coins are paid before the item is taken. A short payment aborts the sale with an
+            // inventory-full message.
+            if (TradeCoins.Receive(inventory, payout, worldLevel, true, cheated, doomed) != payout) { player.Message(MessageHud.MessageType.Center, "$inventory_full"); return false; }
+            if (amount == item.m_stack) inventory.GetAllItems().Remove(item); else item.m_stack -= amount;
+            QuartermasterPlugin.NotifyInventoryChanged(inventory);
+            gui.m_sellEffects.Create(gui.transform.position, Quaternion.identity);
+            player.Message(MessageHud.MessageType.TopLeft, Localization.instance.Localize("$msg_sold", sold, payout.ToString()),
+                0, item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null);
+            return true;
+        }
+
+        [HarmonyPatch(typeof(StoreGui), "BuySelectedItem")]
+        static class ValidateMerchantPurchase
+        {
+            static bool Prefix(StoreGui __instance, Trader ___m_trader, Trader.TradeItem ___m_selectedItem)
+            {
+                var merchant = For(___m_trader);
+                // The trophy shop never sells. A purchase must come from the open, in-range store
+                // and be in the current available list.
+                return !merchant || merchant.shop != Shop.Trophies && IsCurrentShop(__instance, ___m_trader, Player.m_localPlayer)
+                    && ___m_selectedItem != null && ___m_trader.GetAvailableItems().Contains(___m_selectedItem);
+            }
+        }
+        [HarmonyPatch(typeof(Trader), nameof(Trader.GetAvailableItems))]
+        static class MerchantOffers
+        {
+            static bool Prefix(Trader __instance, ref List<Trader.TradeItem> __result)
+            {
+                DvergrMerchant merchant = For(__instance);
+                // The goods shop keeps its fixed m_items list. The others build stock for the
+                // local player on each call.
+                if (!merchant || merchant.shop == Shop.Goods) return true;
+                __result = SpecialistStock.Available(merchant.shop, Player.m_localPlayer);
+                return false;
+            }
+        }
+        [HarmonyPatch(typeof(Trader), nameof(Trader.OnBought))]
+        static class MerchantPurchaseVoice { static bool Prefix(Trader __instance) { var merchant = For(__instance); if (!merchant) return true; merchant.PlayVoice(); return false; } }
+        [HarmonyPatch(typeof(StoreGui), "SelectItem")]
+        static class EmptyMerchantSelection
+        {
+            /// <summary>
+            /// An index past the list, such as in an empty stock list, becomes -1 so nothing is
+            /// selected.
+            /// </summary>
+            static void Prefix(Trader ___m_trader, List<GameObject> ___m_itemList, ref int index)
+            { if (For(___m_trader) && index >= ___m_itemList.Count) index = -1; }
+        }
+        static readonly Action<StoreGui> FillList = AccessTools.MethodDelegate<Action<StoreGui>>(AccessTools.Method(typeof(StoreGui), "FillList"));
+        static readonly Func<StoreGui, ItemDrop.ItemData> GetSellable = AccessTools.MethodDelegate<Func<StoreGui, ItemDrop.ItemData>>(AccessTools.Method(typeof(StoreGui), "GetSellableItem"));
+        static UITooltip sellTooltip;
+        static (string Topic, string Text) vanillaSellTooltip;
+        [HarmonyPatch(typeof(StoreGui), "GetSellableItem")]
+        static class MerchantSellableItem
+        {
+            static bool Prefix(StoreGui __instance, Trader ___m_trader, ref ItemDrop.ItemData __result)
+            {
+                DvergrMerchant merchant = For(___m_trader); if (!merchant) return true;
+                __result = merchant.FirstSale(Player.m_localPlayer, __instance.m_coinPrefab, out _, out _);
+                return false;
+            }
+        }
+        [HarmonyPatch(typeof(StoreGui), "SellItem")]
+        static class MerchantSale
+        {
+            static bool Prefix(StoreGui __instance, Trader ___m_trader)
+            {
+                DvergrMerchant merchant = For(___m_trader); Player player = Player.m_localPlayer;
+                if (merchant)
+                {
+                    if (IsCurrentShop(__instance, ___m_trader, player) && merchant.SellOneStack(__instance, player)) FillList(__instance);
+                    return false;
+                }
+                // Only stores paying vanilla Coins are routed through PaySale. Every other trader
+                // keeps vanilla selling.
+                if (!IsCurrentShop(__instance, ___m_trader, player) || !__instance.m_coinPrefab || __instance.m_coinPrefab.gameObject != ObjectDB.instance.GetItemPrefab("Coins")) return true;
+                // The vanilla price is value times stack, so 20 items of value 5 pay 100.
+                if (GetSellable(__instance) is { } item && PaySale(__instance, player, item, item.m_stack, item.m_shared.m_value * item.m_stack, Game.m_worldLevel, player.GetInventory().ItemCheated(item.m_shared.m_name), out string sold))
+                { ___m_trader.OnSold(); FillList(__instance); Gogan.LogEvent("Game", "SoldItem", sold, 0); }
+                return false;
+            }
+        }
+        [HarmonyPatch(typeof(StoreGui), "UpdateSellButton")]
+        static class MerchantSellTooltip
+        {
+            static void Postfix(StoreGui __instance, Trader ___m_trader)
+            {
+                var merchant = For(___m_trader); var tip = __instance.m_sellButton.GetComponent<UITooltip>();
+                if (!merchant || !tip) { RestoreSellTooltip(); return; }
+                // The vanilla tooltip text is saved once per button so it can be restored when the
+                // store switches or hides.
+                if (sellTooltip != tip) { RestoreSellTooltip(); sellTooltip = tip; vanillaSellTooltip = (tip.m_topic, tip.m_text); }
+                ItemDrop.ItemData item = merchant.FirstSale(Player.m_localPlayer, __instance.m_coinPrefab, out int amount, out int payout);
+                tip.m_topic = item == null ? vanillaSellTooltip.Topic : Localization.instance.Localize(item.m_shared.m_name);
+                tip.m_text = item == null ? "No items this merchant buys." : $"Sell {amount} for {payout} Coins";
+            }
+        }
+        /// <summary>
+        /// Restoring on hide means later vanilla traders show their own sell tooltip.
+        /// </summary>
+        [HarmonyPatch(typeof(StoreGui), nameof(StoreGui.Hide))] static class ResetMerchantTooltip { static void Prefix() => RestoreSellTooltip(); }
+        static void RestoreSellTooltip()
+        {
+            if (sellTooltip) { sellTooltip.m_topic = vanillaSellTooltip.Topic; sellTooltip.m_text = vanillaSellTooltip.Text; }
+            sellTooltip = null;
+        }
+    }
+}
