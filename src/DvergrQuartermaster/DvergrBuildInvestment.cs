@@ -247,6 +247,8 @@ internal sealed class DvergrBuildInvestment : MonoBehaviour
 
     internal static bool IsRefunded(ZDO zdo) => zdo.GetBool(Refunded);
 
+    internal static void SetRefunded(ZDO zdo) => zdo.Set(Refunded, true);
+
     internal static bool IsPlacementPending(ZDO zdo) => zdo.GetBool(PlacementPending);
 
     internal static Guid SiteId(ZDO zdo)
@@ -423,124 +425,8 @@ internal sealed class DvergrBuildInvestment : MonoBehaviour
     }
 }
 
-internal static class DvergrContent
+internal static partial class DvergrContent
 {
-    /// <summary>
-    /// Keyed by prefab name with ordinal comparison; AddPrefab throws on a duplicate name.
-    /// </summary>
-    private static readonly Dictionary<string, GameObject> Prefabs =
-        new(StringComparer.Ordinal);
-
-    private static readonly List<GameObject> HammerPieces = [];
-    private static IModHost? host;
-    private static Transform? holder;
-    private static ObjectDB? database;
-    private static Action? register;
-
-    /// <summary>
-    /// The Hammer's build table, read from the last accepted ObjectDB.
-    /// </summary>
-    private static PieceTable? Hammer => database
-        ? database!.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()
-            ?.m_itemData.m_shared.m_buildPieces
-        : null;
-
-    /// <summary>
-    /// Postfixes run at Priority.Last, after other mods have filled the scene and the database.
-    /// </summary>
-    internal static void Apply(Harmony harmony, IModHost modHost, Action registerPieces)
-    {
-        host = modHost;
-        register = registerPieces;
-        Patch(typeof(ZNetScene), nameof(ZNetScene.Awake), nameof(SceneReady));
-        Patch(typeof(ObjectDB), nameof(ObjectDB.Awake), nameof(DatabaseReady));
-        Patch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB), nameof(DatabaseReady));
-
-        void Patch(Type type, string method, string hook) =>
-            harmony.Patch(AccessTools.Method(type, method),
-                postfix: new HarmonyMethod(typeof(DvergrContent), hook) { priority = Priority.Last });
-    }
-
-    private static void SceneReady(ZNetScene __instance)
-    {
-        SetCoinStack(__instance.GetPrefab("Coins"));
-        var source = ObjectDB.instance;
-        // When ObjectDB.instance lacks the Hammer, searches every loaded ObjectDB for one that has
-        // it.
-        if (!source || !source!.GetItemPrefab("Hammer"))
-            source = Resources.FindObjectsOfTypeAll<ObjectDB>()
-                .FirstOrDefault(candidate => candidate.GetItemPrefab("Hammer"));
-        if (source) DatabaseReady(source);
-        host!.AddPrefabs(__instance, Prefabs.Values);
-    }
-
-    private static void DatabaseReady(ObjectDB __instance)
-    {
-        // Databases without the Hammer are ignored, so a partial copy can't replace the captured
-        // one.
-        if (!__instance.GetItemPrefab("Hammer")) return;
-        database = __instance;
-        SetCoinStack(database!.GetItemPrefab("Coins"));
-        ZNetScene? scene = ZNetScene.instance;
-        if (!scene || !Hammer) return;
-        if (register != null)
-        {
-            // The callback is cleared before it runs, so it runs at most once even if it throws.
-            var action = register;
-            register = null;
-            action();
-        }
-
-        // The Contains check keeps repeated Awake or CopyOtherDB calls from adding a piece twice.
-        foreach (var piece in HammerPieces)
-            if (!Hammer!.m_pieces.Contains(piece)) Hammer.m_pieces.Add(piece);
-        host!.AddPrefabs(scene!, Prefabs.Values);
-    }
-
-    private static void SetCoinStack(GameObject? prefab)
-    {
-        if (prefab && prefab!.TryGetComponent(out ItemDrop drop))
-            drop.m_itemData.m_shared.m_maxStackSize = 9999;
-    }
-
-    internal static GameObject? Find(string id)
-    {
-        // Lookup order: own prefabs, scene prefabs, database items, then hammer pieces by name.
-        if (Prefabs.TryGetValue(id, out var known)) return known;
-
-        ZNetScene? scene = ZNetScene.instance;
-        GameObject? value = scene ? scene!.GetPrefab(id) : null;
-        if (value != null) return value;
-
-        value = database ? database!.GetItemPrefab(id) : null;
-        return value ? value : Hammer?.m_pieces.Find(piece => piece && piece.name == id);
-    }
-
-    internal static GameObject Clone(string id, GameObject template)
-    {
-        if (!template)
-            throw new InvalidOperationException($"Missing the Valheim prefab for {id}.");
-
-        // The container is inactive and survives scene loads. Clones parented under it stay
-        // inactive in the hierarchy even after SetActive(true), so their components don't wake
-        // until instantiated elsewhere.
-        if (!holder)
-        {
-            var container = new GameObject("Dvergr Prefabs");
-            container.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(container);
-            holder = container.transform;
-        }
-
-        var clone = UnityEngine.Object.Instantiate(template, holder, false);
-        clone.name = id;
-        clone.SetActive(true);
-        return clone;
-    }
-
-    internal static void AddPrefab(GameObject prefab) =>
-        Prefabs.Add(prefab.name, prefab);
-
     internal static void AddHammerPiece(GameObject prefab)
     {
         // Only pieces carrying DvergrBuildInvestment get the payment note; every piece passed here

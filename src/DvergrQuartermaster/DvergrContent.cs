@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace DvergrQuartermaster;
 
-internal static class DvergrContent
+internal static partial class DvergrContent
 {
     /// <summary>
     /// Keyed by prefab name with ordinal comparison. AddPrefab uses Dictionary.Add, so registering
@@ -108,12 +108,6 @@ internal static class DvergrContent
     internal static void AddPrefab(GameObject prefab)
     {
         Prefabs.Add(prefab.name, prefab);
-    }
-
-    internal static void AddHammerPiece(GameObject prefab)
-    {
-        AddPrefab(prefab);
-        HammerPieces.Add(prefab);
     }
 
     private static void Hook(Harmony harmony, Type type, string method, string hook)

@@ -115,7 +115,7 @@ namespace DvergrQuartermaster
                     portrait.name="Dvergr portrait";foreach(var brain in portrait.GetComponentsInChildren<MonoBehaviour>(true))UnityEngine.Object.DestroyImmediate(brain);
                     // StaffIceShards selects the frost look, StaffFireball the ember look, and no
                     // staff the crossbow look.
-                    var visible=donor.GetComponent<VisEquipment>();DvergrPresentation.Dress(portrait,visible,staffId=="StaffIceShards"?DvergrPresentation.Role.FrostMage:staffId=="StaffFireball"?DvergrPresentation.Role.EmberMage:DvergrPresentation.Role.Crossbow);
+                    var visible=donor.GetComponent<VisEquipment>();DvergrPresentation.Dress(portrait,visible,staffId=="StaffIceShards"?DvergrPresentation.Role.FrostMage:staffId=="StaffFireball"?DvergrPresentation.Role.EmberMage:DvergrPresentation.Role.Guard);
                     icon(piece,portrait);
                 }finally{UnityEngine.Object.DestroyImmediate(portrait);}}
                 DvergrContent.AddHammerPiece(e);
@@ -123,8 +123,6 @@ namespace DvergrQuartermaster
             // Arguments are price, health, range, cooldown and follows; the crossbow escort costs
             // 1800 coins, has 460 health, 25 m range and a 3.4 s cooldown, and needs no boss.
             Register(Crossbow,"Dvergr Crossbow Escort","Dverger",null,null,1800,460,25,3.4f,true);
-            Register("Solrenia_DvergrFrostMage","Dvergr Frost Mage","DvergerMageIce","StaffIceShards",GlobalKeys.defeated_bonemass,540,560,20,4.5f,false);
-            Register("Solrenia_DvergrEmberMage","Dvergr Ember Mage","DvergerMageFire","StaffFireball",GlobalKeys.defeated_dragon,680,560,23,5.1f,false);
             // Same combat stats as the stationary frost mage, but it follows and costs 3200
             // instead of 540.
             Register(Frost,"Dvergr Frost Escort","DvergerMageIce","StaffIceShards",GlobalKeys.defeated_bonemass,3200,560,20,4.5f,true);

@@ -8,7 +8,7 @@ namespace DvergrQuartermaster
 {
     sealed class DvergrHolding : MonoBehaviour
     {
-        readonly struct Arm
+        internal readonly struct Arm
         {
             readonly Transform upper, lower, hand, middle, thumb;
             internal bool Valid => upper && lower && hand;
@@ -257,7 +257,7 @@ namespace DvergrQuartermaster
     }
     sealed class DvergrMerchant : MonoBehaviour
     {
-        internal enum Shop { Trophies, Crops, Goods, Hunting }
+        internal enum Shop { Trophies, Crops, Goods, Hunting, None }
 
         [HarmonyPatch(typeof(Trader), nameof(Trader.Interact))]
         static class OpenMerchant

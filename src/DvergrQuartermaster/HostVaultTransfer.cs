@@ -65,7 +65,7 @@ internal sealed class HostVaultTransfer
     // chain.
     if (transfer.Actor == 0L || transfer.CharacterRevision <= 0L || transfer.Id == System.Guid.Empty ||
         !ValidProfile(transfer.Profile) ||
-        transfer.Source is not (FileHelpers.FileSource.Local or FileHelpers.FileSource.Cloud or FileHelpers.FileSource.Any) ||
+        transfer.Source is not (FileHelpers.FileSource.Local or FileHelpers.FileSource.ThisMachine or FileHelpers.FileSource.Cloud) ||
         !SaveRevision.TryParse(reader.ReadString(), false, out transfer.Before) ||
         !SaveRevision.TryParse(reader.ReadString(), false, out transfer.After) ||
         transfer.After.Number - 1L != transfer.Before.Number || transfer.After.Chain == null)

@@ -8,7 +8,7 @@
  */
 using System.Linq;
 using HarmonyLib;
-using static QuartermasterPlugin;
+using static DvergrQuartermaster.QuartermasterPlugin;
 
 namespace DvergrQuartermaster;
 

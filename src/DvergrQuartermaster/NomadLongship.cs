@@ -23,6 +23,7 @@ internal sealed class NomadLongship : MonoBehaviour
 
     internal ZNetView View => GetComponent<ZNetView>();
     internal QuartermasterPiece Banker => banker;
+    internal Container Cargo => cargo;
 
     internal static void Register()
     {
@@ -67,6 +68,8 @@ internal sealed class NomadLongship : MonoBehaviour
         // slots. The description below reads the grown size.
         container.m_width += 2;
         container.m_height *= 2;
+        // The hold reads the NomadLongship component added above.
+        ExpeditionHold.Register(root);
         Piece piece = root.GetComponent<Piece>();
         piece.m_name = "Dvergr Expedition Longship";
         piece.m_description =
@@ -203,6 +206,10 @@ internal sealed class NomadLongship : MonoBehaviour
         // the ship's rotation.
         return ship.GetPosition() + (ship.GetRotation() * Vector3.Scale(bankOffset, HullScale));
     }
+
+    // A hull-space deck point in the world, from the ship ZDO alone, as TransformPoint gives it.
+    internal static Vector3 DeckPosition(ZDO ship, Vector3 offset) =>
+        ship.GetPosition() + (ship.GetRotation() * Vector3.Scale(offset, HullScale));
 
     /// <summary>
     /// One point per defeated boss key of six, capped at maximum - 1 and never below 0. For

@@ -21,7 +21,7 @@ internal static class SpecialistStock
 			return trades;
 		(string prefab, int price, string key)[] offers = shop == DvergrMerchant.Shop.Crops
 			? Cultivators
-			: HuntingWeapons;
+			: shop == DvergrMerchant.Shop.Hunting ? HuntingWeapons : [];
 		foreach ((string prefab, int price, string key) in offers)
 		{
 			GameObject source = ObjectDB.instance.GetItemPrefab(prefab);
@@ -135,14 +135,14 @@ internal static class TradeCoins
 	/// <summary>
 	/// Refunds what Debit recorded, all or nothing. A single level goes straight to Receive, which
 	/// returns 0 unless everything fits. Several levels are staged together and applied only once
-	/// every one has staged in full.
+	/// every one has staged in full. With apply false it only answers whether the refund fits.
 	/// </summary>
-	internal static bool Return(Inventory inventory, Dictionary<byte, int> paid)
+	internal static bool Return(Inventory inventory, Dictionary<byte, int> paid, bool apply)
 	{
 		if (paid.Count == 1)
 		{
 			KeyValuePair<byte, int> single = paid.Single();
-			return Receive(inventory, single.Value, single.Key, true) == single.Value;
+			return Receive(inventory, single.Value, single.Key, apply) == single.Value;
 		}
 		GameObject prefab = ObjectDB.instance.GetItemPrefab("Coins");
 		if (!prefab || !prefab.TryGetComponent(out ItemDrop source))
@@ -156,7 +156,7 @@ internal static class TradeCoins
 			coin.m_pickedUp = true;
 			if (plan.Stage(coin, pair.Value) != pair.Value) return false;
 		}
-		plan.Apply();
+		if (apply) plan.Apply();
 		return true;
 	}
 

@@ -288,6 +288,7 @@ namespace DvergrQuartermaster
                 prefab => DvergrDefense.Attach(prefab,
                     DvergrDefense.Kind.Ember), DvergrPresentation.Role.EmberMage,
                 price: 680, category: Piece.PieceCategory.Misc);
+            DvergrEscort.RegisterAll(RenderHammerIcon);
             NomadCamp.Register();
             NomadLongship.Register();
         }

@@ -210,5 +210,15 @@ internal readonly struct SaveRevision
     /// Space-separated "number digest [chain]", using invariant culture so the number parses the
     /// same on every machine.
     /// </summary>
+    // Reads back ToString; the digest is "-" or a hash. requireChain refuses a missing chain.
+    internal static bool TryParse(string text, bool requireChain, out SaveRevision revision)
+    {
+        revision = default;
+        string[] parts = text.Split(' ');
+        if (parts.Length is not (2 or 3) || !long.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out long number) ||
+            parts[1] != "-" && !IsHash(parts[1]) || (parts.Length == 3 ? !IsHash(parts[2]) : requireChain)) return false;
+        revision = new SaveRevision(number, parts[1], parts.Length == 3 ? parts[2] : null);
+        return true;
+    }
     public override string ToString() => Number.ToString(CultureInfo.InvariantCulture) + " " + Digest + (Chain == null ? "" : " " + Chain);
 }
