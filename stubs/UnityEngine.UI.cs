@@ -33,7 +33,13 @@ namespace UnityEngine
 namespace UnityEngine.UI
 {
     public class Selectable : Behaviour { public bool interactable { get; set; } = true; }
-    public class Button : Selectable { }
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : Events.UnityEvent { }
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+    }
+    public class InputField : Selectable { public string text { get; set; } = ""; }
+    public class Text : Behaviour { public string text { get; set; } = ""; }
     public class Scrollbar : Selectable { public float value { get; set; } }
     public class ScrollRect : Behaviour
     {
@@ -43,6 +49,17 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public Vector2 velocity { get; set; }
         public void StopMovement() => velocity = Vector2.zero;
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public class UnityEvent
+    {
+        readonly List<UnityAction> listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => listeners.Add(call);
+        public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
 }
 
