@@ -15,8 +15,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; } public string Name { get; } public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public string GUID { get; } public string Name { get; } public System.Version Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new System.Version(Version); }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -5,7 +5,17 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2i o) => x == o.x && y == o.y;
+    public override bool Equals(object o) => o is Vector2i v && Equals(v);
+    public override int GetHashCode() => x * 73856093 ^ y * 19349663;
+    public override string ToString() => "(" + x + ", " + y + ")";
+    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
+    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+}
 public struct Vector2s { public short x, y; public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; } }
 
 public class ItemDrop : MonoBehaviour
@@ -13,12 +23,22 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, AttachAtgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
-        public class SharedData { public string m_name = ""; public string m_description = ""; public ItemType m_itemType = ItemType.Material; public int m_maxStackSize = 1; public int m_maxQuality = 1; public int m_value; public float m_weight = 1f; public bool m_teleportable = true; public Sprite[] m_icons = new Sprite[0]; }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
+        public enum AnimationState { Unarmed, OneHanded, Bow, Crossbow }
+        public class SharedData
+        {
+            public string m_name = ""; public string m_description = ""; public ItemType m_itemType = ItemType.Material; public int m_maxStackSize = 1; public int m_maxQuality = 1; public int m_value; public float m_weight = 1f; public bool m_teleportable = true; public bool m_questItem; public Sprite[] m_icons = new Sprite[0];
+            public float m_food; public string m_ammoType = "";
+            public AnimationState m_animationState = AnimationState.OneHanded;
+            public Attack m_attack = new Attack();
+            public float m_aiAttackRange = 2f, m_aiAttackInterval = 2f;
+            public EffectList m_startEffect = new EffectList(), m_triggerEffect = new EffectList();
+            public PieceTable m_buildPieces;
+        }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1, m_quality = 1, m_variant, m_worldLevel;
         public float m_durability = 100f;
-        public bool m_equipped;
+        public bool m_equipped, m_pickedUp, m_cheated;
         public Vector2i m_gridPos;
         public long m_crafterID; public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -26,6 +46,28 @@ public class ItemDrop : MonoBehaviour
         public ItemData Clone() { var c = (ItemData)MemberwiseClone(); c.m_customData = new Dictionary<string, string>(m_customData); return c; }
         public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc;
         public float GetWeight() => m_shared.m_weight * m_stack;
+        string PrefabName() => m_dropPrefab ? m_dropPrefab.name : m_shared.m_name;
+
+        // Writes the per-stack state; shared data is not written, the reader takes it from the prefab.
+        public void Save(ZPackage pkg)
+        {
+            pkg.Write(PrefabName()); pkg.Write(m_stack); pkg.Write(m_durability); pkg.Write(m_gridPos.x); pkg.Write(m_gridPos.y); pkg.Write(m_equipped); pkg.Write(m_quality); pkg.Write(m_variant);
+            pkg.Write(m_crafterID); pkg.Write(m_crafterName); pkg.Write(m_worldLevel); pkg.Write(m_pickedUp); pkg.Write(m_cheated);
+            pkg.Write(m_customData.Count); foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        }
+
+        // Reads what Save wrote (this stand-in has one format for every version) and returns the
+        // prefab's name hash with the item; a prefab known to ObjectDB lends its shared data.
+        public static (int prefab, ItemData item) Load(ZPackage pkg, int version)
+        {
+            string name = pkg.ReadString();
+            var proto = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
+            var i = new ItemData { m_dropPrefab = proto, m_shared = proto && proto.GetComponent<ItemDrop>() is { } d ? d.m_itemData.m_shared : new SharedData { m_name = name } };
+            i.m_stack = pkg.ReadInt(); i.m_durability = pkg.ReadSingle(); i.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt()); i.m_equipped = pkg.ReadBool(); i.m_quality = pkg.ReadInt(); i.m_variant = pkg.ReadInt();
+            i.m_crafterID = pkg.ReadLong(); i.m_crafterName = pkg.ReadString(); i.m_worldLevel = pkg.ReadInt(); i.m_pickedUp = pkg.ReadBool(); i.m_cheated = pkg.ReadBool();
+            for (int c = pkg.ReadInt(); c > 0; c--) i.m_customData[pkg.ReadString()] = pkg.ReadString();
+            return (ObjectDB.NameHash(name), i);
+        }
     }
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 pos, Quaternion rot) { var go = new GameObject(item.m_shared.m_name); var d = go.AddComponent<ItemDrop>(); d.m_itemData = item.Clone(); d.m_itemData.m_stack = amount; go.transform.position = pos; return d; }
 }
@@ -46,8 +88,11 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool ItemCheated(string name) => false;
-    void Changed() => m_onChanged?.Invoke();
+    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
+        m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
+    public bool ItemCheated(string name) => m_inventory.Any(i => i.m_shared.m_name == name && i.m_cheated);
+    // Silent changes skip the listener; nothing else is cached here, so the second flag changes nothing.
+    void Changed(bool silent = false, bool keepCaches = false) { if (!silent) m_onChanged?.Invoke(); }
     ItemDrop.ItemData FindFreeStack(string name, int quality, int worldLevel) => m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
     public Vector2i FindEmptySlot(bool topFirst)
     {
@@ -74,6 +119,24 @@ public class Inventory
         if (item.m_stack > 0) { item.m_gridPos = FindEmptySlot(TopFirst(item)); m_inventory.Add(item); }
         Changed(); return true;
     }
+    // Makes stacks of the named item prefab and adds them; returns the last stack made, or null when the
+    // prefab is unknown or nothing fits.
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName)
+    {
+        var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
+        if (!prefab || !prefab.TryGetComponent(out ItemDrop drop)) return null;
+        ItemDrop.ItemData last = null;
+        while (stack > 0)
+        {
+            var i = drop.m_itemData.Clone();
+            i.m_dropPrefab = prefab; i.m_quality = quality; i.m_variant = variant; i.m_crafterID = crafterID; i.m_crafterName = crafterName ?? "";
+            i.m_worldLevel = Game.m_worldLevel; i.m_equipped = false;
+            i.m_stack = Math.Min(stack, Math.Max(1, i.m_shared.m_maxStackSize)); stack -= i.m_stack;
+            if (!AddItem(i)) break;
+            last = i;
+        }
+        return last;
+    }
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
     {
         amount = Math.Min(amount, item.m_stack);
@@ -81,7 +144,7 @@ public class Inventory
         var at = GetItemAt(x, y);
         if (at != null)
         {
-            if (at.m_shared.m_name != item.m_shared.m_name || at.m_quality != item.m_quality || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
+            if (at.m_shared.m_name != item.m_shared.m_name || at.m_quality != item.m_quality || at.m_worldLevel != item.m_worldLevel || at.m_stack + amount > at.m_shared.m_maxStackSize) return false;
             at.m_stack += amount;
         }
         else { var c = item.Clone(); c.m_stack = amount; c.m_gridPos = new Vector2i(x, y); m_inventory.Add(c); }
@@ -126,23 +189,11 @@ public class Inventory
         }
         fromInventory.Changed(); Changed(); return moved;
     }
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(m_inventory.Count);
-        foreach (var i in m_inventory) { pkg.Write(i.m_dropPrefab ? i.m_dropPrefab.name : i.m_shared.m_name); pkg.Write(i.m_stack); pkg.Write(i.m_durability); pkg.Write(i.m_gridPos.x); pkg.Write(i.m_gridPos.y); pkg.Write(i.m_equipped); pkg.Write(i.m_quality); pkg.Write(i.m_variant); pkg.Write(i.m_crafterID); pkg.Write(i.m_crafterName); pkg.Write(i.m_worldLevel); pkg.Write(i.m_customData.Count); foreach (var kv in i.m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); } }
-    }
+    public void Save(ZPackage pkg) { pkg.Write(m_inventory.Count); foreach (var i in m_inventory) i.Save(pkg); }
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--)
-        {
-            string name = pkg.ReadString();
-            var proto = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
-            var i = proto && proto.GetComponent<ItemDrop>() is { } d ? d.m_itemData.Clone() : new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = name } };
-            i.m_dropPrefab = proto; i.m_stack = pkg.ReadInt(); i.m_durability = pkg.ReadSingle(); i.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt()); i.m_equipped = pkg.ReadBool(); i.m_quality = pkg.ReadInt(); i.m_variant = pkg.ReadInt(); i.m_crafterID = pkg.ReadLong(); i.m_crafterName = pkg.ReadString(); i.m_worldLevel = pkg.ReadInt();
-            i.m_customData = new Dictionary<string, string>(); for (int c = pkg.ReadInt(); c > 0; c--) i.m_customData[pkg.ReadString()] = pkg.ReadString();
-            m_inventory.Add(i);
-        }
+        for (int n = pkg.ReadInt(); n > 0; n--) m_inventory.Add(ItemDrop.ItemData.Load(pkg, 0).item);
         Changed();
     }
 }
@@ -168,8 +219,16 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
     [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { instance = this; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void CopyOtherDB(ObjectDB other) { m_items = new List<GameObject>(other.m_items); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CopyOtherDB(ObjectDB other) { m_items = new List<GameObject>(other.m_items); m_recipes = new List<Recipe>(other.m_recipes); }
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && i.name.GetHashCode() == hash);
+    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && NameHash(i.name) == hash);
+    // Same value in every process and run, unlike string.GetHashCode.
+    internal static int NameHash(string s) { unchecked { int h = 5381; foreach (char c in s ?? "") h = h * 33 ^ c; return h; } }
+}
+
+public class Recipe : UnityEngine.Object
+{
+    public ItemDrop m_item; public bool m_enabled = true; public int m_minStationLevel = 1;
 }

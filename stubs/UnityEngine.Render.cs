@@ -30,10 +30,12 @@ namespace UnityEngine
         List<Vector3> m_vertices = new List<Vector3>();
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public void SetVertices(List<Vector3> v) { m_vertices = new List<Vector3>(v); RecalculateBounds(); }
         public void SetNormals(List<Vector3> n) { }
         public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetTriangles(List<int> triangles, int submesh) { }
+        public void SetTriangles(int[] triangles, int submesh) { }
         public void RecalculateBounds()
         {
             if (m_vertices.Count == 0) { bounds = default; return; }
@@ -56,6 +58,7 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
     }
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
@@ -108,6 +111,9 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => m_props[name] = value;
         public void SetInt(string name, int value) => m_props[name] = value;
         public void SetColor(string name, Color value) => m_props[name] = value;
+        readonly HashSet<string> m_keywords = new HashSet<string>();
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
     }
 
     public class Sprite : Object
@@ -245,6 +251,9 @@ namespace UnityEngine
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
+        // No physics: the automatic values are the defaults that the holder started with.
+        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
+        public void ResetInertiaTensor() { inertiaTensor = Vector3.one; inertiaTensorRotation = Quaternion.identity; }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -278,7 +287,7 @@ namespace UnityEngine
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public class AnimatorControllerParameter { public string name { get; set; } public AnimatorControllerParameterType type { get; set; } }
+    public class AnimatorControllerParameter { public string name { get; set; } public AnimatorControllerParameterType type { get; set; } public int nameHash => Animator.StringToHash(name); }
     public class AnimationClip : Object { }
     public class RuntimeAnimatorController : Object
     {
@@ -306,8 +315,9 @@ namespace UnityEngine
 
     public struct HumanPose { public Vector3 bodyPosition; public Quaternion bodyRotation; public float[] muscles; }
     public static class HumanTrait { public static string[] MuscleName { get; } = new string[0]; }
-    public class HumanPoseHandler
+    public class HumanPoseHandler : IDisposable
     {
+        public void Dispose() { }
         HumanPose m_pose;
         public HumanPoseHandler(Avatar avatar, Transform root) { m_pose.muscles = new float[HumanTrait.MuscleName.Length]; m_pose.bodyRotation = Quaternion.identity; }
         public void GetHumanPose(ref HumanPose pose) { pose = m_pose; pose.muscles = (float[])m_pose.muscles.Clone(); }
@@ -318,4 +328,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum CullMode { Off, Front, Back }
+    public enum IndexFormat { UInt16, UInt32 }
 }

@@ -413,6 +413,7 @@ namespace UnityEngine
             Vector3 v = localPosition + localRotation * Vector3.Scale(localScale, p);
             return m_parent == null ? v : m_parent.TransformPoint(v);
         }
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 v = m_parent == null ? p : m_parent.InverseTransformPoint(p);

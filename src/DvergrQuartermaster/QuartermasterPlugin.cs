@@ -233,7 +233,7 @@ namespace DvergrQuartermaster
 
         void OnDestroy()
         {
-            new Harmony(Id).UnpatchSelf();
+            new Harmony(Id).UnpatchAll(Id);
             instance = null;
         }
 

@@ -206,10 +206,6 @@ internal readonly struct SaveRevision
     /// </summary>
     internal bool Matches(SaveRevision other) => Number == other.Number && Digest == other.Digest && Chain == other.Chain;
     private static bool IsHash(string value) => value.Length == 64 && Array.TrueForAll(value.ToCharArray(), digit => ('0' <= digit && digit <= '9') || ('A' <= digit && digit <= 'F'));
-    /// <summary>
-    /// Space-separated "number digest [chain]", using invariant culture so the number parses the
-    /// same on every machine.
-    /// </summary>
     // Reads back ToString; the digest is "-" or a hash. requireChain refuses a missing chain.
     internal static bool TryParse(string text, bool requireChain, out SaveRevision revision)
     {
@@ -220,5 +216,9 @@ internal readonly struct SaveRevision
         revision = new SaveRevision(number, parts[1], parts.Length == 3 ? parts[2] : null);
         return true;
     }
+    /// <summary>
+    /// Space-separated "number digest [chain]", using invariant culture so the number parses the
+    /// same on every machine.
+    /// </summary>
     public override string ToString() => Number.ToString(CultureInfo.InvariantCulture) + " " + Digest + (Chain == null ? "" : " " + Chain);
 }

@@ -6,8 +6,8 @@ using System.Text;
 
 namespace DvergrQuartermaster;
 
-// One save file holding its revision text, then the payload. Every write goes to a temp file
-// first and replaces the old file only once complete.
+// One save file holding the payload, with its revision text beside it in a .revision file. Every
+// write goes to temp files first and replaces the old ones only once complete.
 internal sealed class SaveFileCheckpoint
 {
     private readonly string path;
@@ -19,16 +19,22 @@ internal sealed class SaveFileCheckpoint
     internal static SaveFileCheckpoint Open(string path) => new(path);
 
     // Null when no file exists. The revision is taken only on AcceptRead.
-    internal Stream OpenRead()
+    // Null when no file exists. The revision is taken only on AcceptRead.
+    internal FileStream OpenRead()
     {
         read = new SaveRevision(0, "-");
         if (!File.Exists(path)) return null;
-        using BinaryReader reader = new(File.OpenRead(path));
-        if (!SaveRevision.TryParse(reader.ReadString(), false, out read))
+        if (!SaveRevision.TryParse(File.ReadAllText(path + ".revision"), false, out read))
             throw new InvalidDataException("Invalid save revision in " + path);
-        byte[] data = reader.ReadBytes(checked((int)(reader.BaseStream.Length - reader.BaseStream.Position)));
-        if (!read.Digest.Equals(Hash(data))) throw new InvalidDataException("Damaged save file " + path);
-        return new MemoryStream(data, false);
+        FileStream file = File.OpenRead(path);
+        using (SHA256 hasher = SHA256.Create())
+            if (!read.Digest.Equals(BitConverter.ToString(hasher.ComputeHash(file)).Replace("-", "")))
+            {
+                file.Dispose();
+                throw new InvalidDataException("Damaged save file " + path);
+            }
+        file.Position = 0;
+        return file;
     }
 
     internal void AcceptRead() => Current = read;
@@ -48,21 +54,24 @@ internal sealed class SaveFileCheckpoint
         if (expected.Number != 0 && !expected.Matches(next))
             throw new InvalidDataException("The save does not produce the expected revision.");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        string temporary = path + ".tmp";
+        string temporary = path + ".tmp", revision = path + ".revision.tmp";
         try
         {
             using (FileStream file = new(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
-            using (BinaryWriter writer = new(file))
             {
-                writer.Write(next.ToString());
-                writer.Write(data);
-                writer.Flush();
+                file.Write(data, 0, data.Length);
                 file.Flush(true);
             }
+            File.WriteAllText(revision, next.ToString());
             beforeCommit?.Invoke();
             Replace(temporary, path);
+            Replace(revision, path + ".revision");
         }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+        finally
+        {
+            if (File.Exists(temporary)) File.Delete(temporary);
+            if (File.Exists(revision)) File.Delete(revision);
+        }
         Current = next;
     }
 
