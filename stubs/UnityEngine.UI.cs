@@ -39,7 +39,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
     public class InputField : Selectable { public string text { get; set; } = ""; }
-    public class Text : Behaviour { public string text { get; set; } = ""; }
+    public class Text : Behaviour { public string text { get; set; } = ""; public RectTransform rectTransform => transform as RectTransform; }
     public class Scrollbar : Selectable { public float value { get; set; } }
     public class ScrollRect : Behaviour
     {
