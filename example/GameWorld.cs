@@ -1,7 +1,10 @@
 // The example host's part of the game: it builds the stand-in world with the prefabs that the
 // plug-in looks up by name, loads the plug-in as the loader does and raises the ready events.
+// The helpers below are the player's own actions in the game: build, use, aim, dismantle.
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using DvergrQuartermaster;
 using UnityEngine;
 
@@ -10,66 +13,201 @@ public static class GameWorld
     public static QuartermasterPlugin Plugin;
     public static ZNetScene Scene;
     public static ObjectDB Database;
+    public static ZNet Net;
+    public static Player Player;
+    static readonly List<GameObject> prefabs = new List<GameObject>();
 
-    public static QuartermasterPlugin Start()
+    // Items the plug-in's shops, crafters and defenders name, with (stack, value).
+    static readonly (string Name, int Stack, int Value)[] Items =
     {
-        var prefabs = new List<GameObject>();
-        GameObject Item(string name, int stack)
-        {
-            var go = new GameObject(name);
-            var drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = name;
-            drop.m_itemData.m_shared.m_maxStackSize = stack;
-            drop.m_itemData.m_dropPrefab = go;
-            prefabs.Add(go);
-            return go;
-        }
-        GameObject Piece(string name)
-        {
-            var go = new GameObject(name);
-            go.AddComponent<Piece>().m_name = name;
-            prefabs.Add(go);
-            return go;
-        }
-        Item("Coins", 999);
-        var hammer = Item("Hammer", 1);
-        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = new GameObject("HammerTable").AddComponent<PieceTable>();
-        Item("Cultivator", 1);
+        ("Coins", 999, 1), ("Hammer", 1, 0), ("Cultivator", 1, 0), ("Wood", 50, 1), ("Stone", 50, 1),
+        ("Iron", 30, 6), ("TrophyDeer", 20, 5), ("TrophyBoar", 20, 5), ("Raspberry", 50, 1),
+        ("CarrotSeeds", 100, 1), ("Carrot", 50, 3), ("Bow", 1, 0), ("BowFineWood", 1, 0), ("CrossbowArbalest", 1, 0),
+        ("DeerHide", 50, 1), ("RawMeat", 20, 2), ("StaffIceShards", 1, 0), ("StaffFireball", 1, 0),
+        ("DvergerSuitArbalest", 1, 0), ("DvergerSuitIce", 1, 0), ("DvergerSuitFire", 1, 0), ("DvergerArbalest", 1, 0),
+    };
+
+    // The game loads the plug-in once per process, so the world is built once and then shared.
+    public static QuartermasterPlugin Start(string saveFolder = null)
+    {
+        if (Plugin) return Plugin;
+        Utils.SaveDataPath = saveFolder ?? Path.Combine(Path.GetTempPath(), "dvergr-example-" + Guid.NewGuid().ToString("N"));
+        prefabs.Clear();
+        foreach (var (name, stack, value) in Items) Item(name, stack, value);
+        Database = Awake<ObjectDB>("ObjectDB", db => db.m_items.AddRange(prefabs));
+        Hammer.m_itemData.m_shared.m_buildPieces = new GameObject("HammerTable").AddComponent<PieceTable>();
+        ItemDrop.ItemData.SharedData coins = Find("Coins").GetComponent<ItemDrop>().m_itemData.m_shared;
+        coins.m_name = "$item_coins";
         Piece("sign").AddComponent<Sign>();
         foreach (var station in new[] { "piece_workbench", "forge", "blackforge" })
-            Piece(station).AddComponent<CraftingStation>().m_name = station;
-        foreach (var name in new[] { "wood_ladder", "dvergrprops_lantern_standing", "dvergrprops_wood_beam",
-                     "dvergrprops_wood_pole", "dvergrprops_wood_wall" })
-            Piece(name);
-        var ship = Piece("VikingShip");
-        ship.AddComponent<Container>();
-        foreach (var name in new[] { "Dverger", "DvergerMage" })
         {
-            var go = new GameObject(name);
-            go.AddComponent<BaseAI>();
-            go.AddComponent<VisEquipment>();
-            new GameObject("Visual").AddComponent<Animator>().transform.SetParent(go.transform, false);
-            prefabs.Add(go);
+            var crafting = Piece(station).AddComponent<CraftingStation>();
+            crafting.m_name = "$piece_" + station;
+            // Each native station has one extension on the Hammer.
+            var extension = Piece(station + "_ext1").AddComponent<StationExtension>();
+            extension.m_craftingStation = crafting;
+            Hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(extension.gameObject);
         }
-        var player = new GameObject("Player");
+        foreach (var name in new[] { "wood_ladder", "dvergrprops_lantern_standing", "dvergrprops_wood_beam",
+                     "dvergrprops_wood_pole", "dvergrprops_wood_wall", "piece_bench01", "wood_floor", "woodwall",
+                     "wood_roof", "bed" })
+            Piece(name);
+        Piece("fire_pit").AddComponent<Fireplace>();
+        Piece("piece_chest_wood").AddComponent<Container>();
+        var ship = Piece("VikingShip");
+        ship.AddComponent<Ship>();
+        ship.AddComponent<Rigidbody>();
+        ship.AddComponent<Container>();
+        var mast = new GameObject("mast");
+        mast.transform.SetParent(ship.transform, false);
+        mast.AddComponent<Chair>();
+        Creature("Dverger", "DvergerArbalest", "DvergerSuitArbalest");
+        Creature("DvergerMage", "StaffIceShards", "DvergerSuitIce");
+        Creature("DvergerMageIce", "StaffIceShards", "DvergerSuitIce");
+        Creature("DvergerMageFire", "StaffFireball", "DvergerSuitFire");
+        var player = Prefab("Player");
+        player.AddComponent<ZNetView>();
         player.AddComponent<Player>();
-        prefabs.Add(player);
+        Body(player);
+        player.AddComponent<CapsuleCollider>();
+
+        Net = new GameObject("_ZNet").AddComponent<ZNet>();
+        Net.m_isServer = true;
+        Net.m_world = new World { m_name = "Example", m_uid = 4711 };
+        ZNet.instance = Net;
+        new ZDOMan(Net.GetUID());
+        new ZRoutedRpc(Net.GetUID(), true);
+        new WorldGenerator(4711);
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_Hud").AddComponent<MessageHud>();
+        new GameObject("_InventoryGui").AddComponent<InventoryGui>();
+        new GameObject("_StoreGui").AddComponent<StoreGui>();
+        new GameObject("_TextViewer").AddComponent<TextViewer>();
+        new GameObject("_GameCamera").AddComponent<GameCamera>();
+        var game = new GameObject("_Game").AddComponent<Game>();
+        Game.instance = game;
+        var profile = new PlayerProfile("example");
+        game.SetPlayerProfile(profile);
 
         var loader = new GameObject("BepInEx_Manager");
         Plugin = loader.AddComponent<QuartermasterPlugin>();
-        var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-        db.m_items.AddRange(prefabs.FindAll(p => p.GetComponent<ItemDrop>()));
-        Database = db;
-        db.Awake();
-        var scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-        scene.m_prefabs.AddRange(prefabs);
-        Scene = scene;
-        scene.Awake();
+        Scene = Awake<ZNetScene>("_NetScene", scene => scene.m_prefabs.AddRange(prefabs));
+
+        Player = UnityEngine.Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+        Player.m_nview.GetZDO().Set("playerID", profile.GetPlayerID());
+        Player.m_name = "Example";
+        Player.m_localPlayer = Player;
         return Plugin;
     }
 
-    public static IEnumerable<GameObject> Registered()
+    // The game fills its databases before they wake.
+    static T Awake<T>(string name, Action<T> fill) where T : MonoBehaviour
     {
-        return Database.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+        var go = new GameObject(name);
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        fill(component);
+        go.SetActive(true);
+        return component;
     }
+
+    static ItemDrop Hammer => Find("Hammer").GetComponent<ItemDrop>();
+
+    static GameObject Prefab(string name)
+    {
+        var go = new GameObject(name);
+        prefabs.Add(go);
+        return go;
+    }
+
+    static GameObject Item(string name, int stack, int value)
+    {
+        var go = Prefab(name);
+        var drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+        drop.m_itemData.m_shared.m_maxStackSize = stack;
+        drop.m_itemData.m_shared.m_value = value;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    static GameObject Piece(string name)
+    {
+        var go = Prefab(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>().m_name = name;
+        go.AddComponent<WearNTear>();
+        go.AddComponent<BoxCollider>();
+        // The piece's art is a blank placeholder: a unit box mesh.
+        var model = new GameObject("model");
+        model.transform.SetParent(go.transform, false);
+        var mesh = new Mesh { name = name };
+        mesh.SetVertices(new List<Vector3> { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f) });
+        model.AddComponent<MeshFilter>().sharedMesh = mesh;
+        model.AddComponent<MeshRenderer>();
+        return go;
+    }
+
+    static void Creature(string name, string weapon, string suit)
+    {
+        var go = Prefab(name);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>();
+        var body = go.AddComponent<Humanoid>();
+        body.m_faction = Character.Faction.Dverger;
+        body.m_defaultItems = new[] { Find(suit), Find(weapon) };
+        go.AddComponent<MonsterAI>();
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<CharacterDrop>();
+        Body(go);
+    }
+
+    // The rig's art is a blank placeholder: an animator whose controller holds the named clips.
+    static void Body(GameObject go)
+    {
+        var animator = new GameObject("Visual").AddComponent<Animator>();
+        animator.transform.SetParent(go.transform, false);
+        animator.runtimeAnimatorController = new RuntimeAnimatorController
+        {
+            animationClips = new[] { new AnimationClip { name = "Hold The Mast" } },
+            parameters = new[] { new AnimatorControllerParameter { name = "attack", type = AnimatorControllerParameterType.Trigger } }
+        };
+    }
+
+    public static GameObject Find(string name) => prefabs.FirstOrDefault(p => p.name == name) ?? (Scene ? Scene.GetPrefab(name) : null);
+
+    public static IEnumerable<GameObject> Registered() =>
+        Database.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+
+    public static void Give(string item, int amount) => Player.GetInventory().AddItem(item, amount, 1, 0, 0, "");
+
+    public static int Count(string item) =>
+        Player.GetInventory().CountItems(Find(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+    // Selects the piece on the Hammer and presses build with the ghost at the position.
+    public static GameObject Build(string piece, Vector3 position)
+    {
+        Player.m_buildPiece = Scene.GetPrefab(piece).GetComponent<Piece>();
+        Player.m_placementPoint = position;
+        var before = new HashSet<Piece>(UnityEngine.Object.FindObjectsOfType<Piece>());
+        Player.UpdatePlacement(true, Time.deltaTime);
+        return UnityEngine.Object.FindObjectsOfType<Piece>().FirstOrDefault(p => !before.Contains(p))?.gameObject;
+    }
+
+    // Spawns a networked object as the world does when its zone loads.
+    public static GameObject Spawn(string prefab, Vector3 position) =>
+        UnityEngine.Object.Instantiate(Scene.GetPrefab(prefab), position, Quaternion.identity);
+
+    // The camera looks from the player's eye at the target; a dismantle removes what it sees.
+    public static bool Dismantle(GameObject target)
+    {
+        Transform camera = GameCamera.instance.transform;
+        camera.position = Player.GetEyePoint();
+        camera.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up - camera.position);
+        return (bool)typeof(Player).GetMethod("RemovePiece", System.Reflection.BindingFlags.Instance |
+            System.Reflection.BindingFlags.NonPublic).Invoke(Player, null);
+    }
+
+    public static string LastMessage() => MessageHud.instance.m_shown.LastOrDefault();
 }

@@ -145,7 +145,7 @@ public class Humanoid : Character
     {
         var weapon = m_rightItem ?? m_leftItem;
         if (IsDead() || InAttack() || weapon == null) return false;
-        m_currentAttack = new Attack(); m_currentAttack.Start(this, weapon, target);
+        m_currentAttack = weapon.m_shared.m_attack?.Clone() ?? new Attack(); m_currentAttack.Start(this, weapon, target);
         OnAttackTrigger(); return true;
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnAttackTrigger() => m_currentAttack?.OnAttackTrigger();
@@ -190,11 +190,31 @@ public class Player : Humanoid
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     [MethodImpl(MethodImplOptions.NoInlining)] public bool HaveRequirements(Piece piece, RequirementMode mode) { foreach (var r in piece.m_resources) if (r.m_resItem && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return false; return true; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdatePlacement(bool takeInput, float dt) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool TryPlacePiece(Piece piece) => HaveRequirements(piece, RequirementMode.CanBuild);
+    // The Hammer's selected piece and where its ghost stands; a host program sets them as the player aims.
+    public Piece m_buildPiece; public Vector3 m_placementPoint; public Quaternion m_placementRotation = Quaternion.identity;
+    // With input taken (the build button pressed), the selected piece is placed.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdatePlacement(bool takeInput, float dt) { if (takeInput && m_buildPiece) TryPlacePiece(m_buildPiece); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool TryPlacePiece(Piece piece)
+    {
+        if (!HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, m_placementPoint, m_placementRotation);
+        placed.GetComponent<Piece>().SetCreator(GetPlayerID());
+        if (!PlacementCostDisabled) ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1) { foreach (var r in requirements) if (r.m_resItem) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount * multiplier); }
     [MethodImpl(MethodImplOptions.NoInlining)] void UpdateTeleport(float dt) { if (m_teleporting && (m_teleportTimer += dt) > 2f) { transform.position = m_teleportTargetPos; transform.rotation = m_teleportTargetRot; m_teleporting = false; } }
-    [MethodImpl(MethodImplOptions.NoInlining)] bool RemovePiece() => false;
+    // Removes the removable piece that the camera looks at, within 50 m.
+    [MethodImpl(MethodImplOptions.NoInlining)] bool RemovePiece()
+    {
+        GameCamera camera = GameCamera.instance;
+        if (!camera || !Physics.Raycast(camera.transform.position, camera.transform.forward, out RaycastHit hit, 50f, LayerMask.GetMask("piece"))) return false;
+        Piece piece = hit.collider.GetComponentInParent<Piece>();
+        if (!piece || !piece.m_canBeRemoved) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear) wear.Remove(); else ZNetScene.instance.Destroy(piece.gameObject);
+        return true;
+    }
 }
 
 public class BaseAI : MonoBehaviour

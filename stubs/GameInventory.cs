@@ -225,7 +225,7 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i && i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && NameHash(i.name) == hash);
     // Same value in every process and run, unlike string.GetHashCode.
-    internal static int NameHash(string s) { unchecked { int h = 5381; foreach (char c in s ?? "") h = h * 33 ^ c; return h; } }
+    internal static int NameHash(string s) => (s ?? "").GetStableHashCode();
 }
 
 public class Recipe : UnityEngine.Object

@@ -190,7 +190,8 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
     readonly List<StationExtension> m_attachedExtensions = new List<StationExtension>();
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverName() => m_name;
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText() => m_name;
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid user, bool repeat, bool alt) => !repeat;
+    // Using the station makes it the player's current one.
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid user, bool repeat, bool alt) { if (repeat) return false; if (user is Player player) player.SetCraftingStation(this); return true; }
     [MethodImpl(MethodImplOptions.NoInlining)] public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     // checkExtensions searches again; otherwise the last found set is counted.
     [MethodImpl(MethodImplOptions.NoInlining)] public int GetExtentionCount(bool checkExtensions = true)

@@ -277,11 +277,59 @@ namespace UnityEngine
         public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
 
-    // No colliders are simulated: every query finds nothing.
+    // No physics is simulated. Rays test the world-space boxes around enabled colliders; layers are not told apart.
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
+        static Bounds WorldBox(Collider c)
+        {
+            Vector3 center = Vector3.zero, size = Vector3.one;
+            if (c is BoxCollider b) { center = b.center; size = b.size; }
+            else if (c is SphereCollider s) { center = s.center; size = Vector3.one * (2f * s.radius); }
+            else if (c is CapsuleCollider k) { center = k.center; size = new Vector3(2f * k.radius, k.height, 2f * k.radius); }
+            Transform t = c.transform;
+            var box = new Bounds(t.TransformPoint(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(t.TransformPoint(center + Vector3.Scale(size * 0.5f, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1))));
+            return box;
+        }
+        static bool Enter(Bounds box, Vector3 origin, Vector3 direction, out float distance)
+        {
+            float near = 0f, far = float.MaxValue;
+            distance = 0f;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float o = origin[axis], d = direction[axis], min = box.min[axis], max = box.max[axis];
+                if (Math.Abs(d) < 1e-6f) { if (o < min || o > max) return false; continue; }
+                float a = (min - o) / d, b = (max - o) / d;
+                near = Math.Max(near, Math.Min(a, b)); far = Math.Min(far, Math.Max(a, b));
+                if (near > far) return false;
+            }
+            distance = near;
+            return true;
+        }
+        static List<RaycastHit> Hits(Vector3 origin, Vector3 direction, float maxDistance, bool triggers)
+        {
+            direction = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if (c.enabled && (triggers || !c.isTrigger) && Enter(WorldBox(c), origin, direction, out float d) && d <= maxDistance)
+                    hits.Add(new RaycastHit { collider = c, distance = d, point = origin + direction * d, normal = -direction });
+            hits.Sort((x, y) => x.distance.CompareTo(y.distance));
+            return hits;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        {
+            List<RaycastHit> hits = Hits(origin, direction, maxDistance, false);
+            hit = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            List<RaycastHit> hits = Hits(origin, direction, maxDistance, q == QueryTriggerInteraction.Collide);
+            int count = Math.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, count);
+            return count;
+        }
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) => false;
     }
 

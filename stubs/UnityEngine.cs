@@ -221,8 +221,8 @@ namespace UnityEngine
                 return rt;
             }
             Attach(c);
-            c.m_awoken = true;
-            CallMessage(c, "Awake");
+            // Awake waits until the object is active in the hierarchy.
+            if (activeInHierarchy) { c.m_awoken = true; CallMessage(c, "Awake"); }
             return c;
         }
 
