@@ -117,6 +117,7 @@ public class WorldGenerator
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
+    void Awake() => instance = this;
     public float m_waterLevel = 30f;
     public bool LocationsGenerated { get; set; }
     readonly HashSet<string> m_globalKeys = new HashSet<string>();
@@ -167,7 +168,8 @@ public class Piece : MonoBehaviour
     public bool m_groundPiece, m_groundOnly, m_cultivatedGroundOnly, m_notOnFloor, m_notOnTiltingSurface, m_clipEverything;
     public bool m_allowedInDungeons, m_canBeRemoved = true, m_targetNonPlayerBuilt = true;
     long m_creator;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetCreator(long uid) => m_creator = uid;
+    // The builder is kept in the piece's ZDO too, where other peers read it.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetCreator(long uid) { m_creator = uid; if (TryGetComponent(out ZNetView view) && view.IsValid()) view.GetZDO().Set("creator", uid); }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
     // The world key that makes building free.

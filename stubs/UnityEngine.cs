@@ -75,6 +75,7 @@ namespace UnityEngine
         {
             var go = (GameObject)src.MemberwiseClone();
             go.m_id = ++s_nextId;
+            GameObject.s_refs.Add(new WeakReference<GameObject>(go));
             map[src] = go;
             go.m_components = new List<Component>();
             foreach (Component c in src.m_components)
