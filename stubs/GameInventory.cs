@@ -202,8 +202,19 @@ public class Container : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "Container"; public int m_width = 4, m_height = 2; public Sprite m_bkg;
     public ZNetView m_nview; public Piece m_piece;
-    Inventory m_inventory; bool m_inUse;
-    [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { m_nview = GetComponent<ZNetView>(); m_inventory = new Inventory(m_name, m_bkg, m_width, m_height); }
+    Inventory m_inventory; bool m_inUse, m_loading;
+    // The items live in the object's ZDO: saved by the owner on every change, loaded when an instance wakes.
+    // The saved form is a format version (below 108: the item count is an int), then the inventory.
+    [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { m_nview = GetComponent<ZNetView>(); m_inventory = new Inventory(m_name, m_bkg, m_width, m_height); m_inventory.m_onChanged = OnContainerChanged; Load(); }
+    void OnContainerChanged() { if (!m_loading && IsOwner() && m_nview && m_nview.IsValid()) Save(); }
+    void Save() { var pkg = new ZPackage(); pkg.Write(106); m_inventory.Save(pkg); m_nview.GetZDO().Set("items", pkg.GetArray()); }
+    void Load()
+    {
+        byte[] data = m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetByteArray(ZDOVars.s_items) : null;
+        if (data == null) return;
+        var pkg = new ZPackage(data); pkg.ReadInt();
+        m_loading = true; m_inventory.Load(pkg); m_loading = false;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public Inventory GetInventory() => m_inventory;
     [MethodImpl(MethodImplOptions.NoInlining)] public bool IsOwner() => !m_nview || m_nview.IsOwner();
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetInUse(bool inUse) => m_inUse = inUse;

@@ -182,11 +182,15 @@ public class ZDOMan
 public class ZRpc
 {
     readonly Dictionary<string, Action<object[]>> m_functions = new Dictionary<string, Action<object[]>>();
-    internal ZRpc m_remote;
+    internal ZRpc m_remote; internal ZNet m_net;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = a => f(this, (T)a[0]);
+    // The handler runs on the receiving side, so that side's ZNet is the current one while it runs.
     public void Invoke(string method, params object[] parameters)
     {
-        if (m_remote != null && m_remote.m_functions.TryGetValue(method, out var h)) h(ZRoutedRpc.Copy(parameters));
+        if (m_remote == null || !m_remote.m_functions.TryGetValue(method, out var h)) return;
+        ZNet caller = ZNet.instance;
+        if (m_remote.m_net) ZNet.instance = m_remote.m_net;
+        try { h(ZRoutedRpc.Copy(parameters)); } finally { ZNet.instance = caller; }
     }
 }
 
@@ -227,6 +231,7 @@ public class ZNet : MonoBehaviour
     {
         var atServer = new ZNetPeer(client.GetUID()); var atClient = new ZNetPeer(server.GetUID()) { m_server = true };
         atServer.m_rpc.m_remote = atClient.m_rpc; atClient.m_rpc.m_remote = atServer.m_rpc;
+        atServer.m_rpc.m_net = server; atClient.m_rpc.m_net = client;
         server.OnNewConnection(atServer); client.OnNewConnection(atClient);
         return (atServer, atClient);
     }
@@ -265,12 +270,15 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0;
     public ZDO m_zdo; public bool m_persistent;
+    // Set by ZNetScene.CreateObject: the next view to wake takes this existing ZDO instead of a new one.
+    internal static ZDO m_initZDO;
     Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
     [MethodImpl(MethodImplOptions.NoInlining)] void Awake()
     {
         m_functions = new Dictionary<string, Action<long, object[]>>(); m_zdo = null;
         // Inactive templates get no ZDO, nor does anything made before the world's ZDOMan exists.
         if (!gameObject.activeInHierarchy || ZDOMan.instance == null) return;
+        if (m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this); return; }
         string prefab = gameObject.name; int cut = prefab.IndexOf('(');
         if (cut >= 0) prefab = prefab.Substring(0, cut).TrimEnd();
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
@@ -305,6 +313,14 @@ public class ZNetScene : MonoBehaviour
     {
         ZDO zdo = ZDOMan.instance?.GetZDO(id);
         return zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view.gameObject : null;
+    }
+    // Makes the live instance of a ZDO that has none, as when its zone loads or a peer first sees it.
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (!prefab) return null;
+        ZNetView.m_initZDO = zdo;
+        try { return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); } finally { ZNetView.m_initZDO = null; }
     }
     // Removes a networked object: the owner also destroys its ZDO.
     public void Destroy(GameObject go)
