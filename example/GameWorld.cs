@@ -52,12 +52,18 @@ public static class GameWorld
                      "dvergrprops_wood_pole", "dvergrprops_wood_wall", "piece_bench01", "wood_floor", "woodwall",
                      "wood_roof", "bed" })
             Piece(name);
+        // Blank materials and a light under the names the expedition ship's art looks for.
+        Find("dvergrprops_wood_wall").GetComponentInChildren<MeshRenderer>().sharedMaterials = new[] { "DvergrTownPieces_Mat", "dvergr_metal", "dvergr_copper" }
+            .Select(name => new Material((Shader)null) { name = name }).ToArray();
+        Find("dvergrprops_lantern_standing").GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "DvergrTownLanternWorn_mat" };
+        Find("dvergrprops_lantern_standing").GetComponentInChildren<MeshRenderer>().gameObject.AddComponent<Light>();
         Piece("fire_pit").AddComponent<Fireplace>();
         Piece("piece_chest_wood").AddComponent<Container>();
         var ship = Piece("VikingShip");
         ship.AddComponent<Ship>();
         ship.AddComponent<Rigidbody>();
-        ship.AddComponent<Container>();
+        var hold = ship.AddComponent<Container>();
+        (hold.m_width, hold.m_height) = (6, 3);
         var mast = new GameObject("mast");
         mast.transform.SetParent(ship.transform, false);
         mast.AddComponent<Chair>();
