@@ -66,10 +66,13 @@ public class LongshipTests
             Assert.True(hatch.Interact(player, false, false));
             LongshipJob.Arrive(player);
             Assert.Equal(4200.25f, player.transform.position.y, 2);
+            // Far below, the ship's zone unloads; the way back is found from its ZDO alone.
+            ZDO zdo = LongshipJob.Unload(ship);
             var (ladder, ladderAt) = LongshipJob.Ladder(player);
             LongshipJob.Walk(player, ladderAt);
             Assert.True(ladder.Interact(player, false, false));
             LongshipJob.Arrive(player);
+            ship = GameWorld.Scene.CreateObject(zdo);
             Assert.True(Vector3.Distance(player.transform.position, ship.transform.TransformPoint(LongshipJob.DeckArrival)) < 0.01f);
         }
         finally { LongshipJob.Remove(ship); }
