@@ -246,6 +246,8 @@ public class ZRoutedRpc
     static readonly Dictionary<long, ZRoutedRpc> s_byUid = new Dictionary<long, ZRoutedRpc>();
     readonly Dictionary<string, Action<long, object[]>> m_handlers = new Dictionary<string, Action<long, object[]>>();
     public readonly long m_id; readonly bool m_server;
+    // The side this instance belongs to: the game makes it in that side's ZNet.Awake.
+    readonly ZNet m_net = ZNet.instance;
     public ZRoutedRpc(long uid, bool server) { m_id = uid; m_server = server; s_byUid[uid] = this; if (server) HostUid = uid; instance = instance ?? this; }
     public static ZRoutedRpc For(long uid) => s_byUid.TryGetValue(uid, out var r) ? r : null;
     public long GetServerPeerID() => HostUid;
@@ -259,7 +261,15 @@ public class ZRoutedRpc
     {
         foreach (var kv in new List<KeyValuePair<long, ZRoutedRpc>>(s_byUid))
             if ((target == Everybody || kv.Key == target) && kv.Value.m_handlers.TryGetValue(name, out var h))
-                h(m_id, Copy(args));
+                kv.Value.Receive(() => h(m_id, Copy(args)));
+    }
+    // The handler runs on the receiving side, so that side's ZNet and routed RPC are the current ones while it runs.
+    void Receive(Action handle)
+    {
+        ZNet net = ZNet.instance; ZRoutedRpc rpc = instance;
+        if (m_net) ZNet.instance = m_net;
+        instance = this;
+        try { handle(); } finally { ZNet.instance = net; instance = rpc; }
     }
     // Packages are copied so sender and receiver never share a read position.
     internal static object[] Copy(object[] a) { var c = (object[])a.Clone(); for (int i = 0; i < c.Length; i++) if (c[i] is ZPackage p) c[i] = new ZPackage(p.GetArray()); return c; }

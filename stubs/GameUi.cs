@@ -82,6 +82,23 @@ public class InventoryGui : MonoBehaviour
         if (!m_takeAllButton) m_takeAllButton = Child<Button>(m_container, "TakeAll");
         if (!m_stackAllButton) m_stackAllButton = Child<Button>(m_container, "StackAll");
         if (!m_containerGrid) m_containerGrid = Child<InventoryGrid>(m_container, "ContainerGrid");
+        m_takeAllButton.onClick.AddListener(OnTakeAll);
+        m_stackAllButton.onClick.AddListener(OnStackAll);
+    }
+    // Take all moves the open container's items into the bag; stack all tops up its stacks from the bag.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnTakeAll()
+    {
+        if (!m_currentContainer || !Player.m_localPlayer) return;
+        SetupDragItem(null, null, 1);
+        Player.m_localPlayer.GetInventory().MoveAll(m_currentContainer.GetInventory());
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnStackAll()
+    {
+        if (!m_currentContainer || !Player.m_localPlayer) return;
+        SetupDragItem(null, null, 1);
+        m_currentContainer.StackAll();
     }
     public bool IsContainerOpen() => m_currentContainer;
     [MethodImpl(MethodImplOptions.NoInlining)]
