@@ -154,14 +154,33 @@ public static class VaultJob
         return lines;
     }
 
-    // A client joins and uses the same vault through the host.
-    static IEnumerable<string> Peer(GameObject banker)
+    // A client joins and uses the same vault through the host: it deposits, rearranges, withdraws,
+    // turns the page and takes all.
+    static IEnumerable<string> Peer(GameObject banker) => AsClient(guest =>
     {
-        var lines = new List<string>();
+        var lines = new List<string> { $"Client uses the Banker: {Use(banker)}, {Shown()}, {Holds()}" };
+        guest.GetInventory().AddItem("Stone", 10, 1, 0, 0, "");
+        lines.Add($"Client deposits 10 Stone at (2, 0): {Deposit("Stone", 10, new Vector2i(2, 0))}; {Holds()}");
+        Inventory view = Vault();
+        bool moved = InventoryGui.instance.ContainerGrid.DropItem(view, view.GetItem("$item_stone"), 10, new Vector2i(3, 1));
+        lines.Add($"Client moves the Stone to (3, 1): {moved}; Stone now at {Vault().GetItem("$item_stone")?.m_gridPos}");
+        lines.Add($"Client withdraws the Wood: {Withdraw("Wood")}; {Holds()}, client's bag holds {guest.GetInventory().CountItems("$item_wood")} Wood");
+        Press("Next");
+        lines.Add($"Client next page: {Shown()}, {Holds()}");
+        Press("TakeAll");
+        lines.Add($"Client take all: {Holds()}, client's bag holds {guest.GetInventory().CountItems("$item_raspberry")} Raspberry");
+        return lines;
+    });
+
+    // A second peer joins in-process with its own ZNet, routed RPC, character and profile, plays,
+    // closes the vault and leaves.
+    public static List<string> AsClient(System.Func<Player, IEnumerable<string>> play)
+    {
         ZNet host = ZNet.instance;
         ZRoutedRpc hostRpc = ZRoutedRpc.instance;
         Player hostPlayer = Player.m_localPlayer;
         PlayerProfile hostProfile = Game.instance.GetPlayerProfile();
+        InventoryGui.instance.Hide();
         // A frame on the host: its vault link listens for clients.
         Frame();
         ZNet client = new GameObject("_ZNetClient").AddComponent<ZNet>();
@@ -176,21 +195,7 @@ public static class VaultJob
         guest.m_nview.GetZDO().Set("playerID", profile.GetPlayerID());
         atHost.m_characterID = guest.m_nview.GetZDO().m_uid;
         Player.m_localPlayer = guest;
-        try
-        {
-            lines.Add($"Client uses the Banker: {Use(banker)}, {Shown()}, {Holds()}");
-            guest.GetInventory().AddItem("Stone", 10, 1, 0, 0, "");
-            lines.Add($"Client deposits 10 Stone at (2, 0): {Deposit("Stone", 10, new Vector2i(2, 0))}; {Holds()}");
-            Inventory view = Vault();
-            bool moved = InventoryGui.instance.ContainerGrid.DropItem(view, view.GetItem("$item_stone"), 10, new Vector2i(3, 1));
-            lines.Add($"Client moves the Stone to (3, 1): {moved}; Stone now at {Vault().GetItem("$item_stone")?.m_gridPos}");
-            lines.Add($"Client withdraws the Wood: {Withdraw("Wood")}; {Holds()}, client's bag holds {guest.GetInventory().CountItems("$item_wood")} Wood");
-            Press("Next");
-            lines.Add($"Client next page: {Shown()}, {Holds()}");
-            Press("TakeAll");
-            lines.Add($"Client take all: {Holds()}, client's bag holds {guest.GetInventory().CountItems("$item_raspberry")} Raspberry");
-            InventoryGui.instance.Hide();
-        }
+        try { return play(guest).ToList(); }
         finally
         {
             InventoryGui.instance.Hide();
@@ -202,7 +207,6 @@ public static class VaultJob
             host.m_peers.Remove(atHost);
             Object.Destroy(client.gameObject);
         }
-        return lines;
     }
 
     // The engine's frame: the plug-in's LateUpdate runs, then the open container panel refreshes.
@@ -214,13 +218,13 @@ public static class VaultJob
 
     public static Inventory Vault() => InventoryGui.instance.IsContainerOpen() ? InventoryGui.instance.ContainerGrid.GetInventory() : null;
 
-    static string Shown()
+    public static string Shown()
     {
         Inventory vault = Vault();
         return vault == null ? "closed" : $"{Page()}, {vault.GetWidth()}x{vault.GetHeight()}";
     }
 
-    static string Holds()
+    public static string Holds()
     {
         Inventory vault = Vault();
         if (vault == null) return "vault closed";
@@ -236,7 +240,7 @@ public static class VaultJob
     static string Page() => Bar()?.GetComponentInChildren<Text>(true).text ?? "no page bar";
 
     // Presses a button of the bank panel: a page button of the search bar, or take all / stack all.
-    static void Press(string button)
+    public static void Press(string button)
     {
         InventoryGui gui = InventoryGui.instance;
         Button pressed = button == "TakeAll" ? gui.m_takeAllButton : button == "StackAll" ? gui.m_stackAllButton
