@@ -46,8 +46,8 @@ public static class VaultJob
             GameWorld.Give("Coins", 150);
             yield return $"Offer 250 Coins: \"{Offer(banker)}\", {GameWorld.Count("Coins")} Coins left, {Shown()}";
             int upgrades = 0;
-            // The page bar counts the pages when the Banker is used; tiers are bought until a second page opens.
-            for (Use(banker); Page().EndsWith("/1"); Use(banker))
+            // Tiers are bought until the page bar shows a second page.
+            while (Page().EndsWith("/1"))
             {
                 GameWorld.Give("Coins", 250);
                 Offer(banker);

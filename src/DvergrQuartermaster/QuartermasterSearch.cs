@@ -71,6 +71,16 @@ internal static class QuartermasterSearch
         Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
             step < 0 ? "No earlier bank page holds that item." : "No later bank page holds that item.");
 
+    // The panel refreshes each frame, so the page label follows upgrades and the host's page answers.
+    [HarmonyPatch(typeof(InventoryGui), "UpdateContainer")]
+    static class ShowPageOnUpdate
+    {
+        static void Postfix()
+        {
+            foreach (var bar in bars.Values) if (bar.Root && bar.Root.activeSelf) ShowPage(bar);
+        }
+    }
+
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Hide))]
     static class CloseOnHide
     {
