@@ -56,8 +56,7 @@ public class VaultTests
     public void FailedSaveLeavesTheOldVaultFileReadableAndSavesOnceItCan()
     {
         GameObject banker = Bought();
-        string file = Path.Combine(World.GetWorldSavePath(FileHelpers.FileSource.Local), "DvergrQuartermaster",
-            GameWorld.Net.GetWorldUID() + ".vault");
+        string file = VaultFile();
         try
         {
             VaultJob.Use(banker);
@@ -90,6 +89,38 @@ public class VaultTests
             Leave(banker);
         }
     }
+
+    [Fact]
+    public void DamagedVaultFileIsRefusedUntilItIsWholeAgain()
+    {
+        GameObject banker = Bought();
+        string file = VaultFile();
+        try
+        {
+            VaultJob.Use(banker);
+            GameWorld.Give("Wood", 5);
+            Assert.True(VaultJob.Deposit("Wood", 5, new Vector2i(7, 2)));
+            InventoryGui.instance.Hide();
+            byte[] saved = File.ReadAllBytes(file);
+            byte[] damaged = (byte[])saved.Clone();
+            damaged[^1] ^= 0xFF;
+            File.WriteAllBytes(file, damaged);
+
+            banker = VaultJob.Restart(banker);
+            VaultJob.Use(banker);
+            Assert.False(InventoryGui.instance.IsContainerOpen());
+            Assert.Equal("The Banker could not load storage.", GameWorld.LastMessage());
+
+            File.WriteAllBytes(file, saved);
+            VaultJob.Use(banker);
+            Assert.True(VaultJob.Withdraw("Wood"));
+            Assert.Equal(5, GameWorld.Count("Wood"));
+        }
+        finally { Leave(banker); }
+    }
+
+    static string VaultFile() => Path.Combine(World.GetWorldSavePath(FileHelpers.FileSource.Local), "DvergrQuartermaster",
+        GameWorld.Net.GetWorldUID() + ".vault");
 
     static GameObject Bought()
     {

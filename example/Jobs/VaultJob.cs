@@ -141,17 +141,23 @@ public static class VaultJob
             GameWorld.Net.GetWorldUID() + ".vault");
         string revision = File.ReadAllText(file + ".revision").Split(' ')[0];
         var lines = new List<string> { $"Close: saved {Path.GetRelativePath(Utils.SaveDataPath, file)} at revision {revision}" };
-        ZDO zdo = banker.GetComponent<ZNetView>().GetZDO();
-        Object.Destroy(banker);
-        Object.Destroy(ZoneSystem.instance.gameObject);
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        banker = GameWorld.Scene.CreateObject(zdo);
+        banker = Restart(banker);
         Use(banker);
         lines.Add($"Reload the world and use the Banker: {Shown()}, {Holds()}");
         Press("Next");
         lines.Add($"Next page: {Shown()}, {Holds()}");
         InventoryGui.instance.Hide();
         return lines;
+    }
+
+    // The world session starts again: the Banker's zone unloads and loads again in a new zone system.
+    public static GameObject Restart(GameObject banker)
+    {
+        ZDO zdo = banker.GetComponent<ZNetView>().GetZDO();
+        Object.Destroy(banker);
+        Object.Destroy(ZoneSystem.instance.gameObject);
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        return GameWorld.Scene.CreateObject(zdo);
     }
 
     // A client joins and uses the same vault through the host: it deposits, rearranges, withdraws,
