@@ -56,7 +56,7 @@ public class VaultTests
     public void FailedSaveLeavesTheOldVaultFileReadableAndSavesOnceItCan()
     {
         GameObject banker = Bought();
-        string file = VaultFile();
+        string file = VaultJob.VaultFile();
         try
         {
             VaultJob.Use(banker);
@@ -94,7 +94,7 @@ public class VaultTests
     public void DamagedVaultFileIsRefusedUntilItIsWholeAgain()
     {
         GameObject banker = Bought();
-        string file = VaultFile();
+        string file = VaultJob.VaultFile();
         try
         {
             VaultJob.Use(banker);
@@ -118,9 +118,6 @@ public class VaultTests
         }
         finally { Leave(banker); }
     }
-
-    static string VaultFile() => Path.Combine(World.GetWorldSavePath(FileHelpers.FileSource.Local), "DvergrQuartermaster",
-        GameWorld.Net.GetWorldUID() + ".vault");
 
     static GameObject Bought()
     {

@@ -22,7 +22,6 @@ public static class VaultJob
     public static IEnumerable<string> Play()
     {
         GameWorld.Start();
-        Player player = GameWorld.Player;
         Clean();
         int price = GameWorld.Find(Banker).GetComponent<Piece>().m_resources.Single().m_amount;
         GameWorld.Give("Coins", price - 1);
@@ -137,8 +136,7 @@ public static class VaultJob
     static IEnumerable<string> Reload(ref GameObject banker)
     {
         InventoryGui.instance.Hide();
-        string file = Path.Combine(World.GetWorldSavePath(FileHelpers.FileSource.Local), "DvergrQuartermaster",
-            GameWorld.Net.GetWorldUID() + ".vault");
+        string file = VaultFile();
         string revision = File.ReadAllText(file + ".revision").Split(' ')[0];
         var lines = new List<string> { $"Close: saved {Path.GetRelativePath(Utils.SaveDataPath, file)} at revision {revision}" };
         banker = Restart(banker);
@@ -149,6 +147,10 @@ public static class VaultJob
         InventoryGui.instance.Hide();
         return lines;
     }
+
+    // Where the host keeps the world's vault: in the stand-in save folder, beside its revision file.
+    public static string VaultFile() => Path.Combine(World.GetWorldSavePath(FileHelpers.FileSource.Local), "DvergrQuartermaster",
+        GameWorld.Net.GetWorldUID() + ".vault");
 
     // The world session starts again: the Banker's zone unloads and loads again in a new zone system.
     public static GameObject Restart(GameObject banker)
