@@ -1,0 +1,65 @@
+// Job 5: the crafting Dvergr. The player builds the Crafter, the Smith and the Master Smith with the
+// Hammer for Coins; using each makes it the player's crafting station (workbench, forge, black
+// forge), and offering Coins from the hotbar raises its crafting level by one for 250 Coins.
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+public static class CraftingJob
+{
+    public const string Name = "crafting";
+    public static readonly Vector3 Spot = new Vector3(4000f, 30f, 0f);
+    public static readonly (string Piece, int Price)[] Crafters =
+        { ("Solrenia_DvergrCrafter", 250), ("Solrenia_DvergrSmith", 500), ("Solrenia_DvergrMasterSmith", 1000) };
+
+    public static IEnumerable<string> Play()
+    {
+        GameWorld.Start();
+        Player player = GameWorld.Player;
+        LongshipJob.TakeAll("Coins");
+        var built = new List<GameObject>();
+        try
+        {
+            for (int i = 0; i < Crafters.Length; i++)
+            {
+                var (name, price) = Crafters[i];
+                Vector3 at = Spot + new Vector3(20f * i, 0f, 0f);
+                player.transform.position = at + new Vector3(0f, 0f, -2f);
+                GameWorld.Give("Coins", price + 250);
+                GameObject crafter = GameWorld.Build(name, at);
+                if (!crafter) { yield return $"{name}: not placed, \"{GameWorld.LastMessage()}\""; continue; }
+                built.Add(crafter);
+                Frame(crafter);
+                var station = crafter.GetComponent<CraftingStation>();
+                bool used = station.Interact(player, false, false);
+                yield return $"{crafter.GetComponent<Piece>().m_name} built for {price} Coins: used {used}, current station {player.GetCurrentCraftingStation()?.m_name} level {station.GetLevel()}";
+                yield return $"  offer: {Offer(station)}";
+                yield return $"  {station.GetHoverName()} now level {station.GetLevel()}, {GameWorld.Count("Coins")} Coins left";
+            }
+        }
+        finally
+        {
+            foreach (var crafter in built) if (crafter) GameWorld.Scene.Destroy(crafter);
+            LongshipJob.TakeAll("Coins");
+        }
+    }
+
+    // The engine's first frame starts the placed piece's behaviours.
+    public static void Frame(GameObject piece)
+    {
+        foreach (var behaviour in piece.GetComponentsInChildren<MonoBehaviour>(true))
+            behaviour.GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, System.Type.EmptyTypes, null)?.Invoke(behaviour, null);
+    }
+
+    // Uses the Coins from the hotbar on the station and answers Yes to the quote.
+    public static string Offer(CraftingStation station)
+    {
+        Player player = GameWorld.Player;
+        var coins = player.GetInventory().GetItem("$item_coins");
+        bool taken = station.UseItem(player, coins);
+        if (UnifiedPopup.m_popups.Count == 0) return $"taken {taken}, \"{GameWorld.LastMessage()}\"";
+        var popup = UnifiedPopup.m_popups[UnifiedPopup.m_popups.Count - 1];
+        popup.m_yesCallback();
+        return $"\"{popup.m_text}\" yes: \"{GameWorld.LastMessage()}\"";
+    }
+}
