@@ -246,7 +246,7 @@ internal static class WorkshopExchange
                 {
                     // The refund includes the placement coins only when the ledger holds a record
                     // of them.
-                    result = new(request.Id, WorkshopLedger.Outcome.Removed, DvergrBuildInvestment.Refund(site, prefab.GetComponent<Piece>(), upgrades, recorded ? record.PlacementCoins : Array.Empty<byte>()));
+                    result = new(request.Id, WorkshopLedger.Outcome.Removed, DvergrBuildInvestment.Refund(site, prefab.GetComponent<Piece>(), upgrades, record.PlacementCoins ?? Array.Empty<byte>()));
                     post = new(true, DvergrBuildInvestment.NoPayment, null, build);
                 }
             }
