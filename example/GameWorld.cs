@@ -205,12 +205,13 @@ public static class GameWorld
     public static GameObject Spawn(string prefab, Vector3 position) =>
         UnityEngine.Object.Instantiate(Scene.GetPrefab(prefab), position, Quaternion.identity);
 
-    // The camera looks from the player's eye at the target; a dismantle removes what it sees.
-    public static bool Dismantle(GameObject target)
+    // The camera looks from the player's eye at the target, at the given height above its foot; a
+    // dismantle removes what it sees.
+    public static bool Dismantle(GameObject target, float height = 1f)
     {
         Transform camera = GameCamera.instance.transform;
         camera.position = Player.GetEyePoint();
-        camera.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up - camera.position);
+        camera.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up * height - camera.position);
         return (bool)typeof(Player).GetMethod("RemovePiece", System.Reflection.BindingFlags.Instance |
             System.Reflection.BindingFlags.NonPublic).Invoke(Player, null);
     }

@@ -14,20 +14,18 @@ public static class BuildJob
     {
         GameWorld.Start();
         Player player = GameWorld.Player;
-        player.transform.position = Spot + new Vector3(0f, 0f, -2f);
         LongshipJob.TakeAll("Coins");
 
         // The mistake first: too few Coins in the backpack.
         GameWorld.Give("Coins", 249);
-        GameObject refused = GameWorld.Build(Piece, Spot);
+        GameObject refused = CraftingJob.Place(Piece, Spot);
         yield return $"Build with {GameWorld.Count("Coins")} Coins: placed {(bool)refused}, \"{GameWorld.LastMessage()}\"";
 
         GameWorld.Give("Coins", 251);
-        GameObject crafter = GameWorld.Build(Piece, Spot);
+        GameObject crafter = CraftingJob.Place(Piece, Spot);
         if (!crafter) { yield return $"Build with 500 Coins failed: \"{GameWorld.LastMessage()}\""; yield break; }
         try
         {
-            CraftingJob.Frame(crafter);
             ZDO site = crafter.GetComponent<ZNetView>().GetZDO();
             var station = crafter.GetComponent<CraftingStation>();
             yield return $"Build with 500 Coins: placed {crafter.GetComponent<Piece>().m_name}, {GameWorld.Count("Coins")} Coins left, payment pending {site.GetBool("solrenia.dvergr.placementPending")}";

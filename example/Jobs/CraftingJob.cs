@@ -23,13 +23,10 @@ public static class CraftingJob
             for (int i = 0; i < Crafters.Length; i++)
             {
                 var (name, price) = Crafters[i];
-                Vector3 at = Spot + new Vector3(20f * i, 0f, 0f);
-                player.transform.position = at + new Vector3(0f, 0f, -2f);
                 GameWorld.Give("Coins", price + 250);
-                GameObject crafter = GameWorld.Build(name, at);
+                GameObject crafter = Place(name, Spot + new Vector3(20f * i, 0f, 0f));
                 if (!crafter) { yield return $"{name}: not placed, \"{GameWorld.LastMessage()}\""; continue; }
                 built.Add(crafter);
-                Frame(crafter);
                 var station = crafter.GetComponent<CraftingStation>();
                 bool used = station.Interact(player, false, false);
                 yield return $"{crafter.GetComponent<Piece>().m_name} built for {price} Coins: used {used}, current station {player.GetCurrentCraftingStation()?.m_name} level {station.GetLevel()}";
@@ -44,11 +41,16 @@ public static class CraftingJob
         }
     }
 
-    // The engine's first frame starts the placed piece's behaviours.
-    public static void Frame(GameObject piece)
+    // The player stands in front of the spot and builds the piece; the engine's first frame then
+    // starts its behaviours.
+    public static GameObject Place(string piece, Vector3 at)
     {
-        foreach (var behaviour in piece.GetComponentsInChildren<MonoBehaviour>(true))
-            behaviour.GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, System.Type.EmptyTypes, null)?.Invoke(behaviour, null);
+        GameWorld.Player.transform.position = at + new Vector3(0f, 0f, -2f);
+        GameObject placed = GameWorld.Build(piece, at);
+        if (placed)
+            foreach (var behaviour in placed.GetComponentsInChildren<MonoBehaviour>(true))
+                behaviour.GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, System.Type.EmptyTypes, null)?.Invoke(behaviour, null);
+        return placed;
     }
 
     // Uses the Coins from the hotbar on the station and answers Yes to the quote.
