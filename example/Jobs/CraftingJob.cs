@@ -1,6 +1,7 @@
 // Job 5: the crafting Dvergr. The player builds the Crafter, the Smith and the Master Smith with the
 // Hammer for Coins; using each makes it the player's crafting station (workbench, forge, black
-// forge), and offering Coins from the hotbar raises its crafting level by one for 250 Coins.
+// forge), and offering Coins from the hotbar raises its crafting level by one for 250 Coins, up to
+// its highest level.
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -16,14 +17,14 @@ public static class CraftingJob
     {
         GameWorld.Start();
         Player player = GameWorld.Player;
-        LongshipJob.TakeAll("Coins");
         var built = new List<GameObject>();
         try
         {
             for (int i = 0; i < Crafters.Length; i++)
             {
                 var (name, price) = Crafters[i];
-                GameWorld.Give("Coins", price + 250);
+                LongshipJob.TakeAll("Coins");
+                GameWorld.Give("Coins", price + 500);
                 GameObject crafter = Place(name, Spot + new Vector3(20f * i, 0f, 0f));
                 if (!crafter) { yield return $"{name}: not placed, \"{GameWorld.LastMessage()}\""; continue; }
                 built.Add(crafter);
@@ -32,6 +33,8 @@ public static class CraftingJob
                 yield return $"{crafter.GetComponent<Piece>().m_name} built for {price} Coins: used {used}, current station {player.GetCurrentCraftingStation()?.m_name} level {station.GetLevel()}";
                 yield return $"  offer: {Offer(station)}";
                 yield return $"  {station.GetHoverName()} now level {station.GetLevel()}, {GameWorld.Count("Coins")} Coins left";
+                // The mistake: offering Coins to a crafter at its highest level.
+                yield return $"  offer again: {Offer(station)}, level {station.GetLevel()}, {GameWorld.Count("Coins")} Coins left";
             }
         }
         finally
