@@ -52,13 +52,8 @@ public static class CampJob
         }
     }
 
-    // The camp stands in a row; the player stands in front of each spot to build it.
-    public static GameObject Place(string piece, int slot)
-    {
-        Vector3 at = Spot + new Vector3(4f * slot, 0f, 0f);
-        GameWorld.Player.transform.position = at + new Vector3(0f, 0f, -2f);
-        return GameWorld.Build(piece, at);
-    }
+    // The camp stands in a row.
+    public static GameObject Place(string piece, int slot) => CraftingJob.Place(piece, Spot + new Vector3(4f * slot, 0f, 0f));
 
     // The camp pieces are low: the player aims at their foot.
     public static bool Dismantle(GameObject piece)
