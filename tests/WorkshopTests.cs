@@ -14,6 +14,7 @@ public class WorkshopTests
             Assert.Contains(lines, line => line.StartsWith($"{name} built for ") && line.EndsWith($"used True, current station {station} level 1"));
             Assert.Contains($"  {name} now level 2, 250 Coins left", lines);
         }
+        Assert.Equal(3, lines.Count(line => line.StartsWith("  beside it a native ") && line.EndsWith("_ext1: level 1; a Dvergr one: level 2")));
         Assert.Equal(3, lines.Count(line => line == "  offer: \"Raise the crafting level to 2 for 250 Coins?\" yes: \"Dvergr crafting level upgraded.\""));
         Assert.Equal(3, lines.Count(line => line == "  offer again: taken True, \"This Dvergr is fully upgraded.\", level 2, 250 Coins left"));
     }

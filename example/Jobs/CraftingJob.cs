@@ -10,8 +10,8 @@ public static class CraftingJob
 {
     public const string Name = "crafting";
     public static readonly Vector3 Spot = new Vector3(4000f, 30f, 0f);
-    public static readonly (string Piece, int Price)[] Crafters =
-        { ("Solrenia_DvergrCrafter", 250), ("Solrenia_DvergrSmith", 500), ("Solrenia_DvergrMasterSmith", 1000) };
+    public static readonly (string Piece, int Price, string Extension)[] Crafters =
+        { ("Solrenia_DvergrCrafter", 250, "piece_workbench_ext1"), ("Solrenia_DvergrSmith", 500, "forge_ext1"), ("Solrenia_DvergrMasterSmith", 1000, "blackforge_ext1") };
 
     public static IEnumerable<string> Play()
     {
@@ -22,7 +22,7 @@ public static class CraftingJob
         {
             for (int i = 0; i < Crafters.Length; i++)
             {
-                var (name, price) = Crafters[i];
+                var (name, price, extension) = Crafters[i];
                 LongshipJob.TakeAll("Coins");
                 GameWorld.Give("Coins", price + 500);
                 GameObject crafter = Place(name, Spot + new Vector3(20f * i, 0f, 0f));
@@ -31,6 +31,13 @@ public static class CraftingJob
                 var station = crafter.GetComponent<CraftingStation>();
                 bool used = station.Interact(player, false, false);
                 yield return $"{crafter.GetComponent<Piece>().m_name} built for {price} Coins: used {used}, current station {player.GetCurrentCraftingStation()?.m_name} level {station.GetLevel()}";
+                // Station extensions beside it: a native one, and a Dvergr one as an older world holds.
+                GameObject native = GameWorld.Spawn(extension, crafter.transform.position + Vector3.right);
+                int withNative = station.GetLevel();
+                GameObject legacy = GameWorld.Spawn("Solrenia_DvergrUpgrade_" + extension, crafter.transform.position + Vector3.left);
+                yield return $"  beside it a native {extension}: level {withNative}; a Dvergr one: level {station.GetLevel()}";
+                GameWorld.Scene.Destroy(native);
+                GameWorld.Scene.Destroy(legacy);
                 yield return $"  offer: {Offer(station)}";
                 yield return $"  {station.GetHoverName()} now level {station.GetLevel()}, {GameWorld.Count("Coins")} Coins left";
                 // The mistake: offering Coins to a crafter at its highest level.
