@@ -1,6 +1,6 @@
 /*
  * Turns cloned Dvergr creatures into hireable build pieces and runs their combat through Harmony
- * patches on the game's AI, inventory, projectile and player code. RegisterAll builds five
+ * patches on the game's AI, inventory, projectile and player code. RegisterAll builds three
  * coin-priced pieces and gives each a DvergrBuildInvestment that holds the boss requirement. At
  * runtime the patched MonsterAI.UpdateAI hands control to UpdateBehavior. That method either
  * follows the employer or picks the nearest visible hostile and attacks it. The follow flag lives
