@@ -38,6 +38,8 @@ public static class GameWorld
         Hammer.m_itemData.m_shared.m_buildPieces = new GameObject("HammerTable").AddComponent<PieceTable>();
         ItemDrop.ItemData.SharedData coins = Find("Coins").GetComponent<ItemDrop>().m_itemData.m_shared;
         coins.m_name = "$item_coins";
+        foreach (var trophy in new[] { "TrophyDeer", "TrophyBoar" })
+            Find(trophy).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
         Piece("sign").AddComponent<Sign>();
         foreach (var station in new[] { "piece_workbench", "forge", "blackforge" })
         {
