@@ -56,8 +56,7 @@ public static class MerchantsJob
                 if (buy != null)
                     yield return $"  buy {buy}: bought {Buy(buy)}, {GameWorld.Count("Coins")} Coins left";
                 if (amount > 0) GameWorld.Give(sell, amount);
-                int coins = GameWorld.Count("Coins");
-                yield return $"  sell {GameWorld.Count(sell)} {sell}: sold {Sell()}, paid {GameWorld.Count("Coins") - coins} Coins, {GameWorld.Count(sell)} {sell} left";
+                yield return $"  sell {GameWorld.Count(sell)} {sell}: paid {Sell()} Coins, {GameWorld.Count(sell)} {sell} left";
                 StoreGui.instance.Hide();
                 Clean();
             }
@@ -94,12 +93,12 @@ public static class MerchantsJob
         return GameWorld.Count(item) > before;
     }
 
-    // Presses Sell; true when the sale's message came up.
-    public static bool Sell()
+    // Presses Sell; answers the Coins the sale paid.
+    public static int Sell()
     {
-        int before = MessageHud.instance.m_shown.Count;
+        int before = GameWorld.Count("Coins");
         Press("SellItem");
-        return MessageHud.instance.m_shown.Count > before;
+        return GameWorld.Count("Coins") - before;
     }
 
     static void Press(string method, params object[] args) => typeof(StoreGui).GetMethod(method, Any).Invoke(StoreGui.instance, args);
