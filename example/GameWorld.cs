@@ -40,6 +40,13 @@ public static class GameWorld
         coins.m_name = "$item_coins";
         foreach (var trophy in new[] { "TrophyDeer", "TrophyBoar" })
             Find(trophy).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+        // The Cultivator plants a carrot from its seeds, and the grown carrot is picked.
+        Find("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = new GameObject("CultivatorTable").AddComponent<PieceTable>();
+        GameObject sapling = Piece("sapling_carrot");
+        sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = Find("CarrotSeeds").GetComponent<ItemDrop>() } };
+        Prefab("Pickable_Carrot").AddComponent<Pickable>().m_itemPrefab = Find("Carrot");
+        sapling.AddComponent<Plant>().m_grownPrefabs = new[] { Find("Pickable_Carrot") };
+        Find("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(sapling);
         Piece("sign").AddComponent<Sign>();
         foreach (var station in new[] { "piece_workbench", "forge", "blackforge" })
         {

@@ -12,7 +12,8 @@ public class MerchantsTests
         {
             "Crop Merchant built: 300 Coins left, store open True",
             "  lists nothing",
-            "  Eikthyr falls, it lists 1 Cultivator for 180",
+            "  carrot seeds known, it lists 1 CarrotSeeds for 6",
+            "  Eikthyr falls, it lists 1 CarrotSeeds for 6, 1 Cultivator for 180",
             "  buy Cultivator: bought True, 120 Coins left",
             "  sell 10 Raspberry: paid 20 Coins, 0 Raspberry left",
             "Dvergr Huntsman built: 300 Coins left, store open True",

@@ -1,8 +1,8 @@
 // Job 3: the merchants. The player builds the Crop Merchant, the Huntsman, the Trophy Merchant and
 // the Goods Merchant with the Hammer for Coins and uses each to open its store. The stock each shop
 // lists is printed, one item is bought for Coins and one stack from the bag is sold for Coins. The
-// Crop Merchant's cultivator waits for Eikthyr's fall; the Trophy Merchant sells nothing and buys
-// trophies. The mistake: buying a bow with one coin too few.
+// Crop Merchant lists the seeds the player knows, and its cultivator waits for Eikthyr's fall; the
+// Trophy Merchant sells nothing and buys trophies. The mistake: buying a bow with one coin too few.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -42,6 +42,10 @@ public static class MerchantsJob
                 yield return $"  lists {Stock()}";
                 if (name.EndsWith("CropMerchant"))
                 {
+                    // The player has picked up carrot seeds, so the Cultivator's carrot is known.
+                    GameWorld.Player.m_knownMaterial.Add("$item_carrotseeds");
+                    Refill();
+                    yield return $"  carrot seeds known, it lists {Stock()}";
                     Eikthyr(true);
                     Refill();
                     yield return $"  Eikthyr falls, it lists {Stock()}";
@@ -65,6 +69,7 @@ public static class MerchantsJob
         {
             StoreGui.instance.Hide();
             Eikthyr(false);
+            GameWorld.Player.m_knownMaterial.Remove("$item_carrotseeds");
             foreach (var merchant in built) if (merchant) GameWorld.Scene.Destroy(merchant);
             Clean();
         }
