@@ -126,6 +126,7 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string key) => m_globalKeys.Contains(key.ToLowerInvariant());
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public void SetGlobalKey(string key) => m_globalKeys.Add(key.ToLowerInvariant());
+    public void RemoveGlobalKey(string key) => m_globalKeys.Remove(key.ToLowerInvariant());
     public bool GetLocationIcon(string name, out Vector3 pos) => m_locationIcons.TryGetValue(name, out pos);
     public void SetLocationIcon(string name, Vector3 pos) => m_locationIcons[name] = pos;
     public static Vector2s GetZone(Vector3 p) => new Vector2s(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
