@@ -67,10 +67,14 @@ public static class GameWorld
         var mast = new GameObject("mast");
         mast.transform.SetParent(ship.transform, false);
         mast.AddComponent<Chair>();
-        Creature("Dverger", "DvergerArbalest", "DvergerSuitArbalest");
-        Creature("DvergerMage", "StaffIceShards", "DvergerSuitIce");
-        Creature("DvergerMageIce", "StaffIceShards", "DvergerSuitIce");
-        Creature("DvergerMageFire", "StaffFireball", "DvergerSuitFire");
+        Creature("Dverger", "DvergerSuitArbalest", "DvergerArbalest");
+        Creature("DvergerMage", "DvergerSuitIce", "StaffIceShards");
+        Creature("DvergerMageIce", "DvergerSuitIce", "StaffIceShards");
+        Creature("DvergerMageFire", "DvergerSuitFire", "StaffFireball");
+        // A hostile forest creature for the defenders to shoot.
+        var troll = Creature("Troll");
+        troll.m_faction = Character.Faction.ForestMonsters;
+        troll.m_health = 600f;
         var player = Prefab("Player");
         player.AddComponent<ZNetView>();
         player.AddComponent<Player>();
@@ -154,7 +158,7 @@ public static class GameWorld
         return go;
     }
 
-    static void Creature(string name, string weapon, string suit)
+    static Humanoid Creature(string name, params string[] items)
     {
         var go = Prefab(name);
         go.AddComponent<ZNetView>();
@@ -162,11 +166,12 @@ public static class GameWorld
         go.AddComponent<CapsuleCollider>();
         var body = go.AddComponent<Humanoid>();
         body.m_faction = Character.Faction.Dverger;
-        body.m_defaultItems = new[] { Find(suit), Find(weapon) };
+        body.m_defaultItems = items.Select(Find).ToArray();
         go.AddComponent<MonsterAI>();
         go.AddComponent<VisEquipment>();
         go.AddComponent<CharacterDrop>();
         Body(go);
+        return body;
     }
 
     // The rig's art is a blank placeholder: an animator whose controller holds the named clips.
