@@ -115,7 +115,7 @@ public static class MerchantsJob
     public static void Eikthyr(bool defeated)
     {
         if (defeated) ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
-        else ((HashSet<string>)typeof(ZoneSystem).GetField("m_globalKeys", Any).GetValue(ZoneSystem.instance)).Remove("defeated_eikthyr");
+        else ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
     }
 
     public static void Clean()
