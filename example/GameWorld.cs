@@ -15,6 +15,8 @@ public static class GameWorld
     public static ObjectDB Database;
     public static ZNet Net;
     public static Player Player;
+    // The world's start location, the start stones, away from the other jobs' spots.
+    public static readonly Vector3 StartStones = new Vector3(3000f, 30f, 0f);
     static readonly List<GameObject> prefabs = new List<GameObject>();
 
     // Items the plug-in's shops, crafters and defenders name, with (stack, value).
@@ -84,7 +86,7 @@ public static class GameWorld
         new ZDOMan(Net.GetUID());
         new ZRoutedRpc(Net.GetUID(), true);
         new WorldGenerator(4711);
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        LoadZones();
         new GameObject("_Hud").AddComponent<MessageHud>();
         new GameObject("_InventoryGui").AddComponent<InventoryGui>();
         new GameObject("_StoreGui").AddComponent<StoreGui>();
@@ -179,6 +181,15 @@ public static class GameWorld
             animationClips = new[] { new AnimationClip { name = "Hold The Mast" } },
             parameters = new[] { new AnimatorControllerParameter { name = "attack", type = AnimatorControllerParameterType.Trigger } }
         };
+    }
+
+    // A world loads in a new zone system, which finds the locations generated with the world.
+    public static ZoneSystem LoadZones()
+    {
+        var zones = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        zones.SetLocationIcon("StartTemple", StartStones);
+        zones.LocationsGenerated = true;
+        return zones;
     }
 
     public static GameObject Find(string name) => prefabs.FirstOrDefault(p => p.name == name) ?? (Scene ? Scene.GetPrefab(name) : null);

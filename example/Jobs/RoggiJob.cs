@@ -1,0 +1,142 @@
+// Job 4: Roggi. The world loads and a new character walks up to its start stones; as their zone
+// loads, the server seats Roggi beside the stones, once. His first use shows his guide; later uses
+// open his Goods shop, where the character buys and sells; Alternate + use shows the guide again.
+// Then the world loads again: the zone system finds Roggi already there and seats no second one.
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+public static class RoggiJob
+{
+    public const string Name = "roggi";
+    public const string Roggi = "Solrenia_DvergrRoggi";
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+    public static IEnumerable<string> Play()
+    {
+        GameWorld.Start();
+        ZoneSystem shared = ZoneSystem.instance;
+        Player visitor = Arrive();
+        GameObject roggi = null;
+        try
+        {
+            GameWorld.LoadZones();
+            Frame();
+            roggi = Seated();
+            yield return $"Load the world, walk to the start stones at {GameWorld.StartStones}: {Count()} Roggi in the world";
+            if (!roggi) yield break;
+            Vector3 toStones = Vector3.ProjectOnPlane(GameWorld.StartStones - roggi.transform.position, Vector3.up);
+            yield return $"Roggi sits {toStones.magnitude:0.0} m from the stones, facing them {Vector3.Angle(roggi.transform.forward, toStones):0}° off, " +
+                $"pose {roggi.GetComponentsInChildren<MonoBehaviour>(true).Any(b => b.GetType().Name == "RoggiSitting")}, bench {(bool)roggi.transform.Find("Roggi’s bench")}, " +
+                $"persistent {roggi.GetComponent<ZNetView>().m_persistent}, piece {(bool)roggi.GetComponent<Piece>()}";
+            visitor.transform.position = roggi.transform.position + roggi.transform.forward * 1.5f;
+            yield return $"Walk up to him, hover: \"{Hover(roggi)}\"";
+            yield return $"Use Roggi: {Use(roggi, false)}, {Shown()}";
+            yield return $"Hover: \"{Hover(roggi)}\"";
+            yield return $"Use Roggi again: {Use(roggi, false)}, {Shown()}";
+
+            visitor.GetInventory().AddItem("Coins", 40, 1, 0, 0, "");
+            yield return $"Buy 10 Wood with 40 Coins: {Buy("Wood")}";
+            yield return $"Buy 10 Wood again: {Buy("Wood")}";
+            yield return $"Sell the Wood: {Sell()}";
+            yield return $"Alternate + use Roggi: {Use(roggi, true)}, {Shown()}";
+
+            Frame();
+            yield return $"Another frame: {Count()} Roggi in the world";
+            roggi = Reload(roggi);
+            yield return $"Load the world again: {Count()} Roggi in the world";
+            yield return $"Use the reloaded Roggi: {Use(roggi, false)}, {Shown()}";
+        }
+        finally { Leave(visitor, roggi, shared); }
+    }
+
+    // A new character stands by the start stones and is the local player.
+    public static Player Arrive()
+    {
+        var profile = new PlayerProfile("newcomer");
+        Player visitor = Object.Instantiate(GameWorld.Find("Player"), GameWorld.StartStones + new Vector3(0f, 0f, -14f), Quaternion.identity).GetComponent<Player>();
+        visitor.m_nview.GetZDO().Set("playerID", profile.GetPlayerID());
+        Player.m_localPlayer = visitor;
+        return visitor;
+    }
+
+    // The engine's frame for the zone system: zones load around the player, and the server places
+    // what the world still lacks.
+    public static void Frame() => typeof(ZoneSystem).GetMethod("Update", Any).Invoke(ZoneSystem.instance, null);
+
+    // The live Roggi at the start stones.
+    public static GameObject Seated() => Object.FindObjectsOfType<Trader>().Select(t => t.gameObject)
+        .FirstOrDefault(go => go.name.StartsWith(Roggi));
+
+    // Roggis saved in the world around the start stones.
+    public static int Count()
+    {
+        var found = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(GameWorld.StartStones), new SimulationDistance(2, 0, false), found);
+        return found.Count(zdo => zdo.GetPrefab() == Roggi.GetStableHashCode());
+    }
+
+    public static string Hover(GameObject roggi) => roggi.GetComponent<Trader>().GetHoverText().Replace("\n", " / ");
+
+    public static bool Use(GameObject roggi, bool alternate) => roggi.GetComponent<Trader>().Interact(Player.m_localPlayer, false, alternate);
+
+    // What is open: the guide (the player reads and closes it) and the store with its offers.
+    public static string Shown()
+    {
+        TextViewer viewer = TextViewer.instance;
+        string guide = viewer.m_visible ? $"guide \"{viewer.m_topic}\" ({viewer.m_text.Length} characters)" : "no guide";
+        viewer.m_visible = false;
+        StoreGui store = StoreGui.instance;
+        if (!store.m_rootPanel.activeSelf) return guide + ", store closed";
+        return guide + ", store open: " + string.Join(", ", Offers().Select(o => $"{o.m_stack} {o.m_prefab.name} {o.m_price}"));
+    }
+
+    static List<Trader.TradeItem> Offers() => (List<Trader.TradeItem>)typeof(StoreGui).GetField("m_items", Any).GetValue(StoreGui.instance);
+
+    // Clicks the item in the store's list, then Buy.
+    public static string Buy(string item)
+    {
+        StoreGui store = StoreGui.instance;
+        typeof(StoreGui).GetMethod("SelectItem", Any).Invoke(store, new object[] { Offers().FindIndex(o => o.m_prefab.name == item), false });
+        typeof(StoreGui).GetMethod("BuySelectedItem", Any).Invoke(store, null);
+        return $"bag holds {Holds(item)} {item}, {Holds("Coins")} Coins";
+    }
+
+    public static string Sell()
+    {
+        typeof(StoreGui).GetMethod("SellItem", Any).Invoke(StoreGui.instance, null);
+        return $"\"{GameWorld.LastMessage()}\", bag holds {Holds("Wood")} Wood, {Holds("Coins")} Coins";
+    }
+
+    static int Holds(string item) => Player.m_localPlayer.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
+
+    // The world's session restarts: Roggi's zone unloads, a new zone system loads the world, and
+    // the zone's objects are created again from their saved ZDOs.
+    public static GameObject Reload(GameObject roggi)
+    {
+        ZDO zdo = roggi.GetComponent<ZNetView>().GetZDO();
+        Object.Destroy(roggi);
+        Object.Destroy(ZoneSystem.instance.gameObject);
+        GameWorld.LoadZones();
+        roggi = GameWorld.Scene.CreateObject(zdo);
+        Frame();
+        return roggi;
+    }
+
+    // The store and guide close, every Roggi leaves the world, the newcomer goes and the shared
+    // world's zone system and player come back.
+    public static void Leave(Player visitor, GameObject roggi, ZoneSystem shared)
+    {
+        StoreGui.instance.Hide();
+        TextViewer.instance.m_visible = false;
+        if (roggi) Object.Destroy(roggi);
+        var found = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(GameWorld.StartStones), new SimulationDistance(2, 0, false), found);
+        foreach (ZDO zdo in found.Where(zdo => zdo.GetPrefab() == Roggi.GetStableHashCode())) ZDOMan.instance.DestroyZDO(zdo);
+        if (ZoneSystem.instance != shared) Object.Destroy(ZoneSystem.instance.gameObject);
+        ZoneSystem.instance = shared;
+        GameWorld.Scene.Destroy(visitor.gameObject);
+        Player.m_localPlayer = GameWorld.Player;
+    }
+}
