@@ -42,8 +42,6 @@ public static class RoggiJob
             yield return $"Sell the Wood: {Sell()}";
             yield return $"Alternate + use Roggi: {Use(roggi, true)}, {Shown()}";
 
-            Frame();
-            yield return $"Another frame: {Count()} Roggi in the world";
             roggi = Reload(roggi);
             yield return $"Load the world again: {Count()} Roggi in the world";
             yield return $"Use the reloaded Roggi: {Use(roggi, false)}, {Shown()}";
@@ -70,12 +68,14 @@ public static class RoggiJob
         .FirstOrDefault(go => go.name.StartsWith(Roggi));
 
     // Roggis saved in the world around the start stones.
-    public static int Count()
+    public static List<ZDO> Saved()
     {
         var found = new List<ZDO>();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(GameWorld.StartStones), new SimulationDistance(2, 0, false), found);
-        return found.Count(zdo => zdo.GetPrefab() == Roggi.GetStableHashCode());
+        return found.FindAll(zdo => zdo.GetPrefab() == Roggi.GetStableHashCode());
     }
+
+    public static int Count() => Saved().Count;
 
     public static string Hover(GameObject roggi) => roggi.GetComponent<Trader>().GetHoverText().Replace("\n", " / ");
 
@@ -131,9 +131,7 @@ public static class RoggiJob
         StoreGui.instance.Hide();
         TextViewer.instance.m_visible = false;
         if (roggi) Object.Destroy(roggi);
-        var found = new List<ZDO>();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(GameWorld.StartStones), new SimulationDistance(2, 0, false), found);
-        foreach (ZDO zdo in found.Where(zdo => zdo.GetPrefab() == Roggi.GetStableHashCode())) ZDOMan.instance.DestroyZDO(zdo);
+        foreach (ZDO zdo in Saved()) ZDOMan.instance.DestroyZDO(zdo);
         if (ZoneSystem.instance != shared) Object.Destroy(ZoneSystem.instance.gameObject);
         ZoneSystem.instance = shared;
         GameWorld.Scene.Destroy(visitor.gameObject);
