@@ -70,6 +70,7 @@ public static class GameWorld
         mast.transform.SetParent(ship.transform, false);
         mast.AddComponent<Chair>();
         Creature("Dverger", "DvergerArbalest", "DvergerSuitArbalest");
+        Legs(Find("Dverger").GetComponentInChildren<Animator>().transform);
         Creature("DvergerMage", "StaffIceShards", "DvergerSuitIce");
         Creature("DvergerMageIce", "StaffIceShards", "DvergerSuitIce");
         Creature("DvergerMageFire", "StaffFireball", "DvergerSuitFire");
@@ -190,6 +191,26 @@ public static class GameWorld
         zones.SetLocationIcon("StartTemple", StartStones);
         zones.LocationsGenerated = true;
         return zones;
+    }
+
+    // The Dvergr rig's hip and legs, standing, under the bone names a pose looks up.
+    static void Legs(Transform rig)
+    {
+        Transform Bone(Transform parent, string name, Vector3 at)
+        {
+            var bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            bone.localPosition = at;
+            return bone;
+        }
+        Transform hip = Bone(rig, "hip", new Vector3(0f, 0.9f, 0f));
+        foreach (var (side, x) in new[] { ("l", -0.1f), ("r", 0.1f) })
+        {
+            Transform upper = Bone(hip, side + ".upperleg", new Vector3(x, -0.05f, 0f));
+            Transform lower = Bone(upper, side + ".lowerleg", new Vector3(0f, -0.4f, 0f));
+            Transform foot = Bone(lower, side + ".foot", new Vector3(0f, -0.4f, 0f));
+            Bone(foot, side + ".footfront", new Vector3(0f, -0.05f, 0.15f));
+        }
     }
 
     public static GameObject Find(string name) => prefabs.FirstOrDefault(p => p.name == name) ?? (Scene ? Scene.GetPrefab(name) : null);

@@ -10,7 +10,8 @@ public class RoggiTests
     {
         var lines = RoggiJob.Play().ToList();
         Assert.Contains("Load the world, walk to the start stones at (3000.00, 30.00, 0.00): 1 Roggi in the world", lines);
-        Assert.Contains("Roggi sits 12.0 m from the stones, facing them 0° off, pose True, bench True, persistent True, piece False", lines);
+        Assert.Contains("Roggi sits 12.0 m from the stones, facing them 0° off, bench True, persistent True, piece False", lines);
+        Assert.Contains("Seated: hip 0.50 m above his seat, thighs 9° from level, shins 9° from upright", lines);
         Assert.Contains(lines, line => line.StartsWith("Use Roggi: True, guide \"Roggi’s guide to Dvergr Allies\"") && line.EndsWith("store closed"));
         Assert.Contains("Use Roggi again: True, no guide, store open: 1 Hammer 8, 10 Wood 32, 10 Stone 25, 5 DeerHide 36, 1 TrophyDeer 20", lines);
         Assert.Contains("Buy 10 Wood with 40 Coins: bag holds 10 Wood, 8 Coins", lines);

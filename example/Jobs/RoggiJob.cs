@@ -28,8 +28,9 @@ public static class RoggiJob
             if (!roggi) yield break;
             Vector3 toStones = Vector3.ProjectOnPlane(GameWorld.StartStones - roggi.transform.position, Vector3.up);
             yield return $"Roggi sits {toStones.magnitude:0.0} m from the stones, facing them {Vector3.Angle(roggi.transform.forward, toStones):0}° off, " +
-                $"pose {roggi.GetComponentsInChildren<MonoBehaviour>(true).Any(b => b.GetType().Name == "RoggiSitting")}, bench {(bool)roggi.transform.Find("Roggi’s bench")}, " +
+                $"bench {(bool)roggi.transform.Find("Roggi’s bench")}, " +
                 $"persistent {roggi.GetComponent<ZNetView>().m_persistent}, piece {(bool)roggi.GetComponent<Piece>()}";
+            yield return Pose(roggi);
             visitor.transform.position = roggi.transform.position + roggi.transform.forward * 1.5f;
             yield return $"Walk up to him, hover: \"{Hover(roggi)}\"";
             yield return $"Use Roggi: {Use(roggi, false)}, {Shown()}";
@@ -76,6 +77,18 @@ public static class RoggiJob
     }
 
     public static int Count() => Saved().Count;
+
+    // The engine starts the seated pose and runs a frame of it over the standing rig.
+    public static string Pose(GameObject roggi)
+    {
+        var pose = roggi.GetComponentsInChildren<MonoBehaviour>(true).First(b => b.GetType().Name == "RoggiSitting");
+        pose.GetType().GetMethod("Start", Any).Invoke(pose, null);
+        pose.GetType().GetMethod("LateUpdate", Any).Invoke(pose, null);
+        Transform Bone(string name) => roggi.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+        Vector3 thigh = Bone("l.lowerleg").position - Bone("l.upperleg").position, shin = Bone("l.foot").position - Bone("l.lowerleg").position;
+        return $"Seated: hip {Vector3.Dot(Bone("hip").position - roggi.transform.position, roggi.transform.up):0.00} m above his seat, " +
+            $"thighs {Vector3.Angle(thigh, roggi.transform.forward):0}° from level, shins {Vector3.Angle(shin, -roggi.transform.up):0}° from upright";
+    }
 
     public static string Hover(GameObject roggi) => roggi.GetComponent<Trader>().GetHoverText().Replace("\n", " / ");
 
