@@ -15,6 +15,8 @@ public static class GameWorld
     public static ObjectDB Database;
     public static ZNet Net;
     public static Player Player;
+    // The world's start location, the start stones, away from the other jobs' spots.
+    public static readonly Vector3 StartStones = new Vector3(3000f, 30f, 0f);
     static readonly List<GameObject> prefabs = new List<GameObject>();
 
     // Items the plug-in's shops, crafters and defenders name, with (stack, value).
@@ -77,6 +79,7 @@ public static class GameWorld
         mast.transform.SetParent(ship.transform, false);
         mast.AddComponent<Chair>();
         Creature("Dverger", "DvergerSuitArbalest", "DvergerArbalest");
+        Legs(Find("Dverger").GetComponentInChildren<Animator>().transform);
         Creature("DvergerMage", "DvergerSuitIce", "StaffIceShards");
         Creature("DvergerMageIce", "DvergerSuitIce", "StaffIceShards");
         Creature("DvergerMageFire", "DvergerSuitFire", "StaffFireball");
@@ -97,7 +100,7 @@ public static class GameWorld
         new ZDOMan(Net.GetUID());
         new ZRoutedRpc(Net.GetUID(), true);
         new WorldGenerator(4711);
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        LoadZones();
         new GameObject("_Hud").AddComponent<MessageHud>();
         new GameObject("_InventoryGui").AddComponent<InventoryGui>();
         new GameObject("_StoreGui").AddComponent<StoreGui>();
@@ -193,6 +196,35 @@ public static class GameWorld
             animationClips = new[] { new AnimationClip { name = "Hold The Mast" } },
             parameters = new[] { new AnimatorControllerParameter { name = "attack", type = AnimatorControllerParameterType.Trigger } }
         };
+    }
+
+    // A world loads in a new zone system, which finds the locations generated with the world.
+    public static ZoneSystem LoadZones()
+    {
+        var zones = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        zones.SetLocationIcon("StartTemple", StartStones);
+        zones.LocationsGenerated = true;
+        return zones;
+    }
+
+    // The Dvergr rig's hip and legs, standing, under the bone names a pose looks up.
+    static void Legs(Transform rig)
+    {
+        Transform Bone(Transform parent, string name, Vector3 at)
+        {
+            var bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            bone.localPosition = at;
+            return bone;
+        }
+        Transform hip = Bone(rig, "hip", new Vector3(0f, 0.9f, 0f));
+        foreach (var (side, x) in new[] { ("l", -0.1f), ("r", 0.1f) })
+        {
+            Transform upper = Bone(hip, side + ".upperleg", new Vector3(x, -0.05f, 0f));
+            Transform lower = Bone(upper, side + ".lowerleg", new Vector3(0f, -0.4f, 0f));
+            Transform foot = Bone(lower, side + ".foot", new Vector3(0f, -0.4f, 0f));
+            Bone(foot, side + ".footfront", new Vector3(0f, -0.05f, 0.15f));
+        }
     }
 
     public static GameObject Find(string name) => prefabs.FirstOrDefault(p => p.name == name) ?? (Scene ? Scene.GetPrefab(name) : null);
