@@ -59,10 +59,7 @@ public class VaultTests
         string file = VaultJob.VaultFile();
         try
         {
-            VaultJob.Use(banker);
-            GameWorld.Give("Wood", 5);
-            Assert.True(VaultJob.Deposit("Wood", 5, new Vector2i(7, 2)));
-            InventoryGui.instance.Hide();
+            DepositWood(banker);
             string revision = File.ReadAllText(file + ".revision");
             byte[] saved = File.ReadAllBytes(file);
 
@@ -97,10 +94,7 @@ public class VaultTests
         string file = VaultJob.VaultFile();
         try
         {
-            VaultJob.Use(banker);
-            GameWorld.Give("Wood", 5);
-            Assert.True(VaultJob.Deposit("Wood", 5, new Vector2i(7, 2)));
-            InventoryGui.instance.Hide();
+            DepositWood(banker);
             byte[] saved = File.ReadAllBytes(file);
             byte[] damaged = (byte[])saved.Clone();
             damaged[^1] ^= 0xFF;
@@ -134,5 +128,14 @@ public class VaultTests
         InventoryGui.instance.Hide();
         GameWorld.Scene.Destroy(banker);
         VaultJob.Clean();
+    }
+
+    // The player puts 5 Wood into the Banker and closes it, which saves the vault file.
+    static void DepositWood(GameObject banker)
+    {
+        VaultJob.Use(banker);
+        GameWorld.Give("Wood", 5);
+        Assert.True(VaultJob.Deposit("Wood", 5, new Vector2i(7, 2)));
+        InventoryGui.instance.Hide();
     }
 }
