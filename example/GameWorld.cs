@@ -237,6 +237,10 @@ public static class GameWorld
     public static int Count(string item) =>
         Player.GetInventory().CountItems(Find(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 
+    // The player puts down every stack of the item.
+    public static void TakeAll(string item) =>
+        Player.GetInventory().RemoveItem(Find(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, Count(item));
+
     // Selects the piece on the Hammer and presses build with the ghost at the position.
     public static GameObject Build(string piece, Vector3 position)
     {
@@ -260,6 +264,52 @@ public static class GameWorld
         camera.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up * height - camera.position);
         return (bool)typeof(Player).GetMethod("RemovePiece", System.Reflection.BindingFlags.Instance |
             System.Reflection.BindingFlags.NonPublic).Invoke(Player, null);
+    }
+
+    // A second peer joins in-process with its own ZNet, routed RPC, profile and a new character at
+    // the spot as the local player, plays, closes any open panel and leaves.
+    public static List<string> AsClient(Vector3 at, Func<Player, IEnumerable<string>> play)
+    {
+        ZNet host = ZNet.instance;
+        ZRoutedRpc hostRpc = ZRoutedRpc.instance;
+        Player hostPlayer = Player.m_localPlayer;
+        PlayerProfile hostProfile = Game.instance.GetPlayerProfile();
+        InventoryGui.instance.Hide();
+        ZNet client = new GameObject("_ZNetClient").AddComponent<ZNet>();
+        client.m_uid = 8003;
+        client.m_world = host.m_world;
+        var (atHost, _) = ZNet.Connect(host, client);
+        ZNet.instance = client;
+        ZRoutedRpc.instance = new ZRoutedRpc(client.GetUID(), false);
+        var profile = new PlayerProfile("guest");
+        Game.instance.SetPlayerProfile(profile);
+        Player guest = UnityEngine.Object.Instantiate(Find("Player"), at, Quaternion.identity).GetComponent<Player>();
+        guest.m_nview.GetZDO().Set("playerID", profile.GetPlayerID());
+        atHost.m_characterID = guest.m_nview.GetZDO().m_uid;
+        Player.m_localPlayer = guest;
+        try { return play(guest).ToList(); }
+        finally
+        {
+            InventoryGui.instance.Hide();
+            Scene.Destroy(guest.gameObject);
+            ZNet.instance = host;
+            ZRoutedRpc.instance = hostRpc;
+            Player.m_localPlayer = hostPlayer;
+            Game.instance.SetPlayerProfile(hostProfile);
+            host.m_peers.Remove(atHost);
+            UnityEngine.Object.Destroy(client.gameObject);
+        }
+    }
+
+    // The world session starts again: the object's zone unloads, a new zone system loads the world
+    // and the zone's objects are created again from their saved ZDOs.
+    public static GameObject Reload(GameObject loaded)
+    {
+        ZDO zdo = loaded.GetComponent<ZNetView>().GetZDO();
+        UnityEngine.Object.Destroy(loaded);
+        UnityEngine.Object.Destroy(ZoneSystem.instance.gameObject);
+        LoadZones();
+        return Scene.CreateObject(zdo);
     }
 
     public static string LastMessage() => MessageHud.instance.m_shown.LastOrDefault();

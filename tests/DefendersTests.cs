@@ -22,7 +22,7 @@ public class DefendersTests
     public void TheEmberMageIsNotUnlockedByBonemass()
     {
         GameWorld.Start();
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 680);
         ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
         GameObject mage = null;
@@ -37,7 +37,7 @@ public class DefendersTests
         {
             if (mage) GameWorld.Scene.Destroy(mage);
             ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 
@@ -46,7 +46,7 @@ public class DefendersTests
     public void AGuardSparesThePlayerAndFriends()
     {
         GameWorld.Start();
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 220);
         Vector3 at = DefendersJob.Spot + new Vector3(0f, 0f, 80f);
         GameObject guard = CraftingJob.Place("Solrenia_DvergrCrossbowGuard", at);
@@ -64,7 +64,7 @@ public class DefendersTests
         finally
         {
             foreach (var o in new[] { guard, dverger, troll }) if (o) GameWorld.Scene.Destroy(o);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 }

@@ -26,7 +26,7 @@ public class EscortsTests
     {
         GameWorld.Start();
         Player employer = GameWorld.Player;
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 999);
         GameWorld.Give("Coins", 801);
         GameObject escort = CraftingJob.Place(EscortsJob.Piece, EscortsJob.Spot);
@@ -52,7 +52,7 @@ public class EscortsTests
             (GameWorld.Player, Player.m_localPlayer) = (employer, employer);
             GameWorld.Scene.Destroy(stranger.gameObject);
             if (escort) GameWorld.Scene.Destroy(escort);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 }

@@ -21,7 +21,7 @@ public class LongshipTests
     public void TooFewCoinsBuyNoShipAndKeepTheCoins()
     {
         GameWorld.Start();
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 1599);
         try
         {
@@ -29,7 +29,7 @@ public class LongshipTests
             Assert.Equal(1599, GameWorld.Count("Coins"));
             Assert.Equal("Carry 1600 Coins in your backpack to build this.", GameWorld.LastMessage());
         }
-        finally { LongshipJob.TakeAll("Coins"); }
+        finally { GameWorld.TakeAll("Coins"); }
     }
 
     [Fact]
@@ -45,7 +45,7 @@ public class LongshipTests
             var wood = LongshipJob.Cargo(ship).GetAllItems().Single();
             Assert.Equal((12, new Vector2i(7, 5)), (wood.m_stack, wood.m_gridPos));
         }
-        finally { LongshipJob.Remove(ship); LongshipJob.TakeAll("Wood"); }
+        finally { LongshipJob.Remove(ship); GameWorld.TakeAll("Wood"); }
     }
 
     [Fact]
@@ -81,7 +81,7 @@ public class LongshipTests
     static GameObject Bought()
     {
         GameWorld.Start();
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 1600);
         GameObject ship = LongshipJob.Buy();
         Assert.NotNull(ship);

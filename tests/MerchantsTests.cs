@@ -69,7 +69,7 @@ public class MerchantsTests
     {
         GameWorld.Start();
         MerchantsJob.Clean();
-        LongshipJob.TakeAll("Stone");
+        GameWorld.TakeAll("Stone");
         GameWorld.Give("Coins", 500);
         GameObject trophies = CraftingJob.Place("Solrenia_DvergrTrophyMerchant", MerchantsJob.Spot + new Vector3(0f, 0f, 60f));
         GameObject goods = CraftingJob.Place("Solrenia_DvergrGoodsMerchant", MerchantsJob.Spot + new Vector3(0f, 0f, 62f));
@@ -89,7 +89,7 @@ public class MerchantsTests
             StoreGui.instance.Hide();
             foreach (var merchant in new[] { trophies, goods }) if (merchant) GameWorld.Scene.Destroy(merchant);
             MerchantsJob.Clean();
-            LongshipJob.TakeAll("Stone");
+            GameWorld.TakeAll("Stone");
         }
     }
 }

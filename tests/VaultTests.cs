@@ -100,7 +100,7 @@ public class VaultTests
             damaged[^1] ^= 0xFF;
             File.WriteAllBytes(file, damaged);
 
-            banker = VaultJob.Restart(banker);
+            banker = GameWorld.Reload(banker);
             VaultJob.Use(banker);
             Assert.False(InventoryGui.instance.IsContainerOpen());
             Assert.Equal("The Banker could not load storage.", GameWorld.LastMessage());

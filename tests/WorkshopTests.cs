@@ -49,7 +49,7 @@ public class WorkshopTests
     public void AFreeDvergrRefundsItsUpgrade()
     {
         GameWorld.Start();
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 500);
         GameWorld.Player.m_noPlacementCost = true;
         GameObject crafter = null;
@@ -67,7 +67,7 @@ public class WorkshopTests
         {
             GameWorld.Player.m_noPlacementCost = false;
             if (crafter) GameWorld.Scene.Destroy(crafter);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 
@@ -89,7 +89,7 @@ public class WorkshopTests
                 {
                     Assert.True(GameWorld.Dismantle(crafter));
                     Assert.Equal(("Returned 250 Coins.", 250), (GameWorld.LastMessage(), GameWorld.Count("Coins")));
-                    new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+                    GameWorld.LoadZones();
                 });
                 connect();
                 Assert.Equal(250, BuildAgain(guest));
@@ -101,7 +101,7 @@ public class WorkshopTests
         {
             ZoneSystem.instance = world;
             if (crafter) GameWorld.Scene.Destroy(crafter);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 
@@ -132,14 +132,14 @@ public class WorkshopTests
         {
             if (Directory.Exists(file)) Directory.Delete(file);
             if (crafter) GameWorld.Scene.Destroy(crafter);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 
     static GameObject Placed()
     {
         GameWorld.Start();
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 250);
         GameObject crafter = CraftingJob.Place(BuildJob.Piece, BuildJob.Spot);
         Assert.NotNull(crafter);

@@ -14,7 +14,7 @@ public static class BuildJob
     {
         GameWorld.Start();
         Player player = GameWorld.Player;
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
 
         // The mistake first: too few Coins in the backpack.
         GameWorld.Give("Coins", 249);
@@ -37,7 +37,7 @@ public static class BuildJob
         finally
         {
             if (crafter) GameWorld.Scene.Destroy(crafter);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 }

@@ -16,7 +16,7 @@ public static class CampJob
     {
         GameWorld.Start();
         Player player = GameWorld.Player;
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
         GameWorld.Give("Coins", 80);
         var camp = new List<GameObject>();
         try
@@ -47,8 +47,8 @@ public static class CampJob
         finally
         {
             foreach (var piece in camp) if (piece) GameWorld.Scene.Destroy(piece);
-            LongshipJob.TakeAll("Coins");
-            LongshipJob.TakeAll("Wood");
+            GameWorld.TakeAll("Coins");
+            GameWorld.TakeAll("Wood");
         }
     }
 

@@ -23,7 +23,7 @@ public static class CraftingJob
             for (int i = 0; i < Crafters.Length; i++)
             {
                 var (name, price, extension) = Crafters[i];
-                LongshipJob.TakeAll("Coins");
+                GameWorld.TakeAll("Coins");
                 GameWorld.Give("Coins", price + 500);
                 GameObject crafter = Place(name, Spot + new Vector3(20f * i, 0f, 0f));
                 if (!crafter) { yield return $"{name}: not placed, \"{GameWorld.LastMessage()}\""; continue; }
@@ -47,7 +47,7 @@ public static class CraftingJob
         finally
         {
             foreach (var crafter in built) if (crafter) GameWorld.Scene.Destroy(crafter);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 

@@ -29,7 +29,7 @@ public static class DefendersJob
             for (int i = 0; i < Defenders.Length; i++)
             {
                 var (name, price, key) = Defenders[i];
-                LongshipJob.TakeAll("Coins");
+                GameWorld.TakeAll("Coins");
                 GameWorld.Give("Coins", price);
                 Vector3 at = Spot + new Vector3(4f * (i - 1), 0f, 0f);
                 GameObject defender = CraftingJob.Place(name, at);
@@ -62,7 +62,7 @@ public static class DefendersJob
             foreach (var defender in built) if (defender) GameWorld.Scene.Destroy(defender);
             if (troll) GameWorld.Scene.Destroy(troll);
             foreach (var (_, _, key) in Defenders) if (key != null) ZoneSystem.instance.RemoveGlobalKey(key);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 

@@ -16,7 +16,7 @@ public static class EscortsJob
     {
         GameWorld.Start();
         Player player = GameWorld.Player;
-        LongshipJob.TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
 
         // The mistake first: too few Coins in the backpack.
         GameWorld.Give("Coins", 999);
@@ -42,7 +42,7 @@ public static class EscortsJob
         finally
         {
             if (escort) GameWorld.Scene.Destroy(escort);
-            LongshipJob.TakeAll("Coins");
+            GameWorld.TakeAll("Coins");
         }
     }
 

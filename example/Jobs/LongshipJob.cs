@@ -21,7 +21,7 @@ public static class LongshipJob
         GameWorld.Start();
         Player player = GameWorld.Player;
         player.transform.position = Spot + new Vector3(0f, 0f, -8f);
-        TakeAll("Coins");
+        GameWorld.TakeAll("Coins");
 
         // The mistake first: too few Coins in the backpack.
         GameWorld.Give("Coins", 500);
@@ -43,7 +43,7 @@ public static class LongshipJob
         finally
         {
             Remove(ship);
-            TakeAll("Wood");
+            GameWorld.TakeAll("Wood");
         }
     }
 
@@ -113,34 +113,12 @@ public static class LongshipJob
     }
 
     // A client joins; its view of the ship shows the same cargo, and it goes below and back through the host.
-    static IEnumerable<string> Peer()
+    static IEnumerable<string> Peer() => GameWorld.AsClient(Spot, guest =>
     {
-        ZNet host = ZNet.instance;
-        Player hostPlayer = Player.m_localPlayer;
-        ZNet client = new GameObject("_ZNetClient").AddComponent<ZNet>();
-        client.m_uid = 8002;
-        client.m_world = host.m_world;
-        var (atHost, _) = ZNet.Connect(host, client);
-        ZNet.instance = client;
-        Player guest = Object.Instantiate(GameWorld.Find("Player"), Spot, Quaternion.identity).GetComponent<Player>();
-        guest.m_nview.GetZDO().Set("playerID", 8002L);
-        atHost.m_characterID = guest.m_nview.GetZDO().m_uid;
-        Player.m_localPlayer = guest;
-        try
-        {
-            ship = GameWorld.Scene.CreateObject(Unload(ship));
-            yield return $"Client's view of the ship: owner {ship.GetComponent<ZNetView>().IsOwner()}, cargo holds {Cargo(ship).CountItems("$item_wood")} Wood";
-            foreach (string line in Hold(guest)) yield return "Client: " + line;
-        }
-        finally
-        {
-            GameWorld.Scene.Destroy(guest.gameObject);
-            ZNet.instance = host;
-            Player.m_localPlayer = hostPlayer;
-            host.m_peers.Remove(atHost);
-            Object.Destroy(client.gameObject);
-        }
-    }
+        ship = GameWorld.Scene.CreateObject(Unload(ship));
+        return Hold(guest).Select(line => "Client: " + line)
+            .Prepend($"Client's view of the ship: owner {ship.GetComponent<ZNetView>().IsOwner()}, cargo holds {Cargo(ship).CountItems("$item_wood")} Wood");
+    });
 
     public static Vector3 DeckArrival => (Vector3)typeof(DvergrQuartermaster.QuartermasterPlugin).Assembly
         .GetType("DvergrQuartermaster.ExpeditionHold").GetProperty("DeckArrival", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
@@ -194,11 +172,5 @@ public static class LongshipJob
         MethodInfo update = typeof(Player).GetMethod("UpdateTeleport", Any);
         for (int frame = 0; frame < 3; frame++) update.Invoke(player, new object[] { 2.5f });
         Walk(player, player.transform.position);
-    }
-
-    public static void TakeAll(string item)
-    {
-        Inventory bag = GameWorld.Player.GetInventory();
-        bag.RemoveItem("$item_" + item.ToLowerInvariant(), bag.CountItems("$item_" + item.ToLowerInvariant()));
     }
 }

@@ -33,7 +33,7 @@ public static class MerchantsJob
             for (int i = 0; i < Shops.Length; i++)
             {
                 var (name, buy, sell, amount) = Shops[i];
-                LongshipJob.TakeAll("Coins");
+                GameWorld.TakeAll("Coins");
                 GameWorld.Give("Coins", 250 + 300);
                 GameObject merchant = CraftingJob.Place(name, Spot + new Vector3(20f * i, 0f, 0f));
                 if (!merchant) { yield return $"{name}: not placed, \"{GameWorld.LastMessage()}\""; continue; }
@@ -52,7 +52,7 @@ public static class MerchantsJob
                 }
                 if (name.EndsWith("Huntsman"))
                 {
-                    LongshipJob.TakeAll("Coins");
+                    GameWorld.TakeAll("Coins");
                     GameWorld.Give("Coins", 44);
                     yield return $"  buy Bow with 44 Coins: bought {Buy(buy)}, {GameWorld.Count("Coins")} Coins kept";
                     GameWorld.Give("Coins", 256);
@@ -106,7 +106,7 @@ public static class MerchantsJob
         return GameWorld.Count("Coins") - before;
     }
 
-    static void Press(string method, params object[] args) => typeof(StoreGui).GetMethod(method, Any).Invoke(StoreGui.instance, args);
+    public static void Press(string method, params object[] args) => typeof(StoreGui).GetMethod(method, Any).Invoke(StoreGui.instance, args);
 
     // The panel fills its list again, as it does after a trade.
     static void Refill() => Press("FillList");
@@ -120,6 +120,6 @@ public static class MerchantsJob
 
     public static void Clean()
     {
-        foreach (string kind in Kinds) LongshipJob.TakeAll(kind);
+        foreach (string kind in Kinds) GameWorld.TakeAll(kind);
     }
 }

@@ -102,37 +102,29 @@ public static class RoggiJob
         viewer.m_visible = false;
         StoreGui store = StoreGui.instance;
         if (!store.m_rootPanel.activeSelf) return guide + ", store closed";
-        return guide + ", store open: " + string.Join(", ", Offers().Select(o => $"{o.m_stack} {o.m_prefab.name} {o.m_price}"));
+        return guide + ", store open: " + string.Join(", ", MerchantsJob.Offers().Select(o => $"{o.m_stack} {o.m_prefab.name} {o.m_price}"));
     }
-
-    static List<Trader.TradeItem> Offers() => (List<Trader.TradeItem>)typeof(StoreGui).GetField("m_items", Any).GetValue(StoreGui.instance);
 
     // Clicks the item in the store's list, then Buy.
     public static string Buy(string item)
     {
-        StoreGui store = StoreGui.instance;
-        typeof(StoreGui).GetMethod("SelectItem", Any).Invoke(store, new object[] { Offers().FindIndex(o => o.m_prefab.name == item), false });
-        typeof(StoreGui).GetMethod("BuySelectedItem", Any).Invoke(store, null);
+        MerchantsJob.Press("SelectItem", MerchantsJob.Offers().FindIndex(o => o.m_prefab.name == item), false);
+        MerchantsJob.Press("BuySelectedItem");
         return $"bag holds {Holds(item)} {item}, {Holds("Coins")} Coins";
     }
 
     public static string Sell()
     {
-        typeof(StoreGui).GetMethod("SellItem", Any).Invoke(StoreGui.instance, null);
+        MerchantsJob.Press("SellItem");
         return $"\"{GameWorld.LastMessage()}\", bag holds {Holds("Wood")} Wood, {Holds("Coins")} Coins";
     }
 
     static int Holds(string item) => Player.m_localPlayer.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
 
-    // The world's session restarts: Roggi's zone unloads, a new zone system loads the world, and
-    // the zone's objects are created again from their saved ZDOs.
+    // The world's session restarts, and the new zone system's frame looks for Roggi at the stones.
     public static GameObject Reload(GameObject roggi)
     {
-        ZDO zdo = roggi.GetComponent<ZNetView>().GetZDO();
-        Object.Destroy(roggi);
-        Object.Destroy(ZoneSystem.instance.gameObject);
-        GameWorld.LoadZones();
-        roggi = GameWorld.Scene.CreateObject(zdo);
+        roggi = GameWorld.Reload(roggi);
         Frame();
         return roggi;
     }

@@ -139,7 +139,7 @@ public static class VaultJob
         string file = VaultFile();
         string revision = File.ReadAllText(file + ".revision").Split(' ')[0];
         var lines = new List<string> { $"Close: saved {Path.GetRelativePath(Utils.SaveDataPath, file)} at revision {revision}" };
-        banker = Restart(banker);
+        banker = GameWorld.Reload(banker);
         Use(banker);
         lines.Add($"Reload the world and use the Banker: {Shown()}, {Holds()}");
         Press("Next");
@@ -151,16 +151,6 @@ public static class VaultJob
     // Where the host keeps the world's vault: in the stand-in save folder, beside its revision file.
     public static string VaultFile() => Path.Combine(World.GetWorldSavePath(FileHelpers.FileSource.Local), "DvergrQuartermaster",
         GameWorld.Net.GetWorldUID() + ".vault");
-
-    // The world session starts again: the Banker's zone unloads and loads again in a new zone system.
-    public static GameObject Restart(GameObject banker)
-    {
-        ZDO zdo = banker.GetComponent<ZNetView>().GetZDO();
-        Object.Destroy(banker);
-        Object.Destroy(ZoneSystem.instance.gameObject);
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        return GameWorld.Scene.CreateObject(zdo);
-    }
 
     // A client joins and uses the same vault through the host: it deposits, rearranges, withdraws,
     // turns the page and takes all.
@@ -180,41 +170,11 @@ public static class VaultJob
         return lines;
     });
 
-    // A second peer joins in-process with its own ZNet, routed RPC, character and profile, plays,
-    // closes the vault and leaves.
+    // A client joins once a frame on the host has its vault link listening for clients.
     public static List<string> AsClient(System.Func<Player, IEnumerable<string>> play)
     {
-        ZNet host = ZNet.instance;
-        ZRoutedRpc hostRpc = ZRoutedRpc.instance;
-        Player hostPlayer = Player.m_localPlayer;
-        PlayerProfile hostProfile = Game.instance.GetPlayerProfile();
-        InventoryGui.instance.Hide();
-        // A frame on the host: its vault link listens for clients.
         Frame();
-        ZNet client = new GameObject("_ZNetClient").AddComponent<ZNet>();
-        client.m_uid = 8003;
-        client.m_world = host.m_world;
-        var (atHost, _) = ZNet.Connect(host, client);
-        ZNet.instance = client;
-        ZRoutedRpc.instance = new ZRoutedRpc(client.GetUID(), false);
-        var profile = new PlayerProfile("guest");
-        Game.instance.SetPlayerProfile(profile);
-        Player guest = Object.Instantiate(GameWorld.Find("Player"), Spot + new Vector3(1f, 0f, -2f), Quaternion.identity).GetComponent<Player>();
-        guest.m_nview.GetZDO().Set("playerID", profile.GetPlayerID());
-        atHost.m_characterID = guest.m_nview.GetZDO().m_uid;
-        Player.m_localPlayer = guest;
-        try { return play(guest).ToList(); }
-        finally
-        {
-            InventoryGui.instance.Hide();
-            GameWorld.Scene.Destroy(guest.gameObject);
-            ZNet.instance = host;
-            ZRoutedRpc.instance = hostRpc;
-            Player.m_localPlayer = hostPlayer;
-            Game.instance.SetPlayerProfile(hostProfile);
-            host.m_peers.Remove(atHost);
-            Object.Destroy(client.gameObject);
-        }
+        return GameWorld.AsClient(Spot + new Vector3(1f, 0f, -2f), play);
     }
 
     // The engine's frame: the plug-in's LateUpdate runs, then the open container panel refreshes.
@@ -261,7 +221,6 @@ public static class VaultJob
 
     public static void Clean()
     {
-        Inventory bag = GameWorld.Player.GetInventory();
-        foreach (string kind in Kinds) bag.RemoveItem(Token(kind), bag.CountItems(Token(kind)));
+        foreach (string kind in Kinds) GameWorld.TakeAll(kind);
     }
 }
