@@ -41,7 +41,6 @@ internal static class QuartermasterSearch
             string filter = bar.Field.text.Trim();
             if (filter.Length == 0) QuartermasterPlugin.TurnBankPage(step);
             else QuartermasterPlugin.TurnBankPage(step, item => Matches(item, filter));
-            ShowPage(bar);
         });
     }
 
