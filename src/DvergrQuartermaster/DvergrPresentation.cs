@@ -118,8 +118,8 @@ namespace DvergrQuartermaster
                 var offset = clothing.transform.Find("equipoffset");
                 if (offset)
                 {
-                    copy.localPosition += offset.position;
-                    copy.localRotation *= offset.rotation;
+                    copy.localPosition += offset.localPosition;
+                    copy.localRotation *= offset.localRotation;
                 }
                 // Scripts and colliders are removed so the copy is only a visual.
                 foreach (var behaviour in copy.GetComponentsInChildren<MonoBehaviour>(true))

@@ -195,9 +195,7 @@ internal static class HostedVaultMoves
         Player.m_localPlayer.Message(MessageHud.MessageType.Center,
             placed > 0 ? "$msg_stackall " + placed : "$msg_stackall_none");
       if (Game.instance) Game.instance.IncrementPlayerStat(PlayerStatType.PlaceStacks, 1f);
-      // Without a message, the result is the total item count of the target rather than the number
-      // placed.
-      __result = message ? placed : __instance.CountItems(null);
+      __result = placed;
       return false;
     }
   }
