@@ -118,7 +118,7 @@ internal static class BankUpgradePayment
         if (tier < 1 || tier == int.MaxValue) return false;
         // A positive tier costs 250 per tier, capped at one page of 25 tiers (6250). Example: tier
         // 3 is 750 and tier 40 is 6250.
-        int remaining = signedTier < 0 ? 250 : (int)Math.Min(250L * tier, 6250L);
+        int remaining = signedTier < 0 ? BankCapacity.UpgradeCost : (int)Math.Min((long)BankCapacity.UpgradeCost * tier, 6250L);
         if (legacy)
         {
             // A legacy payment pays the whole amount due in its one coin.

@@ -26,7 +26,7 @@ namespace DvergrQuartermaster;
 internal sealed class DvergrBuildInvestment : MonoBehaviour
 {
     internal static readonly int IdentityHash =
-        StringExtensionMethods.GetStableHashCode("solrenia.dvergr.workshopIdentity");
+        StringExtensionMethods.GetStableHashCode(Identity);
     /// <summary>
     /// A record holding only the format byte 1, which Read parses as an empty dictionary: its
     /// length is 1, so (1 - 1) % 5 == 0, and the loop reads no entries.

@@ -191,9 +191,9 @@ internal static class ExpeditionHoldTravel
             // so no deck tracking follows.
             if (DvergrBuildInvestment.IsPlacementPending(zdo)) return null;
             string identity = zdo.GetString(
-                "solrenia.dvergr.expeditionHold.ship", "");
+                ExpeditionHold.ShipKey, "");
             if (!Guid.TryParseExact(identity, "N", out _)) return null;
-            ZDO hold = Find("Solrenia_DvergrExpeditionHold",
+            ZDO hold = Find(ExpeditionHold.Prefab,
                 identity) ?? CreateRoom(identity);
             return hold == null ? null
                 : (hold.GetPosition() + ExpeditionHold.Arrival,
@@ -203,8 +203,8 @@ internal static class ExpeditionHoldTravel
         // rescue fallback is the start-location point, or the hold's own arrival spot when that
         // point cannot be found.
         if (!IsAtLadder(zdo, player)) return null;
-        ZDO ship = Find("Solrenia_DvergrNomadLongship", zdo.GetString(
-            "solrenia.dvergr.expeditionHold.ship", ""));
+        ZDO ship = Find(NomadLongship.Prefab, zdo.GetString(
+            ExpeditionHold.ShipKey, ""));
         var rescue = RescuePoint();
         if (ship != null && LiveShip(ship.m_uid) != null)
         {
@@ -240,7 +240,7 @@ internal static class ExpeditionHoldTravel
     private static bool IsAtHatch(ZDO zdo, Vector3 position)
     {
         return zdo != null && zdo.GetPrefab() == StringExtensionMethods
-            .GetStableHashCode("Solrenia_DvergrNomadLongship")
+            .GetStableHashCode(NomadLongship.Prefab)
             && Vector3.Distance(position, NomadLongship.DeckPosition(zdo,
                 ExpeditionHold.DeckHatch)) < UseRadius;
     }
@@ -251,7 +251,7 @@ internal static class ExpeditionHoldTravel
     private static bool IsAtLadder(ZDO zdo, Vector3 position)
     {
         return zdo != null && zdo.GetPrefab() == StringExtensionMethods
-            .GetStableHashCode("Solrenia_DvergrExpeditionHold")
+            .GetStableHashCode(ExpeditionHold.Prefab)
             && Vector3.Distance(position, zdo.GetPosition()
                 + ExpeditionHold.ExitLadder) < UseRadius;
     }
@@ -264,7 +264,7 @@ internal static class ExpeditionHoldTravel
     {
         ZDO zdo = ZDOMan.instance.GetZDO(id);
         return zdo != null && zdo.GetPrefab() == StringExtensionMethods
-            .GetStableHashCode("Solrenia_DvergrNomadLongship")
+            .GetStableHashCode(NomadLongship.Prefab)
             && zdo.GetFloat(ZDOVars.s_health, 1f) > 0f ? zdo : null;
     }
 
@@ -279,11 +279,11 @@ internal static class ExpeditionHoldTravel
         foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(
             ZDOExtraData.Type.String,
             StringExtensionMethods.GetStableHashCode(
-                "solrenia.dvergr.expeditionHold.ship")))
+                ExpeditionHold.ShipKey)))
         {
             ZDO zdo = ZDOMan.instance.GetZDO(id);
             if (zdo != null && zdo.GetPrefab() == prefabHash
-                && zdo.GetString("solrenia.dvergr.expeditionHold.ship", "")
+                && zdo.GetString(ExpeditionHold.ShipKey, "")
                     == identity)
                 return zdo;
         }
@@ -297,19 +297,19 @@ internal static class ExpeditionHoldTravel
     private static ZDO CreateRoom(string identity)
     {
         GameObject prefab = DvergrContent.Find(
-            "Solrenia_DvergrExpeditionHold");
+            ExpeditionHold.Prefab);
         if (!prefab) return null;
         HashSet<int> occupied = [];
         int prefabHash = StringExtensionMethods.GetStableHashCode(
-            "Solrenia_DvergrExpeditionHold");
+            ExpeditionHold.Prefab);
         int roomHash = StringExtensionMethods.GetStableHashCode(
-            "solrenia.dvergr.expeditionHold.room");
+            ExpeditionHold.RoomSlot);
         foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(
             ZDOExtraData.Type.Int, roomHash))
         {
             ZDO zdo = ZDOMan.instance.GetZDO(id);
             if (zdo != null && zdo.GetPrefab() == prefabHash)
-                occupied.Add(zdo.GetInt("solrenia.dvergr.expeditionHold.room"));
+                occupied.Add(zdo.GetInt(ExpeditionHold.RoomSlot));
         }
         for (int room = 1; room <= GridWidth * GridWidth;
             room++)
@@ -328,8 +328,8 @@ internal static class ExpeditionHoldTravel
                 return null;
             }
             // Find and later CreateRoom calls read back these two values.
-            zdo.Set("solrenia.dvergr.expeditionHold.ship", identity);
-            zdo.Set("solrenia.dvergr.expeditionHold.room", room);
+            zdo.Set(ExpeditionHold.ShipKey, identity);
+            zdo.Set(ExpeditionHold.RoomSlot, room);
             return zdo;
         }
         return null;

@@ -134,7 +134,7 @@ internal sealed class NomadLongship : MonoBehaviour
         Vector3 seat = bench.TransformPoint(bounds.center.x + end * bounds.size.x * 0.26f, bounds.max.y, bounds.center.z);
         // Lowered 0.5 along the hull's up, the same as RoggiSitting.HipHeight, which lifts the hip
         // 0.5 above the root. This puts the hip on the seat.
-        Vector3 local = ship.transform.InverseTransformPoint(seat - ship.transform.up * 0.5f);
+        Vector3 local = ship.transform.InverseTransformPoint(seat - ship.transform.up * RoggiSitting.HipHeight);
         // The bench's yaw relative to the hull, so the sitter faces along the bench whatever way
         // the hull is turned.
         Quaternion relative = Quaternion.Inverse(ship.transform.rotation) * bench.rotation;

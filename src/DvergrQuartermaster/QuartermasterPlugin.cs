@@ -604,7 +604,7 @@ namespace DvergrQuartermaster
             // match the host's current encoding of the page, so a client acting on a stale view is
             // refused.
             if (instance.pendingWithdrawals.ContainsKey(owner) ||
-                instance.pendingWithdrawals.Count >= 1024 ||
+                instance.pendingWithdrawals.Count >= SharedVaultReceipt.MaxPending ||
                 !SharedVaultReceipt.Digest(instance.EncodeBankPage(page))
                     .AsSpan().SequenceEqual(expectedDigest))
             {
@@ -624,7 +624,7 @@ namespace DvergrQuartermaster
             var payload = new ZPackage();
             item.Save(payload);
             byte[] encodedItem = payload.GetArray();
-            if (encodedItem.LongLength > 16384) return null;
+            if (encodedItem.LongLength > SharedVaultReceipt.MaxItemBytes) return null;
             var receipt = new SharedVaultReceipt(Guid.NewGuid(), encodedItem, false);
             int index = items.IndexOf(stack);
             // The index is taken before removal so a failed save puts the stack back at its
@@ -652,7 +652,7 @@ namespace DvergrQuartermaster
         {
             instance.EnsureVault();
             if (instance.pendingWithdrawals.ContainsKey(owner) ||
-                instance.pendingWithdrawals.Count >= 1024 ||
+                instance.pendingWithdrawals.Count >= SharedVaultReceipt.MaxPending ||
                 !SharedVaultReceipt.Digest(instance.EncodeBankPage(page))
                     .AsSpan().SequenceEqual(expectedDigest))
             {
@@ -678,8 +678,8 @@ namespace DvergrQuartermaster
                     stack, request.Quantity);
                 // Each item is at most 16384 bytes. The batch is at most 480 KiB, counting 4 bytes
                 // ahead of each entry.
-                if (encoded.LongLength > 16384 ||
-                    (long)payload.Size() + 4 + encoded.LongLength > 480 * 1024)
+                if (encoded.LongLength > SharedVaultReceipt.MaxItemBytes ||
+                    (long)payload.Size() + 4 + encoded.LongLength > VaultBatch.MaxPayloadBytes)
                     return null;
                 payload.Write(encoded);
                 changes.Add((stack, stack.m_stack, request.Quantity));
