@@ -154,7 +154,7 @@ internal sealed class DvergrBuildInvestment : MonoBehaviour
         private static void Postfix(Piece __instance)
         {
             // Only the owning peer, and only for pieces placed by a player, writes the records.
-            if (!__instance.TryGetComponent(out DvergrBuildInvestment? requirement) ||
+            if (!__instance.TryGetComponent(out DvergrBuildInvestment? _) ||
                 !__instance.TryGetComponent(out ZNetView? view) || !view.IsOwner() ||
                 !__instance.IsPlacedByPlayer()) return;
             var zdo = view.GetZDO();

@@ -88,7 +88,7 @@ namespace DvergrQuartermaster
         {
             ItemDrop.ItemData item = FirstSale(player, gui.m_coinPrefab, out int amount, out int payout);
             if (item == null || !gui.m_coinPrefab) return false;
-            if (!PaySale(gui, player, item, amount, payout, item.m_worldLevel, item.m_cheated, out string sold, shop == Shop.Goods)) return false;
+            if (!PaySale(gui, player, item, amount, payout, item.m_worldLevel, item.m_cheated, out _, shop == Shop.Goods)) return false;
             PlayVoice();
             return true;
         }

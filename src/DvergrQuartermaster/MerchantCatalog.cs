@@ -156,7 +156,7 @@ internal static class MerchantCatalog
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (GameObject pieceObject in cultivator.m_pieces)
         {
-            if (!pieceObject || !pieceObject.TryGetComponent(out Plant plant) ||
+            if (!pieceObject || !pieceObject.TryGetComponent(out Plant _) ||
                 !pieceObject.TryGetComponent(out Piece piece)) continue;
 
             foreach (Piece.Requirement requirement in piece.m_resources)

@@ -555,7 +555,7 @@ namespace DvergrQuartermaster
             if (BankCapacity.PageHeight(instance.tier, page) == 0)
                 throw new ArgumentOutOfRangeException(nameof(page));
             return instance.bankPages.FindMatchingPage(page, search.Direction,
-                (Func<ItemDrop.ItemData, bool>)search.Matches);
+                search.Matches);
         }
 
         Inventory GetBankPage(int page)

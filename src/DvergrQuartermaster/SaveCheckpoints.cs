@@ -19,7 +19,6 @@ internal sealed class SaveFileCheckpoint
     internal static SaveFileCheckpoint Open(string path) => new(path);
 
     // Null when no file exists. The revision is taken only on AcceptRead.
-    // Null when no file exists. The revision is taken only on AcceptRead.
     internal FileStream OpenRead()
     {
         read = new SaveRevision(0, "-");

@@ -94,8 +94,7 @@ internal static class Files
         if (string.IsNullOrEmpty(name)) return null;
         if (Audio.TryGetValue(name, out AudioClip cached)) return cached;
 
-        byte[] bytes = host.ReadAsset("sounds/" + name + ".wav");
-        using MemoryStream stream = new(bytes);
+        using MemoryStream stream = new(host.ReadAsset("sounds/" + name + ".wav"));
         using BinaryReader reader = new(stream);
         if (ReadChunkId(reader) != "RIFF") throw new InvalidDataException("Invalid WAV for " + name + ".");
         // The RIFF size is skipped; each chunk's own size bounds the reads instead.
