@@ -72,9 +72,9 @@ internal sealed class BankPageSearch
         if (remaining < 8 || remaining > MaxBytes || remaining % 4 != 0) return false;
         int direction = package.ReadInt();
         if (direction is not (1 or -1)) return false;
-        HashSet<int> values = [];
-        while (package.GetPos() < package.Size()) values.Add(package.ReadInt());
-        search = new BankPageSearch(direction, values);
+        HashSet<int> hashes = [];
+        while (package.GetPos() < package.Size()) hashes.Add(package.ReadInt());
+        search = new BankPageSearch(direction, hashes);
         return true;
     }
 }
@@ -109,8 +109,8 @@ internal static class BankUpgradePayment
         if (!legacy && (entryBytes < EntrySize || entryBytes % EntrySize != 0 || entryBytes / EntrySize > byte.MaxValue + 1))
             return false;
 
-        ZPackage read = new(bytes);
-        int signedTier = read.ReadInt();
+        ZPackage package = new(bytes);
+        int signedTier = package.ReadInt();
         // int.MinValue is refused because Math.Abs throws on it; legacy payments must carry a
         // positive tier.
         if (signedTier == int.MinValue || legacy && signedTier < 0) return false;
@@ -122,15 +122,15 @@ internal static class BankUpgradePayment
         if (legacy)
         {
             // A legacy payment pays the whole amount due in its one coin.
-            coins = new Dictionary<byte, int>(1) { [read.ReadByte()] = remaining };
+            coins = new Dictionary<byte, int>(1) { [package.ReadByte()] = remaining };
             return true;
         }
 
         Dictionary<byte, int> requested = [];
-        while (read.GetPos() < read.Size())
+        while (package.GetPos() < package.Size())
         {
-            byte id = read.ReadByte();
-            int amount = read.ReadInt();
+            byte id = package.ReadByte();
+            int amount = package.ReadInt();
             // Each amount must be positive and no more than what is still due, and each coin id
             // may appear only once.
             if (amount <= 0 || amount > remaining || !requested.TryAdd(id, amount))

@@ -129,10 +129,10 @@ internal sealed class HostVaultTransfer
           PlayerData.GetValue(profile) is not byte[] bytes) return false;
       // The marker is the `ZPackage` encoding of the key followed by the id in "N" form (32 hex
       // digits, no hyphens). It is searched for as one contiguous byte sequence.
-      var request = new ZPackage();
-      request.Write(Key(world));
-      request.Write(Id.ToString("N"));
-      applied = bytes.AsSpan().IndexOf(request.GetArray()) >= 0;
+      var marker = new ZPackage();
+      marker.Write(Key(world));
+      marker.Write(Id.ToString("N"));
+      applied = bytes.AsSpan().IndexOf(marker.GetArray()) >= 0;
       return true;
     }
     finally

@@ -45,7 +45,7 @@ internal static class HostedVaultMoves
     if (from == to) return 0;
     // With `matchingOnly`, only items whose drop prefab already appears somewhere in the target
     // are moved.
-    var targetShapes = matchingOnly
+    var targetPrefabs = matchingOnly
         ? to.GetAllItems().Select(item => item.m_dropPrefab).ToHashSet()
         : null;
     // A selected item is moved alone, and it skips the row limit checked below.
@@ -59,7 +59,7 @@ internal static class HostedVaultMoves
     foreach (var item in items)
     {
       if (!CanMove(item) || (selected is null && item.m_gridPos.y >= transferRows) ||
-          (targetShapes is not null && !targetShapes.Contains(item.m_dropPrefab)) ||
+          (targetPrefabs is not null && !targetPrefabs.Contains(item.m_dropPrefab)) ||
           !from.ContainsItem(item)) continue;
       // `Stage` returns how many items from the stack were accepted, which may be fewer than the
       // stack. With `preferSourceSlots`, the item's current grid position is passed as its

@@ -400,17 +400,17 @@ namespace DvergrQuartermaster
                     foreach (var collider in prefab.GetComponentsInChildren<Collider>(true))
                         if (!collider.isTrigger) collider.enabled = false;
                 }
-                BoxCollider collider_ = prefab.AddComponent<BoxCollider>();
+                BoxCollider box = prefab.AddComponent<BoxCollider>();
                 // Centre 0.75 and height 1.5 put the box's base at the piece origin.
-                collider_.center = new Vector3(0f, 0.75f, 0f);
-                collider_.size = new Vector3(0.65f, 1.5f, 0.65f);
+                box.center = new Vector3(0f, 0.75f, 0f);
+                box.size = new Vector3(0.65f, 1.5f, 0.65f);
                 DvergrPresentation.Dress(visual,
                     source.GetComponent<VisEquipment>(), role);
                 // World-only pieces get no build investment and go to the prefab list, not the
                 // hammer.
                 if (worldOnly)
                 {
-                    Roggi.Seat(prefab, visual, collider_);
+                    Roggi.Seat(prefab, visual, box);
                 }
                 else if (SystemInfo.graphicsDeviceType !=
                          GraphicsDeviceType.Null)

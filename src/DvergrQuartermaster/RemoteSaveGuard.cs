@@ -107,8 +107,8 @@ internal static class RemoteSaveGuard
         int id = request.ReadInt();
         ZDOID bankID = request.ReadZDOID();
         // Accepted only from a player whose ZDO is near that banker.
-        if (!SharedVaultLink.TryGetPlayer(peer, out _, out ZDO returned) ||
-            !SharedVaultLink.NearQuartermaster(bankID, returned))
+        if (!SharedVaultLink.TryGetPlayer(peer, out _, out ZDO player) ||
+            !SharedVaultLink.NearQuartermaster(bankID, player))
         {
             return;
         }

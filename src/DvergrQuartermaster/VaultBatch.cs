@@ -27,14 +27,14 @@ internal static class VaultBatch
 	internal static VaultInventoryPlan PlanStackDeposit(Inventory vault, List<ItemDrop.ItemData> incoming)
 	{
 		HashSet<GameObject> vaultPrefabs = vault.GetAllItems().Select(item => item.m_dropPrefab).ToHashSet();
-		VaultInventoryPlan inventory = new(vault);
+		VaultInventoryPlan plan = new(vault);
 		foreach (ItemDrop.ItemData item in incoming)
 		{
-			if (vaultPrefabs.Contains(item.m_dropPrefab) && inventory.Stage(item, item.m_stack) == item.m_stack)
+			if (vaultPrefabs.Contains(item.m_dropPrefab) && plan.Stage(item, item.m_stack) == item.m_stack)
 				continue;
 			return null;
 		}
-		return inventory;
+		return plan;
 	}
 
 	/// <summary>
