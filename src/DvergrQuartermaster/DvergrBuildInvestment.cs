@@ -193,13 +193,13 @@ internal sealed class DvergrBuildInvestment : MonoBehaviour
         {
             if (__state.Coins == null || placed == null || !placed.IsOwner()) return;
             var after = CountCoins(__instance);
-            // Here before holds the count after consumption. A level that keeps fewer coins
-            // records the difference, and a level that vanished keeps its full snapshot amount.
+            // A level that keeps fewer coins records the difference, and a level that vanished
+            // keeps its full snapshot amount.
             // Example: snapshot {2:300, 3:50} and after {2:100} give {2:200, 3:50}.
-            foreach (var (level, before) in after)
+            foreach (var (level, remaining) in after)
             {
                 if (!__state.Coins.TryGetValue(level, out var coins)) continue;
-                if (before < coins) __state.Coins[level] = coins - before;
+                if (remaining < coins) __state.Coins[level] = coins - remaining;
                 else __state.Coins.Remove(level);
             }
 
@@ -359,7 +359,7 @@ internal sealed class DvergrBuildInvestment : MonoBehaviour
             destination[level] = destination.GetValueOrDefault(level) + amount;
     }
 
-    internal static byte[] Refund(ZDO zdo, Piece recipe, byte[] upgrades,
+    internal static byte[] Refund(ZDO zdo, Piece piece, byte[] upgrades,
         byte[] recordedPlacement)
     {
         // A non-empty caller record wins over the ZDO's own.
@@ -373,7 +373,7 @@ internal sealed class DvergrBuildInvestment : MonoBehaviour
         if (placement == null &&
             zdo.GetLong(ZDOVars.s_creator) != 0 &&
             zdo.GetInt(ZDOVars.s_cheated) != 2 &&
-            recipe.m_resources is [{ m_amount: > 0 } cost])
+            piece.m_resources is [{ m_amount: > 0 } cost])
             coins[(byte)Game.m_worldLevel] = cost.m_amount;
         Merge(coins, Read(upgrades));
         return Write(coins);

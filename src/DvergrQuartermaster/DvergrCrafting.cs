@@ -197,12 +197,12 @@ internal sealed class DvergrCrafting : MonoBehaviour
             Tell(player, "This Dvergr is fully upgraded.");
             return;
         }
-        string name = station.GetHoverName();
+        string stationName = station.GetHoverName();
         // The popup buttons can fire more than once. The flag makes only the first answer pop the
         // popup and act on it.
         bool answered = false;
         UnifiedPopup.Push(new YesNoPopup(
-            "Upgrade " + name,
+            "Upgrade " + stationName,
             $"Raise the crafting level to {level + 1} for {Price} Coins?",
             () =>
             {

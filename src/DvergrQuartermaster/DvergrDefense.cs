@@ -114,20 +114,20 @@ internal sealed class DvergrDefense : MonoBehaviour
     private void Update()
     {
         if (!view || !view.IsValid()) return;
-        ZDO blueprint = view.GetZDO();
+        ZDO zdo = view.GetZDO();
         if (animator)
         {
             // Runs on every client, turning the model toward the synced facing at up to 240
             // degrees per second.
             DvergrPresentation.MaintainIdlePose(animator);
-            float pose = blueprint.GetFloat(Facing, transform.eulerAngles.y);
+            float pose = zdo.GetFloat(Facing, transform.eulerAngles.y);
             animator.transform.rotation = Quaternion.RotateTowards(
                 animator.transform.rotation, Quaternion.Euler(0f, pose, 0f), Time.deltaTime * 240f);
         }
         // Only the owner scans, and at most every 0.25 s. Pending and refunded placements never
         // fire.
-        if (!view.IsOwner() || Time.time < nextScan || DvergrBuildInvestment.IsPlacementPending(blueprint) ||
-            DvergrBuildInvestment.IsRefunded(blueprint) || !IsUnlocked) return;
+        if (!view.IsOwner() || Time.time < nextScan || DvergrBuildInvestment.IsPlacementPending(zdo) ||
+            DvergrBuildInvestment.IsRefunded(zdo) || !IsUnlocked) return;
         nextScan = Time.time + 0.25f;
         // The current target is kept while it is still hostile, in range and in line of sight.
         if (!CanHit(target)) target = FindTarget();
@@ -138,15 +138,15 @@ internal sealed class DvergrDefense : MonoBehaviour
         // there yet, so the facing is not held back by the visible model.
         float bearing = Mathf.Atan2(offset.x, offset.z) * Mathf.Rad2Deg;
         // Facing is written only when it changes by more than 1 degree, which limits ZDO writes.
-        if (Mathf.Abs(Mathf.DeltaAngle(blueprint.GetFloat(Facing, transform.eulerAngles.y), bearing)) > 1f)
-            blueprint.Set(Facing, bearing);
+        if (Mathf.Abs(Mathf.DeltaAngle(zdo.GetFloat(Facing, transform.eulerAngles.y), bearing)) > 1f)
+            zdo.Set(Facing, bearing);
         // The guard holds fire until the visible model is within 16 degrees of the target bearing.
         if (animator && Mathf.Abs(Mathf.DeltaAngle(animator.transform.eulerAngles.y, bearing)) > 16f) return;
         long tick = ZNet.instance.GetTime().Ticks;
-        if (tick < blueprint.GetLong(ReadyAt, 0L)) return;
+        if (tick < zdo.GetLong(ReadyAt, 0L)) return;
         // The cooldown is in network-time ticks. For a crossbow, 3.4 s × 10,000,000 ticks per
         // second gives 34,000,000 ticks.
-        blueprint.Set(ReadyAt, tick + (long)(Cooldown * TimeSpan.TicksPerSecond));
+        zdo.Set(ReadyAt, tick + (long)(Cooldown * TimeSpan.TicksPerSecond));
 
         HitData hit = new() { m_point = point, m_dir = offset.normalized, m_ranged = true, m_pushForce = 5f };
         switch (kind)

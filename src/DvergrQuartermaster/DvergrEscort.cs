@@ -70,14 +70,14 @@ namespace DvergrQuartermaster
             void Register(string id,string name,string donorId,string staffId,GlobalKeys? boss,int price,float health,
                 float distance,float cooldown,bool follows){
                 var donor=DvergrContent.Find(donorId); var player=staffId==null?null:DvergrContent.Find("Player");
-                var rig=staffId==null?null:DvergrContent.Find(staffId);
-                if(!donor||(staffId!=null&&(!player||!rig))) {Debug.LogError($"[Dvergr Allies] Missing native combat assets for {name}.");return;}
-                var e=DvergrContent.Clone(id,donor); var role=e.AddComponent<DvergrEscort>();
+                var staffItem=staffId==null?null:DvergrContent.Find(staffId);
+                if(!donor||(staffId!=null&&(!player||!staffItem))) {Debug.LogError($"[Dvergr Allies] Missing native combat assets for {name}.");return;}
+                var prefab=DvergrContent.Clone(id,donor); var role=prefab.AddComponent<DvergrEscort>();
                 role.mobile=follows;role.staff=staffId;role.range=distance;role.interval=cooldown;
-                var humanoid=e.GetComponent<Humanoid>(); humanoid.m_health=health;humanoid.m_name=name;
-                foreach(var drop in e.GetComponents<CharacterDrop>()) UnityEngine.Object.DestroyImmediate(drop);
-                foreach(var talk in e.GetComponentsInChildren<NpcTalk>(true)) UnityEngine.Object.DestroyImmediate(talk);
-                var ai=e.GetComponent<MonsterAI>();ai.m_aggravatable=false;ai.m_attackPlayerObjects=false;
+                var humanoid=prefab.GetComponent<Humanoid>(); humanoid.m_health=health;humanoid.m_name=name;
+                foreach(var drop in prefab.GetComponents<CharacterDrop>()) UnityEngine.Object.DestroyImmediate(drop);
+                foreach(var talk in prefab.GetComponentsInChildren<NpcTalk>(true)) UnityEngine.Object.DestroyImmediate(talk);
+                var ai=prefab.GetComponent<MonsterAI>();ai.m_aggravatable=false;ai.m_attackPlayerObjects=false;
                 // View range is raised to at least the attack distance; stationary mages see in a
                 // 180-degree arc.
                 ai.m_alertRange=26;ai.m_viewRange=Mathf.Max(ai.m_viewRange,distance);if(!follows)ai.m_viewAngle=180;
@@ -85,18 +85,18 @@ namespace DvergrQuartermaster
                 // its own.
                 ai.m_maxChaseDistance=0;ai.m_minAttackInterval=cooldown;ai.m_fleeIfHurtWhenTargetCantBeReached=false;
                 ai.m_fleeIfLowHealth=0;
-                var animator=e.GetComponentInChildren<Animator>(true);
+                var animator=prefab.GetComponentInChildren<Animator>(true);
                 // Staff users take the player's animator controller and keep only the first
                 // DvergerSuit default item plus the staff; First throws if no such item exists.
-                if(rig){
+                if(staffItem){
                     animator.runtimeAnimatorController=player.GetComponentInChildren<Animator>(true).runtimeAnimatorController;
-                    humanoid.m_defaultItems=[humanoid.m_defaultItems.First(item=>item.name.StartsWith("DvergerSuit",StringComparison.Ordinal)),rig];
+                    humanoid.m_defaultItems=[humanoid.m_defaultItems.First(item=>item.name.StartsWith("DvergerSuit",StringComparison.Ordinal)),staffItem];
                     humanoid.m_randomWeapon=[];humanoid.m_randomSets=[];
                 }
                 // Stationary mages have their horizontal position frozen, so they can only turn
                 // and fall.
-                if(!follows) e.GetComponent<Rigidbody>().constraints|=RigidbodyConstraints.FreezePositionX|RigidbodyConstraints.FreezePositionZ;
-                var piece=e.AddComponent<Piece>(); var sign=DvergrContent.Find("sign").GetComponent<Piece>();
+                if(!follows) prefab.GetComponent<Rigidbody>().constraints|=RigidbodyConstraints.FreezePositionX|RigidbodyConstraints.FreezePositionZ;
+                var piece=prefab.AddComponent<Piece>(); var sign=DvergrContent.Find("sign").GetComponent<Piece>();
                 piece.m_name=name;piece.m_description=follows?"Follows and protects the player who hires it. Use to switch between follow and hold.":"Holds this position and defends it with a staff.";
                 // Any boss other than Bonemass gets the Moder text.
                 if(boss.HasValue)piece.m_description+=boss==GlobalKeys.defeated_bonemass?" Defeat Bonemass to hire.":" Defeat Moder to hire.";
@@ -106,19 +106,19 @@ namespace DvergrQuartermaster
                 piece.m_resources=[new(){m_resItem=DvergrContent.Find("Coins").GetComponent<ItemDrop>(),m_amount=price,m_recover=false}];
                 piece.m_placeEffect=sign.m_placeEffect;piece.m_icon=sign.m_icon;piece.m_canBeRemoved=true;
                 piece.m_clipEverything=true;piece.m_notOnTiltingSurface=true;
-                var requirement=e.AddComponent<DvergrBuildInvestment>();
+                var requirement=prefab.AddComponent<DvergrBuildInvestment>();
                 if(boss!=null) requirement.RequireBoss(boss.Value,boss==GlobalKeys.defeated_bonemass?"Defeat Bonemass before hiring this Dvergr.":"Defeat Moder before hiring this Dvergr.");
                 // Portraits are skipped with no graphics device. The copied model has every
                 // MonoBehaviour stripped, is dressed for its role and passed to the icon callback,
                 // and is destroyed in finally even if the callback throws.
-                if(SystemInfo.graphicsDeviceType!=GraphicsDeviceType.Null){var portrait=UnityEngine.Object.Instantiate(animator.gameObject,e.transform,false);try{
-                    portrait.name="Dvergr portrait";foreach(var brain in portrait.GetComponentsInChildren<MonoBehaviour>(true))UnityEngine.Object.DestroyImmediate(brain);
+                if(SystemInfo.graphicsDeviceType!=GraphicsDeviceType.Null){var portrait=UnityEngine.Object.Instantiate(animator.gameObject,prefab.transform,false);try{
+                    portrait.name="Dvergr portrait";foreach(var behaviour in portrait.GetComponentsInChildren<MonoBehaviour>(true))UnityEngine.Object.DestroyImmediate(behaviour);
                     // StaffIceShards selects the frost look, StaffFireball the ember look, and no
                     // staff the crossbow look.
-                    var visible=donor.GetComponent<VisEquipment>();DvergrPresentation.Dress(portrait,visible,staffId=="StaffIceShards"?DvergrPresentation.Role.FrostMage:staffId=="StaffFireball"?DvergrPresentation.Role.EmberMage:DvergrPresentation.Role.Guard);
+                    var equipment=donor.GetComponent<VisEquipment>();DvergrPresentation.Dress(portrait,equipment,staffId=="StaffIceShards"?DvergrPresentation.Role.FrostMage:staffId=="StaffFireball"?DvergrPresentation.Role.EmberMage:DvergrPresentation.Role.Guard);
                     icon(piece,portrait);
                 }finally{UnityEngine.Object.DestroyImmediate(portrait);}}
-                DvergrContent.AddHammerPiece(e);
+                DvergrContent.AddHammerPiece(prefab);
             }
             // Arguments are price, health, range, cooldown and follows; the crossbow escort costs
             // 1800 coins, has 460 health, 25 m range and a 3.4 s cooldown, and needs no boss.
@@ -168,12 +168,12 @@ namespace DvergrQuartermaster
             body.SetMoveDir(Vector3.zero);
             // No new target search during an attack or within 0.2 s of the last one.
             if(body.InAttack()||Time.time<nextCast)return false;nextCast=Time.time+.2f;
-            // velocity holds the best squared distance, starting at range squared. With range 20
+            // bestDistance holds the best squared distance, starting at range squared. With range 20
             // it starts at 400; a hostile at 10 m (100) beats one at 15 m (225), and anything
             // beyond 20 m is ignored.
-            nearby.Clear();Character.GetCharactersInRange(transform.position,range,nearby);Character target=null;float velocity=range*range;
+            nearby.Clear();Character.GetCharactersInRange(transform.position,range,nearby);Character target=null;float bestDistance=range*range;
             foreach(var candidate in nearby){var distance=(candidate.transform.position-transform.position).sqrMagnitude;
-                if(distance<velocity&&DvergrDefense.Hostile(candidate)&&brain.CanSeeTarget(candidate)){target=candidate;velocity=distance;}}
+                if(distance<bestDistance&&DvergrDefense.Hostile(candidate)&&brain.CanSeeTarget(candidate)){target=candidate;bestDistance=distance;}}
             // With no target, the alert is cleared as well.
             Target(brain)=target;SetAlerted(brain,target);if(!target)return false;
             var aim=target.GetCenterPoint()-body.GetCenterPoint();var flat=Vector3.ProjectOnPlane(aim,Vector3.up);

@@ -116,7 +116,7 @@ internal static class WorkshopExchange
     {
         long world = ZNet.instance.GetWorldUID();
         if (player.m_customData.ContainsKey(Pending(world))) { Tell(player, "Your last Dvergr transaction is still pending."); Send(player); return false; }
-        Guid prior = Guid.Empty; if (player.m_customData.TryGetValue(Settled(world), out string v) && !Guid.TryParseExact(v, "N", out prior)) { Tell(player, "The character's Dvergr payment records could not be read."); return false; }
+        Guid prior = Guid.Empty; if (player.m_customData.TryGetValue(Settled(world), out string settledId) && !Guid.TryParseExact(settledId, "N", out prior)) { Tell(player, "The character's Dvergr payment records could not be read."); return false; }
         byte[] coins = placement ?? DvergrBuildInvestment.NoPayment;
         Guid id = Guid.NewGuid();
         // Starts as Pending, so an exception inside the save leaves it not Ready, and the
@@ -130,10 +130,10 @@ internal static class WorkshopExchange
                     // Only upgrades take coins here. Placement coins arrive as an argument, and
                     // removals carry NoPayment, which the server requires to read back as empty.
                     if (type != WorkshopLedger.Action.Upgrade) return true;
-                    if (!TradeCoins.Debit(player.GetInventory(), Price, Game.m_worldLevel, out var refund)) return false;
+                    if (!TradeCoins.Debit(player.GetInventory(), Price, Game.m_worldLevel, out var paid)) return false;
                     // The coins Debit reports become the request's payment. The server accepts an
                     // upgrade only if they sum exactly to Price.
-                    coins = DvergrBuildInvestment.Write(refund);
+                    coins = DvergrBuildInvestment.Write(paid);
                     return true;
                 },
                 () =>
@@ -228,7 +228,7 @@ internal static class WorkshopExchange
             {
                 // The paid coins must equal the piece's single recipe entry, and the boss
                 // requirement must be met.
-                var resources = prefab.GetComponent<Piece>(); bool valid = resources.m_resources.Length == 1 && resources.m_resources[0].m_amount == paidCoins && build.BossDefeated;
+                var piece = prefab.GetComponent<Piece>(); bool valid = piece.m_resources.Length == 1 && piece.m_resources[0].m_amount == paidCoins && build.BossDefeated;
                 bool unlocked = !prefab.TryGetComponent(out DvergrDefense defense) || defense.IsUnlocked;
                 // A rejected placement is still recorded, but marked removed, and the coins go
                 // back through the default Returned result.
