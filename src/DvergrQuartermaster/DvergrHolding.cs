@@ -101,10 +101,10 @@ namespace DvergrQuartermaster
             // Wielded items ride on the hand bone and follow its animation. The others hang from
             // the model root and are placed by Pose every frame.
             display.SetParent(makeWieldable ? rightArm.Hand : model, false);
-            Vector3 sourceScale = display.parent.lossyScale;
+            Vector3 parentScale = display.parent.lossyScale;
             // This cancels the parent's world scale so the copy starts at its own world size. A
             // parent scale of 0.5 gives a local scale of 2.
-            display.localScale = new(1f / sourceScale.x, 1f / sourceScale.y, 1f / sourceScale.z);
+            display.localScale = new(1f / parentScale.x, 1f / parentScale.y, 1f / parentScale.z);
             if (!CopyMeshes(source ? source : tool.transform, display, out Bounds shape)) { DestroyImmediate(display.gameObject); return; }
             // A size of 0 (crossbow and staffs) keeps the held item at its natural size.
             if (size > 0f)
@@ -121,18 +121,18 @@ namespace DvergrQuartermaster
             holding.torso = DvergrPresentation.FindPart(model, "spine3");
             holding.meshCenter = shape.center;
             holding.meshExtents = shape.extents;
-            Vector3 size3 = shape.size;
+            Vector3 shapeSize = shape.size;
             // The longest bounds axis is taken as the shaft. On a tie between x and y, y wins, and
             // z wins only when strictly longer. The sign points from the pivot toward the side
             // where most of the mesh lies.
-            int axis = size3.x > size3.y ? 0 : 1;
-            if (size3.z > size3[axis]) axis = 2;
+            int axis = shapeSize.x > shapeSize.y ? 0 : 1;
+            if (shapeSize.z > shapeSize[axis]) axis = 2;
             Vector3 shaft = Vector3.zero;
             shaft[axis] = shape.center[axis] < 0f ? -1f : 1f;
             holding.shaftDirection = shaft;
             // The support hand grips 26% of the shaft length out from the pivot. A 1.0 long tool
             // puts it 0.26 along the shaft.
-            holding.supportGrip = shaft * size3[axis] * 0.26f;
+            holding.supportGrip = shaft * shapeSize[axis] * 0.26f;
         }
 
         //Lower LOD tiers are skipped so only the most detailed meshes are copied.
@@ -140,7 +140,7 @@ namespace DvergrQuartermaster
         {
             bounds = default;
             // Returns false when nothing was copied, and the caller then discards the display.
-            bool first = false;
+            bool copiedAny = false;
             HashSet<Renderer> lowerLod = new();
             foreach (LODGroup group in source.GetComponentsInChildren<LODGroup>(true))
             {
@@ -172,9 +172,9 @@ namespace DvergrQuartermaster
                 local.extents = new(Mathf.Abs(relative.m00) * extents.x + Mathf.Abs(relative.m01) * extents.y + Mathf.Abs(relative.m02) * extents.z,
                     Mathf.Abs(relative.m10) * extents.x + Mathf.Abs(relative.m11) * extents.y + Mathf.Abs(relative.m12) * extents.z,
                     Mathf.Abs(relative.m20) * extents.x + Mathf.Abs(relative.m21) * extents.y + Mathf.Abs(relative.m22) * extents.z);
-                if (first) bounds.Encapsulate(local); else { bounds = local; first = true; }
+                if (copiedAny) bounds.Encapsulate(local); else { bounds = local; copiedAny = true; }
             }
-            return first;
+            return copiedAny;
         }
 
         void Start()
@@ -213,35 +213,35 @@ namespace DvergrQuartermaster
             Vector3 side = body.right * shoulderSide, up = body.up, front = body.forward, chest = torso.position;
             // These points serve only as elbow hints, out to the side and below the chest, so the
             // elbows bend outward and down.
-            Vector3 rightShoulder = chest + side * 0.52f - up * 0.30f, leftShoulder = chest - side * 0.52f - up * 0.30f;
+            Vector3 rightElbowHint = chest + side * 0.52f - up * 0.30f, leftElbowHint = chest - side * 0.52f - up * 0.30f;
 
             if (grip is Grip.HandTool or Grip.LongTool)
             {
                 Vector3 rightHand = chest + side * 0.24f + front * 0.30f - up * (grip == Grip.HandTool ? 0.30f : 0.22f);
-                right.Reach(rightHand, rightShoulder);
+                right.Reach(rightHand, rightElbowHint);
                 Vector3 weaponDirection = grip == Grip.LongTool ? -side * 0.88f + up * 0.42f + front * 0.19f : up * 0.87f + side * 0.30f + front * 0.23f;
-                Vector3 weaponLocal = display.TransformDirection(shaftDirection);
+                Vector3 currentShaft = display.TransformDirection(shaftDirection);
                 // This turns the hand so the item's shaft points along weaponDirection. The
                 // display is the hand's child, so it turns with it.
-                right.Hand.rotation = Quaternion.FromToRotation(weaponLocal, weaponDirection) * right.Hand.rotation;
+                right.Hand.rotation = Quaternion.FromToRotation(currentShaft, weaponDirection) * right.Hand.rotation;
                 if (grip == Grip.LongTool)
                 {
                     // The support grip is read after the right hand has been rotated, because the
                     // display moved with it.
                     Vector3 leftHand = display.TransformPoint(supportGrip) - up * 0.035f - front * 0.05f;
-                    left.Reach(leftHand, leftShoulder);
+                    left.Reach(leftHand, leftElbowHint);
                     left.PalmUp(front, up, false);
                 }
                 return;
             }
 
-            Vector3 front2 = chest + front * 0.42f - up * (grip == Grip.Cashbox ? 0.33f : 0.28f);
+            Vector3 holdCenter = chest + front * 0.42f - up * (grip == Grip.Cashbox ? 0.33f : 0.28f);
             float offset = grip == Grip.Cashbox || grip == Grip.Trophy ? 0.115f : 0.17f;
-            Vector3 rightHand2 = front2 + side * offset;
-            Vector3 leftHand2 = front2 - side * offset;
-            right.Reach(rightHand2, rightShoulder);
+            Vector3 rightHold = holdCenter + side * offset;
+            Vector3 leftHold = holdCenter - side * offset;
+            right.Reach(rightHold, rightElbowHint);
             right.PalmUp(front, up, true);
-            left.Reach(leftHand2, leftShoulder);
+            left.Reach(leftHold, leftElbowHint);
             left.PalmUp(front, up, false);
 
             display.rotation = grip == Grip.Trophy ? body.rotation * Quaternion.Euler(0f, 180f, 0f) : body.rotation;

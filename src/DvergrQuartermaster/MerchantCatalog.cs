@@ -13,10 +13,10 @@ internal static class MerchantCatalog
 {
     private static ObjectDB seedDatabase;
     private static ZNetScene tradeScene;
-    private static int plantCount;
+    private static int cultivatorPieceCount;
     private static List<Trader.TradeItem> seedOffers;
     private static HashSet<string> offeredSeeds;
-    private static Dictionary<string, int> extraHarvest;
+    private static Dictionary<string, int> harvestPrices;
     private static Dictionary<string, int> meatCuts;
 
     internal static int Payout(ItemDrop.ItemData item, DvergrMerchant.Shop shop, int amount)
@@ -99,7 +99,7 @@ internal static class MerchantCatalog
         // then any other offered seed at tier 1.
         return crop > 0 ? crop :
             TryGetSeedTier(name, out int tier) ? SeedPayout(tier, nativeValue) :
-            extraHarvest != null && extraHarvest.TryGetValue(name, out int value) ? value :
+            harvestPrices != null && harvestPrices.TryGetValue(name, out int value) ? value :
             offeredSeeds != null && offeredSeeds.Contains(name) ? SeedPayout(1, nativeValue) : 0;
     }
 
@@ -135,15 +135,15 @@ internal static class MerchantCatalog
         // The piece count stands in for a change check, so a cultivator edit that keeps the same
         // count does not trigger a rebuild.
         if (seedDatabase == database && tradeScene == scene &&
-            plantCount == pieces) return;
+            cultivatorPieceCount == pieces) return;
 
         seedOffers = BuildSeedOffers(database);
         offeredSeeds = seedOffers.Select(offer => offer.m_prefab.name).ToHashSet(StringComparer.Ordinal);
-        extraHarvest = BuildHarvestPrices(cultivator);
+        harvestPrices = BuildHarvestPrices(cultivator);
         meatCuts = BuildMeatCutPrices(scene);
         seedDatabase = database;
         tradeScene = scene;
-        plantCount = pieces;
+        cultivatorPieceCount = pieces;
     }
 
     private static List<Trader.TradeItem> BuildSeedOffers(ObjectDB database)
@@ -169,11 +169,11 @@ internal static class MerchantCatalog
 
                 if (!TryGetSeedTier(item.name, out tier))
                     tier = Crops.TryGetValue(item.name, out int fallbackTier) ? fallbackTier : 1;
-                int nativeHarvest = CropPayout(item.name);
-                if (nativeHarvest == 0) harvests.TryGetValue(item.name, out nativeHarvest);
+                int harvestPrice = CropPayout(item.name);
+                if (harvestPrice == 0) harvests.TryGetValue(item.name, out harvestPrice);
                 // The buy price sits one above the best of the harvest and seed prices, and never
                 // below 3 per tier. For tier 2, value 0 and no harvest: max(6, 3) = 6.
-                int price = Math.Max(nativeHarvest, SeedPayout(tier, item.m_itemData.m_shared.m_value));
+                int price = Math.Max(harvestPrice, SeedPayout(tier, item.m_itemData.m_shared.m_value));
                 offers.Add(new Trader.TradeItem
                 {
                     m_prefab = item,

@@ -8,7 +8,7 @@ internal static class NomadCamp
     internal static void Register()
     {
         var coin = DvergrContent.Find("Coins").GetComponent<ItemDrop>();
-        (string Template, string Source, string Name, string Description, int Amount)[] kit =
+        (string Id, string Source, string Name, string Description, int Amount)[] kit =
         {
             ("Solrenia_DvergrCampFloor", "wood_floor", "Camp floor",
                 "A portable timber floor. Pack it up with the Hammer when you move camp.", 5),
@@ -23,7 +23,7 @@ internal static class NomadCamp
             ("Solrenia_DvergrCampCache", "piece_chest_wood", "Camp cache",
                 "Temporary storage for a camp. Empty it before you pack up.", 15)
         };
-        foreach ((string template, string source, string name, string description, int amount) in kit)
+        foreach ((string id, string source, string name, string description, int amount) in kit)
         {
             UnityEngine.GameObject sourceObject = DvergrContent.Find(source);
             // A missing or piece-less source is skipped with a warning, so the remaining camp
@@ -33,7 +33,7 @@ internal static class NomadCamp
                 UnityEngine.Debug.LogWarning("[Dvergr Allies] Missing native camp piece " + source + ".");
                 continue;
             }
-            UnityEngine.GameObject piece = DvergrContent.Clone(template, sourceObject);
+            UnityEngine.GameObject piece = DvergrContent.Clone(id, sourceObject);
             Piece data = piece.GetComponent<Piece>();
             data.m_name = name;
             data.m_description = description;

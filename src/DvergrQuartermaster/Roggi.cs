@@ -155,14 +155,14 @@ internal sealed class Roggi : MonoBehaviour
         /// Loads at most one zone per attempt, from a 3×3 grid of points 18 apart around the
         /// stones.
         /// </summary>
-        private static void LoadNearbySeatZones(ZoneSystem zone, Vector3 center)
+        private static void LoadNearbySeatZones(ZoneSystem zoneSystem, Vector3 center)
         {
             for (int x = -1; x <= 1; x++)
             {
                 for (int z = -1; z <= 1; z++)
                 {
                     Vector2s candidate = ZoneSystem.GetZone(center + new Vector3(x * 18f, 0f, z * 18f));
-                    if (!zone.IsZoneLoaded(candidate) && LoadLocalZone(zone, candidate))
+                    if (!zoneSystem.IsZoneLoaded(candidate) && LoadLocalZone(zoneSystem, candidate))
                     {
                         return;
                     }
@@ -176,7 +176,7 @@ internal sealed class Roggi : MonoBehaviour
         /// farther out. It also needs no piece, static or default collider in a 0.55-radius capsule
         /// from 0.35 to 1.1 up. The result is lifted 0.025 off the ground.
         /// </summary>
-        private static bool TrySeat(ZoneSystem zone, Vector3 center, out Vector3 found)
+        private static bool TrySeat(ZoneSystem zoneSystem, Vector3 center, out Vector3 found)
         {
             int mask = LayerMask.GetMask("piece", "static_solid", "Default");
             foreach (float distance in new[] { 12f, 15f, 18f })
@@ -185,10 +185,10 @@ internal sealed class Roggi : MonoBehaviour
                 {
                     Vector3 outward = Quaternion.Euler(0f, attempt * 30f + 20f, 0f) * Vector3.forward;
                     Vector3 candidate = center + outward * distance;
-                    if (!zone.IsZoneLoaded(candidate) || !zone.GetGroundHeight(candidate, out candidate.y) ||
-                        candidate.y < zone.m_waterLevel + 0.5f ||
-                        !zone.GetGroundHeight(candidate + outward, out float across) ||
-                        Mathf.Abs(across - candidate.y) > 0.3f ||
+                    if (!zoneSystem.IsZoneLoaded(candidate) || !zoneSystem.GetGroundHeight(candidate, out candidate.y) ||
+                        candidate.y < zoneSystem.m_waterLevel + 0.5f ||
+                        !zoneSystem.GetGroundHeight(candidate + outward, out float outerGround) ||
+                        Mathf.Abs(outerGround - candidate.y) > 0.3f ||
                         Physics.CheckCapsule(candidate + Vector3.up * 0.35f,
                             candidate + Vector3.up * 1.1f, 0.55f, mask, QueryTriggerInteraction.Ignore))
                     {

@@ -43,12 +43,12 @@ internal sealed class RoggiSitting : MonoBehaviour
         {
             return;
         }
-        Vector3 down = transform.up;
-        Vector3 away = transform.forward;
+        Vector3 up = transform.up;
+        Vector3 forward = transform.forward;
         // The hip sits HipHeight above the root and 0.04 back.
-        hip.position = transform.position + down * HipHeight - away * 0.04f;
-        left.Sit(away, down);
-        right.Sit(away, down);
+        hip.position = transform.position + up * HipHeight - forward * 0.04f;
+        left.Sit(forward, up);
+        right.Sit(forward, up);
 
         if (handsOccupied || !leftArm.Valid || !rightArm.Valid)
         {
@@ -59,11 +59,11 @@ internal sealed class RoggiSitting : MonoBehaviour
         Vector3 side = transform.right * Mathf.Sign(Vector3.Dot(rightArm.Upper.position - leftArm.Upper.position, transform.right));
         // Hands rest 0.28 forward and 0.095 up from the hip, each 0.19 to the side. Elbows aim
         // 0.49 out and 0.25 up.
-        Vector3 lap = hip.position + away * 0.28f + down * 0.095f;
-        rightArm.Reach(lap + side * 0.19f, hip.position + side * 0.49f + down * 0.25f);
-        leftArm.Reach(lap - side * 0.19f, hip.position - side * 0.49f + down * 0.25f);
-        rightArm.PalmUp(away, -down, true);
-        leftArm.PalmUp(away, -down, false);
+        Vector3 lap = hip.position + forward * 0.28f + up * 0.095f;
+        rightArm.Reach(lap + side * 0.19f, hip.position + side * 0.49f + up * 0.25f);
+        leftArm.Reach(lap - side * 0.19f, hip.position - side * 0.49f + up * 0.25f);
+        rightArm.PalmUp(forward, -up, true);
+        leftArm.PalmUp(forward, -up, false);
     }
 
     private readonly struct Leg
