@@ -181,10 +181,10 @@ internal static class ExpeditionHoldTravel
     /// destination can be found.
     /// </summary>
     private static (Vector3 Position, Quaternion Rotation,
-        ZDOID Ship, Vector3 Rescue)? Resolve(ZDOID id, Vector3 player)
+        ZDOID Ship, Vector3 Rescue)? Resolve(ZDOID id, Vector3 playerPosition)
     {
         ZDO zdo = ZDOMan.instance.GetZDO(id);
-        if (IsAtHatch(zdo, player))
+        if (IsAtHatch(zdo, playerPosition))
         {
             // At a hatch, the ship's identity must parse as a 32-digit hex Guid, and the hold with
             // that identity is reused or a new room is made for it. The result carries no ship ID,
@@ -202,7 +202,7 @@ internal static class ExpeditionHoldTravel
         // At a ladder, the longship with the hold's identity is the target if it is alive. Its
         // rescue fallback is the start-location point, or the hold's own arrival spot when that
         // point cannot be found.
-        if (!IsAtLadder(zdo, player)) return null;
+        if (!IsAtLadder(zdo, playerPosition)) return null;
         ZDO ship = Find(NomadLongship.Prefab, zdo.GetString(
             ExpeditionHold.ShipKey, ""));
         var rescue = RescuePoint();
@@ -348,20 +348,20 @@ internal static class ExpeditionHoldTravel
     /// Only a deck trip (ship ID not None) leaves a DeckReturn behind, and a hold trip clears any
     /// earlier one. A null destination or a refused teleport shows a message instead.
     /// </summary>
-    private static void Travel(Player player, (Vector3, Quaternion, ZDOID,
-        Vector3)? destination)
+    private static void Travel(Player player, (Vector3 Position, Quaternion Rotation, ZDOID Ship,
+        Vector3 Rescue)? destination)
     {
         if (destination.HasValue
-            && player.TeleportTo(destination.Value.Item1,
-                destination.Value.Item2, true))
+            && player.TeleportTo(destination.Value.Position,
+                destination.Value.Rotation, true))
         {
             var value = destination.Value;
-            deckReturn = value.Item3 == ZDOID.None ? null : new DeckReturn
+            deckReturn = value.Ship == ZDOID.None ? null : new DeckReturn
             {
-                Ship = value.Item3,
-                Position = value.Item1,
-                Rotation = value.Item2,
-                Rescue = value.Item4,
+                Ship = value.Ship,
+                Position = value.Position,
+                Rotation = value.Rotation,
+                Rescue = value.Rescue,
                 Started = Time.unscaledTime,
                 LastConfirmed = Time.unscaledTime
             };

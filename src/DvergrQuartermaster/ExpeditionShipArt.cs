@@ -73,7 +73,7 @@ internal static class ExpeditionShipArt
         // even when the stock texture is not CPU-readable.
         Color32[] pixels = ReadTexture(stock, stock.width, stock.height,
             Vector2.one, Vector2.zero);
-        Color dwarvenBlue = new(0.99f, 0.64f, 0.19f);
+        Color dwarvenGold = new(0.99f, 0.64f, 0.19f);
         Color shipBlue = new(0.23f, 0.50f, 0.73f);
         for (int index = 0; index < pixels.Length; ++index)
         {
@@ -86,7 +86,7 @@ internal static class ExpeditionShipArt
             float brightness = Mathf.Clamp(pixel.r / 207f, 0.17f, 1.24f);
             // Channels pushed past 1 by the brightness factor are clamped when the color is stored
             // back into Color32.
-            Color recolored = Color.Lerp(dwarvenBlue, shipBlue, blueWeight) * brightness;
+            Color recolored = Color.Lerp(dwarvenGold, shipBlue, blueWeight) * brightness;
             recolored.a = pixel.a / 255f;
             pixels[index] = recolored;
         }
@@ -385,12 +385,12 @@ internal static class ExpeditionShipArt
         }
     }
 
-    private static void MountLantern(Transform hull, Transform donor, GameObject pole,
+    private static void MountLantern(Transform parent, Transform donor, GameObject pole,
         float x, float z, float height = 0.7f)
     {
         GameObject holder = new("Dvergr expedition lantern");
         Transform mount = holder.transform;
-        mount.SetParent(hull, false);
+        mount.SetParent(parent, false);
         mount.localPosition = new(x, height, z);
         // A 90-degree yaw turns local forward toward +x for lanterns on the negative side, and -90
         // turns it toward -x otherwise. Either way the lantern faces the centerline.

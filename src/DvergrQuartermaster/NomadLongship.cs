@@ -52,9 +52,9 @@ internal sealed class NomadLongship : MonoBehaviour
         root.transform.localScale = HullScale;
         // The two benches mirror each other at x = -1.28 and x = +1.28, both at z = -4.75, and are
         // turned to face opposite ways.
-        Transform crew = AddCrewBench(root.transform, bench.transform, -1.28f, 90f, out Bounds portBench);
-        Transform stern = AddCrewBench(root.transform, bench.transform, 1.28f, -90f, out Bounds sternBench);
-        if (!crew || !stern)
+        Transform port = AddCrewBench(root.transform, bench.transform, -1.28f, 90f, out Bounds portBench);
+        Transform starboard = AddCrewBench(root.transform, bench.transform, 1.28f, -90f, out Bounds starboardBench);
+        if (!port || !starboard)
         {
             Debug.LogWarning("[Dvergr Allies] The timber bench mesh could not be loaded.");
             DestroyImmediate(root);
@@ -84,13 +84,13 @@ internal sealed class NomadLongship : MonoBehaviour
         };
         root.AddComponent<DvergrBuildInvestment>();
         ExpeditionHull.Reinforce(root, source);
-        ship.banker = SeatCrew(root, crew, portBench, -1f, "Solrenia_DvergrQuartermaster", "Banker")
+        ship.banker = SeatCrew(root, port, portBench, -1f, "Solrenia_DvergrQuartermaster", "Banker")
             .GetComponent<QuartermasterPiece>();
         // Recorded after seating, so it is the banker's real hull-space spot.
         bankOffset = ship.banker.transform.localPosition;
-        SeatCrew(root, crew, portBench, 1f, "Solrenia_DvergrCrafter", "Dvergr Crafter");
-        SeatCrew(root, stern, sternBench, -1f, "Solrenia_DvergrSmith", "Dvergr Smith");
-        SeatCrew(root, stern, sternBench, 1f, "Solrenia_DvergrMasterSmith", "Dvergr Master Smith");
+        SeatCrew(root, port, portBench, 1f, "Solrenia_DvergrCrafter", "Dvergr Crafter");
+        SeatCrew(root, starboard, starboardBench, -1f, "Solrenia_DvergrSmith", "Dvergr Smith");
+        SeatCrew(root, starboard, starboardBench, 1f, "Solrenia_DvergrMasterSmith", "Dvergr Master Smith");
         // The mast foot in hull-local space. The merchant stands 0.74 toward -x and 0.32 toward -z
         // from it, at bench height.
         Vector3 mastFoot = root.transform.InverseTransformPoint(mast!.transform.position);
@@ -138,14 +138,14 @@ internal sealed class NomadLongship : MonoBehaviour
         // The bench's yaw relative to the hull, so the sitter faces along the bench whatever way
         // the hull is turned.
         Quaternion relative = Quaternion.Inverse(ship.transform.rotation) * bench.rotation;
-        GameObject board = Board(ship, source, name, local, relative.eulerAngles.y);
-        Animator animator = board.GetComponentInChildren<Animator>(true);
+        GameObject crewMember = Board(ship, source, name, local, relative.eulerAngles.y);
+        Animator animator = crewMember.GetComponentInChildren<Animator>(true);
         if (animator)
         {
             // Crew hands stay with their own animation. Only the legs are posed.
             animator!.gameObject.AddComponent<RoggiSitting>().HandsOccupied();
         }
-        return board;
+        return crewMember;
     }
 
     private static GameObject Board(GameObject ship, string source, string name, Vector3 position, float yaw)

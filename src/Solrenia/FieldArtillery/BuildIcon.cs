@@ -33,7 +33,7 @@ internal static class BuildIcon
             bool hasBounds = false;
             // Renderer transforms are taken relative to the prefab root, so the copies keep their
             // layout under the preview root wherever the prefab sits.
-            Matrix4x4 preview = prefab.transform.worldToLocalMatrix;
+            Matrix4x4 worldToPrefab = prefab.transform.worldToLocalMatrix;
             foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 if (!renderer.enabled || !Utils.IsEnabledInheirarcy(renderer.gameObject, prefab)) continue;
@@ -58,7 +58,7 @@ internal static class BuildIcon
                 copy.transform.SetParent(root.transform, false);
                 // Example: a renderer 1 unit above the prefab root becomes a copy 1 unit above the
                 // preview root.
-                Matrix4x4 local = preview * renderer.localToWorldMatrix;
+                Matrix4x4 local = worldToPrefab * renderer.localToWorldMatrix;
                 copy.transform.localPosition = local.GetColumn(3);
                 copy.transform.localRotation = local.rotation;
                 copy.transform.localScale = local.lossyScale;
@@ -161,12 +161,12 @@ internal static class BuildIcon
             light.transform.SetParent(root.transform, false);
             // Lights turn with the view angle, so the shading looks the same from any angle.
             light.transform.rotation = angle * Quaternion.Euler(pitch, yaw, 0f);
-            Light value = light.AddComponent<Light>();
-            value.type = LightType.Directional;
-            value.shadows = LightShadows.None;
-            value.cullingMask = 1 << PreviewLayer;
-            value.color = tint;
-            value.intensity = intensity;
+            Light lightComponent = light.AddComponent<Light>();
+            lightComponent.type = LightType.Directional;
+            lightComponent.shadows = LightShadows.None;
+            lightComponent.cullingMask = 1 << PreviewLayer;
+            lightComponent.color = tint;
+            lightComponent.intensity = intensity;
         }
     }
 }

@@ -151,18 +151,18 @@ internal sealed class ContainerGridLayout(Func<Container, bool> handles, bool di
             if (canvas)
             {
                 // Room from the original top down to the canvas bottom, keeping 44 units clear.
-                float bottom = canvas.InverseTransformPoint(topLeft).y - canvas.rect.yMin - 44f;
+                float available = canvas.InverseTransformPoint(topLeft).y - canvas.rect.yMin - 44f;
                 panel.GetWorldCorners(corners);
                 float top = canvas.InverseTransformPoint(corners[1]).y;
-                float natural = canvas.InverseTransformPoint(corners[0]).y;
+                float lowest = canvas.InverseTransformPoint(corners[0]).y;
                 viewport.GetWorldCorners(corners);
-                natural = Mathf.Min(natural, canvas.InverseTransformPoint(corners[0]).y);
+                lowest = Mathf.Min(lowest, canvas.InverseTransformPoint(corners[0]).y);
                 content.GetWorldCorners(corners);
-                natural = Mathf.Min(natural, canvas.InverseTransformPoint(corners[0]).y);
-                float needed = top - natural;
+                lowest = Mathf.Min(lowest, canvas.InverseTransformPoint(corners[0]).y);
+                float needed = top - lowest;
                 // The panel is shrunk evenly when panel, viewport and content reach past that
                 // room. Example: room 500 and need 625 scale it by 0.8.
-                if (bottom > 0f && needed > bottom) panel.localScale *= bottom / needed;
+                if (available > 0f && needed > available) panel.localScale *= available / needed;
             }
             panel.GetWorldCorners(corners);
             // Resizing and scaling move the panel around its pivot, so it is shifted back to the
