@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 namespace DvergrQuartermaster
 {
     sealed class DvergrMerchant : MonoBehaviour
