@@ -105,11 +105,10 @@ public static class RoggiJob
         return guide + ", store open: " + string.Join(", ", MerchantsJob.Offers().Select(o => $"{o.m_stack} {o.m_prefab.name} {o.m_price}"));
     }
 
-    // Clicks the item in the store's list, then Buy.
+    // Clicks the item in the store's list, then Buy, as in the merchants' stores.
     public static string Buy(string item)
     {
-        MerchantsJob.Press("SelectItem", MerchantsJob.Offers().FindIndex(o => o.m_prefab.name == item), false);
-        MerchantsJob.Press("BuySelectedItem");
+        MerchantsJob.Buy(item);
         return $"bag holds {Holds(item)} {item}, {Holds("Coins")} Coins";
     }
 
